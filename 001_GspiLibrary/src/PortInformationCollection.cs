@@ -1,0 +1,53 @@
+namespace GspiLibrary
+{
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// Represents a collection of <see cref="PortInformation"/> items.
+    /// </summary>
+    public class PortInformationCollection : ICloneable
+    {
+        /// <summary>
+        /// Initializes a new instance of the <see cref="PortInformationCollection"/> class.
+        /// </summary>
+        /// <param name="portInformation">A collection of <see cref="PortInformation"/></param>
+        public PortInformationCollection(IEnumerable<PortInformation> portInformation)
+        {
+            // The sequence is stored without copying, so a lazy query is evaluated again each time
+            // Ports is enumerated.
+            Ports = portInformation;
+        }
+
+        /// <summary>
+        /// Gets or sets the collection of ports in the form of <see cref="PortInformation"/> items.
+        /// </summary>
+        /// <value>The collection of ports.</value>
+        public IEnumerable<PortInformation> Ports { get; set; }
+
+        /// <summary>
+        /// Gets or sets the events collected from hardware. Will be null if no events were collected.
+        /// </summary>
+        /// <value>The collection of events.</value>
+        public IEnumerable<PortEvent> Events { get; set; }
+
+        /// <summary>
+        /// Create a copy of the current object instance with new port items.
+        /// </summary>
+        /// <returns>A clone of <see cref="PortInformationCollection"/></returns>
+        public object Clone()
+        {
+            List<PortInformation> list = new List<PortInformation>();
+
+            foreach (var port in Ports)
+            {
+                // The port is rebuilt from its required masks, not from its original availability.
+                // Bits whose direction is now NotAvailable lose their availability, and event
+                // settings and states are not copied.
+                list.Add(new PortInformation(port.PortId, port.RequiredInputs, port.RequiredOutputs, port.DirectionBitmap));
+            }
+
+            return new PortInformationCollection(list);
+        }
+    }
+}
