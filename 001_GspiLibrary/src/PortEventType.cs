@@ -29,6 +29,16 @@ namespace GspiLibrary
         /// <summary>
         /// The event log was reset
         /// </summary>
-        EventLogReset = 4
+        EventLogReset = 4,
+
+        /// <summary>
+        /// An event was received while the bit is active
+        /// </summary>
+        EventReceived = 5,
+
+        /// <summary>
+        /// An event was received while the bit is inactive
+        /// </summary>
+        EventReceivedInactive = 6
     }
 }
