@@ -1,0 +1,63 @@
+using GspiLibrary;
+using Xunit;
+
+namespace GspiLibrary.Tests
+{
+    public class FrameTests
+    {
+        // 0x55, length 6, address 3, extension 0x60, type 0x29, payload 1 2 3, then CRC-16/CCITT
+        // (0x1021, start 0xFFFF) over the length byte and body, high byte first.
+        private static readonly byte[] Frame = { 0x55, 0x06, 0x03, 0x60, 0x29, 0x01, 0x02, 0x03, 0x22, 0xDF };
+
+        private static GspiMessage CreateMessage()
+        {
+            var message = new GenericExtensionMessage(3) { MessageType = 0x29 };
+            message.Payload.Add(1);
+            message.Payload.Add(2);
+            message.Payload.Add(3);
+            return message;
+        }
+
+        [Fact]
+        public void ToBytesFrameReadsBackAsSameMessage()
+        {
+            var frame = CreateMessage().ToBytes();
+            Assert.Equal(Frame, frame);
+
+            var response = FrameReader.Read(frame);
+
+            Assert.Equal(GspiMessageStatus.Success, response.ResponseStatus);
+            var message = response.GspiMessage;
+            Assert.Equal(new byte[] { 3, 0x60, 0x29 }, new[] { message.Address, message.Extension, message.MessageType });
+            Assert.Equal(new byte[] { 1, 2, 3 }, message.Payload);
+            Assert.Equal(6, message.Length);
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(7)]
+        [InlineData(8)]
+        [InlineData(9)]
+        public void DamagedFrameGivesCrcFailed(int damagedIndex)
+        {
+            var frame = CreateMessage().ToBytes();
+            frame[damagedIndex] ^= 0x01;
+
+            var response = FrameReader.Read(frame);
+
+            Assert.Equal(GspiMessageStatus.CrcFailed, response.ResponseStatus);
+            Assert.Null(response.GspiMessage);
+        }
+
+        [Theory]
+        [InlineData(new byte[] { 0x55, 0x00, 0x00, 0x00 })]
+        [InlineData(new byte[] { 0x55, 0x02, 0x01, 0x60, 0x00, 0x00 })]
+        public void BodyShorterThanThreeBytesGivesBadFormat(byte[] frame)
+        {
+            var response = FrameReader.Read(frame);
+
+            Assert.Equal(GspiMessageStatus.BadFormat, response.ResponseStatus);
+            Assert.Null(response.GspiMessage);
+        }
+    }
+}
