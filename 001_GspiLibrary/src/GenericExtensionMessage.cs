@@ -309,9 +309,8 @@ namespace GspiLibrary
                 while (index < payload.Length)
                 {
                     // Each item header is 1 byte of extension id, 2 bytes of item id and 1 byte of
-                    // length. The check here covers only the first three bytes, then the length
-                    // byte is read.
-                    if (index + 1 + sizeof(UInt16) > payload.Length)
+                    // length.
+                    if (index + 1 + sizeof(UInt16) + 1 > payload.Length)
                     {
                         GspiDebug.WriteDebugGeneral("ParseItemsMessage:Items message has an incomplete item header");
                         return null;
@@ -379,7 +378,7 @@ namespace GspiLibrary
                             {
                                 ValidateLength(receivedItem, byteValue, 2);
                                 tempManagedData =
-                                    BigEndianBitConverter.ToInt16(byteValue, 0);
+                                    (int)BigEndianBitConverter.ToInt16(byteValue, 0);
                             }
                             else if (receivedItem.ItemType == typeof(Int32))
                             {
