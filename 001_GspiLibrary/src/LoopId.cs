@@ -6,6 +6,11 @@ namespace GspiLibrary
     public enum LoopId
     {
         /// <summary>
+        /// No loop chosen yet
+        /// </summary>
+        NotSet = 0,
+
+        /// <summary>
         /// Loop 1
         /// </summary>
         Loop1 = 1,
