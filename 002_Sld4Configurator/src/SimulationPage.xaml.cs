@@ -671,9 +671,9 @@ namespace Sld4Configurator
                             //// GetCapturedVehicles failed for this card, force DetectorModule to keep same command
                             hasResponded[i] = false;
 
-                            // Statuses ranked below BusBusyOrCorrupted count as retryable
+                            // Statuses ranked below MessageErrors count as retryable
                             // failures. That status or higher ends capture.
-                            if (exception.Status < GspiMessageStatusCode.BusBusyOrCorrupted)
+                            if (exception.Status < GspiMessageStatus.MessageErrors)
                             {
                                 failCount++;
                             }
@@ -687,7 +687,7 @@ namespace Sld4Configurator
                     {
                         GspiDebug.WriteDebugGspiInterrogationResponseStatus("RecordVehicles:GetEventTimeItem", exception.Status);
 
-                        if (exception.Status < GspiMessageStatusCode.BusBusyOrCorrupted)
+                        if (exception.Status < GspiMessageStatus.MessageErrors)
                         {
                             failCount++;
                         }

@@ -320,9 +320,9 @@ namespace Sld4Configurator
             {
                GspiDebug.WriteDebugGspiInterrogationResponseStatus("SimulateClick", ex.Status);
 
-               // Statuses below BusyWrite count as a per-card failure. Any other status aborts the
+               // Statuses below MessageErrors count as a per-card failure. Any other status aborts the
                // whole run as an IOException.
-               if (ex.Status < GspiMessageStatus.BusyWrite) // other write failures may add this in the future
+               if (ex.Status < GspiMessageStatus.MessageErrors) // other write failures may add this in the future
                {
                   success = false;
                }
@@ -531,13 +531,13 @@ namespace Sld4Configurator
                {
                   // The port not being open ends monitoring at once and is not counted as a
                   // retryable error.
-                  if (ex.Status == GspiMessageStatus.OpenUnsuccessful8A)
+                  if (ex.Status == GspiMessageStatus.PortNotOpen)
                   {
                      GspiDebug.WriteException("Port not open to receive IO Port State information", ex);
                      args.Cancel = true;
                      break;
                   }
-                  if (ex.Status == GspiMessageStatus.TimeOut05)
+                  if (ex.Status == GspiMessageStatus.Timeout)
                   {
                      HandleIOError("Timeout reading IO Port State information", ex, ref errorCount);
                   }
@@ -619,7 +619,7 @@ namespace Sld4Configurator
                   }
                   catch (GspiMessageStatusException ex)
                   {
-                     if (ex.Status != GspiMessageStatus.TimeOut05)
+                     if (ex.Status != GspiMessageStatus.Timeout)
                      {
                         throw;
                      }
@@ -668,7 +668,7 @@ namespace Sld4Configurator
 
             // Both branches end the loop. The exception reaches errorAction through
             // RunWorkerCompleted.
-            if (ex.Status < GspiMessageStatus.BusyWrite) // other write failures may add this in the future
+            if (ex.Status < GspiMessageStatus.MessageErrors) // other write failures may add this in the future
             {
                throw;
             }

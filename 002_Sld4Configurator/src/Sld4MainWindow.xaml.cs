@@ -466,10 +466,10 @@ namespace Sld4Configurator
                 GspiDebug.WriteDebugGspiInterrogationResponseStatus("SLD4Check", status.Status);
                 if (suppressMessages == false)
                 {
-                    // Statuses ordered at or below MALFORMED_REQUEST are taken to mean the device
+                    // Statuses ordered below MessageErrors are taken to mean the device
                     // does not speak this protocol; higher statuses are reported as a
                     // communication error.
-                    if (status.Status <= GspiMessageStatus.MALFORMED_REQUEST)
+                    if (status.Status < GspiMessageStatus.MessageErrors)
                     {
                         MessageBox.Show(
                             SharedInfo.GetStringResource("loc_DeviceNotSLD4"),

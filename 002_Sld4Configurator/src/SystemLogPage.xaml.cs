@@ -70,7 +70,7 @@ namespace Sld4Configurator
             this.maxProgressCumulative = 0;
             this.additionalMaxProgressEstimate = 0;
             
-            this.ReadSpecificLog(Log.Strings, SharedInfo.CardAddress);
+            this.ReadSpecificLog(Log.System, SharedInfo.CardAddress);
 
             SharedInfo.SharedBindings.IsCommunicating = false;
         }
@@ -104,7 +104,7 @@ namespace Sld4Configurator
                     // Assumes about 7 blocks per card still to come, so the bar maximum includes
                     // later cards. Example: with 3 cards, card 1 adds 14.
                     this.additionalMaxProgressEstimate = 7 * (count - specificSldAddress); // Kludge to allow estimate for how many blocks will be transferred.
-                    this.ReadSpecificLog(Log.Strings, specificSldAddress);
+                    this.ReadSpecificLog(Log.System, specificSldAddress);
                 }
             }
             catch (GspiMessageStatusException gspiException)
@@ -123,7 +123,7 @@ namespace Sld4Configurator
 
         private void ReadSpecificLog(Log log, byte cardAddress)
         {
-            if (log == Log.Strings)
+            if (log == Log.System)
             {
                 var loopAreaCode = LoopAreaCode.SystemLog;
                 var old4 = new GenericModule(SharedInfo.Gspi);
@@ -133,13 +133,13 @@ namespace Sld4Configurator
 
                     // If the upload is locked externally, it is closed and then reopened once. The
                     // result of the second open decides whether to continue.
-                    if (uploadOpenReply.Status == UploadStatus.LockedExternally)
+                    if (uploadOpenReply.Status == UploadStatus.UploadSessionAlreadyOpen)
                     {
-                        uploadOpenReply = old4.CloseUpload(cardAddress, CloseUploadReason.EndOfUpload);
+                        uploadOpenReply = old4.CloseUpload(cardAddress, CloseUploadReason.UploadComplete);
                         uploadOpenReply = old4.StartUpload(cardAddress, (AreaCode)loopAreaCode);
                     }
 
-                    if (uploadOpenReply.Status == UploadStatus.GeneralSuccess)
+                    if (uploadOpenReply.Status == UploadStatus.UploadOpened)
                     {
                         // NumberOfBlocks sizes both the buffer and the progress range in
                         // UploadData.
@@ -276,13 +276,13 @@ namespace Sld4Configurator
                     else
                     {
                         // A wrong item count is routed to the same time-failure message below.
-                        throw new GspiMessageStatusException(GspiMessageStatus.OperationFailed);
+                        throw new GspiMessageStatusException(GspiMessageStatus.InvalidResponse);
                     }
 
                     // Aborts the upload session only on this path. A failed data transfer or time
                     // read leaves the session open, and the next StartUpload may then report
-                    // LockedExternally.
-                    old4.CloseUpload(cardAddress, CloseUploadReason.Abort);
+                    // UploadSessionAlreadyOpen.
+                    old4.CloseUpload(cardAddress, CloseUploadReason.UploadAborted);
                 }
                 catch (GspiMessageStatusException gspiException)
                 {

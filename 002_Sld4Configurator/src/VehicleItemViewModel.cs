@@ -320,18 +320,18 @@ namespace Sld4Configurator
                             result = string.Format(CultureInfo.InvariantCulture, "PrecedingGap:{0:D}", 30000);
                         break;
                     case "PrimaryOccupiedTime":
-                        // For loops D1 to D6 a zero primary occupied time is also rejected. That
+                        // For Loop1 to Lane2 a zero primary occupied time is also rejected. That
                         // key carries no limit.
                         if (string.IsNullOrEmpty(PrimaryOccupiedTime) || Vehicle.PrimaryOccupiedTime < 0 || Vehicle.PrimaryOccupiedTime > 65535)
                             result = string.Format(CultureInfo.InvariantCulture, "PrimaryOccupiedTime:{0:D}", 65535);
-                        else if ((new LoopId[] { LoopId.D1, LoopId.D2, LoopId.D3, LoopId.D4, LoopId.D5, LoopId.D6 }.Contains(LoopId) && Vehicle.PrimaryOccupiedTime <= 0))
+                        else if ((new LoopId[] { LoopId.Loop1, LoopId.Loop2, LoopId.Loop3, LoopId.Loop4, LoopId.Lane1, LoopId.Lane2 }.Contains(LoopId) && Vehicle.PrimaryOccupiedTime <= 0))
                             result = string.Format(CultureInfo.InvariantCulture, "PrimaryOccupiedTimeLoop");
                         break;
                     case "SecondaryOccupiedTime":
-                        // Only D5 and D6 require a non-zero secondary occupied time.
+                        // Only Lane1 and Lane2 require a non-zero secondary occupied time.
                         if (string.IsNullOrEmpty(SecondaryOccupiedTime) || Vehicle.SecondaryOccupiedTime < 0 || Vehicle.SecondaryOccupiedTime > 65535)
                             result = string.Format(CultureInfo.InvariantCulture, "SecondaryOccupiedTime:{0:D}", 65535);
-                        else if ((LoopId == LoopId.D5 || LoopId == LoopId.D6) && Vehicle.SecondaryOccupiedTime <= 0)
+                        else if ((LoopId == LoopId.Lane1 || LoopId == LoopId.Lane2) && Vehicle.SecondaryOccupiedTime <= 0)
                             result = string.Format(CultureInfo.InvariantCulture, "SecondaryOccupiedTimeLane");
                         break;
                     case "SpeedMps":
