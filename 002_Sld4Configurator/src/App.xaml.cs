@@ -7,7 +7,6 @@ using System.IO;
 using System.Globalization;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using Sld4Configurator.ConfigVersioning;
 using GspiLibrary;
 
 namespace Sld4Configurator

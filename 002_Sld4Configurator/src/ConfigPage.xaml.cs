@@ -14,7 +14,6 @@ using System.Xml;
 using System.Xml.Linq;
 using GspiLibrary;
 using Microsoft.Win32;
-using Sld4Configurator.Validation;
 
 namespace Sld4Configurator
 {

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Windows;
-using GspiLibrary.Translation;
 
 namespace Sld4Configurator {
     /// <summary>
