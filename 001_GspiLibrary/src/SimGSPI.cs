@@ -238,8 +238,8 @@ namespace GspiLibrary
 			// note that a read call can return 0 or x bytes where x <= length of byte array passed.
 			if (this.stream != null && this.stream.CanRead)
 			{
-				// since it won't throw timeout exception unless x reads on readbyte cause it to time out and then return
-				// no bytes, don't discard what we have so far - dump this part of the functionality to calling code so
+				// NetworkStream reports the read timeout that ends the reply as an IOException; don't discard what
+				// we have so far - dump this part of the functionality to calling code so
 				// we don't lose any data
 				List<byte> inByte = new List<byte>();
 				int recount = 1;
@@ -256,7 +256,7 @@ namespace GspiLibrary
 							inByte.AddRange(buf);
 						}
 					}
-					catch (TimeoutException e)
+					catch (IOException e)
 					{
 						GspiDebug.WriteException("Timeout Reading Sim Data", e);
 						break;
