@@ -379,7 +379,7 @@ namespace GspiLibrary
                             {
                                 ValidateLength(receivedItem, byteValue, 2);
                                 tempManagedData =
-                                    BigEndianBitConverter.ToInt16(byteValue, 0);
+                                    (int)BigEndianBitConverter.ToInt16(byteValue, 0);
                             }
                             else if (receivedItem.ItemType == typeof(Int32))
                             {
@@ -411,7 +411,7 @@ namespace GspiLibrary
                         else if (receivedItem.ItemType == typeof(sbyte))
                         {
                             ValidateLength(receivedItem, byteValue, 1);
-                            managedItem = new UnsignedNumericItem();
+                            managedItem = new SignedNumericItem();
                             tempManagedData =
                                 (sbyte)byteValue[0];
                         }
