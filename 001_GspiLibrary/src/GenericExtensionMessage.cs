@@ -410,7 +410,7 @@ namespace GspiLibrary
                         else if (receivedItem.ItemType == typeof(sbyte))
                         {
                             ValidateLength(receivedItem, byteValue, 1);
-                            managedItem = new UnsignedNumericItem();
+                            managedItem = new SignedNumericItem();
                             tempManagedData =
                                 (sbyte)byteValue[0];
                         }

@@ -95,7 +95,7 @@ namespace GspiLibrary.Tests
         [InlineData(typeof(byte), false, new byte[] { 0x7F }, typeof(UnsignedNumericItem), 127u)]
         [InlineData(typeof(ushort), false, new byte[] { 0x01, 0x02 }, typeof(UnsignedNumericItem), 258u)]
         [InlineData(typeof(uint), false, new byte[] { 0xFF, 0x00, 0x00, 0x01 }, typeof(UnsignedNumericItem), 0xFF000001u)]
-        [InlineData(typeof(sbyte), false, new byte[] { 0x05 }, typeof(UnsignedNumericItem), 5u)]
+        [InlineData(typeof(sbyte), false, new byte[] { 0xFE }, typeof(SignedNumericItem), -2)]
         [InlineData(typeof(short), false, new byte[] { 0xFF, 0xFE }, typeof(SignedNumericItem), -2)]
         [InlineData(typeof(int), false, new byte[] { 0xFF, 0xFF, 0xFF, 0xFE }, typeof(SignedNumericItem), -2)]
         [InlineData(typeof(decimal), false, new byte[] { 0x17, 0xC0, 0x00, 0x00 }, typeof(DecimalItem), 1.5)]
