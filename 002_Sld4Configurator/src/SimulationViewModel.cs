@@ -53,7 +53,7 @@ namespace Sld4Configurator
 
       public ObservableCollection<VehicleItemViewModel> Vehicles { get; private set; }
 
-      public IEnumerable<int> CardAddresses
+      public IEnumerable<byte> CardAddresses
       {
          get
          {
@@ -65,8 +65,19 @@ namespace Sld4Configurator
                              ? Math.Max(SharedInfo.NumberOfCards, numCardsInCollection)
                              : MaxSlaves + 1;
 
-            return Enumerable.Range(1, maxCard);
+            // Bytes, the type of the vehicles' CardAddress, so the combo finds a vehicle's card.
+            return Enumerable.Range(1, maxCard).Select(c => (byte)c);
          }
+      }
+
+      public LoopId[] LoopIds
+      {
+         get { return (LoopId[])Enum.GetValues(typeof(LoopId)); }
+      }
+
+      public Direction[] Directions
+      {
+         get { return (Direction[])Enum.GetValues(typeof(Direction)); }
       }
 
       public ObservableCollection<PortInformationViewModel> Ports { get; private set; }
