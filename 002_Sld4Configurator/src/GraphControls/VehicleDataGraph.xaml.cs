@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
@@ -41,10 +42,12 @@ namespace Sld4Configurator.GraphControls
 		{
 			var graph = (VehicleDataGraph)sender;
 
-			// With no points, End becomes 0 and the plots and axes keep their previous ranges.
+			// With no points, End becomes 0 and the plots are emptied; the axes keep their previous ranges.
 			if (graph.VehicleData == null || graph.VehicleData.Data == null || graph.VehicleData.Data.Count == 0)
 			{
 				graph.End = 0;
+				graph.profilePlot.Data = null;
+				graph.thresholdPlot.Data = null;
 				return;
 			}
 
@@ -68,6 +71,10 @@ namespace Sld4Configurator.GraphControls
 			graph.axes.MaxY = graph.VehicleData.MaxY;
 
 			graph.axes.AdditionalYLabels = new[] { graph.VehicleData.Threshold };
+
+			// The profile, and the threshold as a line across the profile's X range.
+			graph.profilePlot.Data = graph.VehicleData.Data;
+			graph.thresholdPlot.Data = new Collection<DataPoint> { new DataPoint(graph.Start, graph.VehicleData.Threshold), new DataPoint(graph.End, graph.VehicleData.Threshold) };
 
 			graph.axes.InvalidateVisual();
 		}
