@@ -318,9 +318,10 @@ namespace Sld4Configurator
                         item.Value = oldItem.Value;
                     }
 
-                    // The defaults flag overrides any value carried over; enum items are set
-                    // through SelectedItemValue so their selection follows.
-                    if (forceDefaults)
+                    // The defaults flag overrides any value carried over, and an item new in the
+                    // schema takes its default; enum items are set through SelectedItemValue so
+                    // their selection follows.
+                    if (forceDefaults || oldItem == null)
                     {
                         EnumItem enumItem = item as EnumItem;
                         if (enumItem == null)
@@ -516,11 +517,12 @@ namespace Sld4Configurator
                 }
                 else
                 {
-                    // A missing element gives the default; an element that is present but empty
-                    // gives an empty value, not the default.
+                    // A missing element gives the default (an enum's through SelectedItemValue
+                    // below); an element that is present but empty gives an empty value, not the
+                    // default.
                     item.Value = element.Element(item.Name) == null ? item.DefaultValue : element.Element(item.Name).Value;
 
-                    if (loadDefaults)
+                    if (loadDefaults || element.Element(item.Name) == null)
                     {
                         EnumItem enumitem = item as EnumItem;
                         if (enumitem == null)
@@ -718,13 +720,17 @@ namespace Sld4Configurator
                         {
                             valueAsBytes = new byte[] { byte.Parse(enumItem.SelectedItem.Value, CultureInfo.InvariantCulture) };
                         }
+                        else if (enumItem.Type == typeof(short))
+                        {
+                            valueAsBytes = BigEndianBitConverter.GetBytes(short.Parse(enumItem.SelectedItem.Value, CultureInfo.InvariantCulture));
+                        }
                         else if (enumItem.Type == typeof(int))
                         {
                             valueAsBytes = BigEndianBitConverter.GetBytes(int.Parse(enumItem.SelectedItem.Value, CultureInfo.InvariantCulture));
                         }
                         else
                         {
-                            // sbyte and int are only legal types for EnumItems. If Type is anything but these, cannot setup value to send correctly,
+                            // sbyte, short and int are only legal types for EnumItems. If Type is anything but these, cannot setup value to send correctly,
                             // but still need to log that we had an unexpected type.
                             valueAsBytes = BigEndianBitConverter.GetBytes(int.Parse(enumItem.SelectedItem.Value, CultureInfo.InvariantCulture));
                             GspiDebug.WriteDebugInvalidSchemaValueType(child.ToString());
@@ -1118,9 +1124,9 @@ namespace Sld4Configurator
                                     enumItem.SelectedItemValue = string.Format(CultureInfo.CurrentCulture, "{0}", val);
                                     break;
                                 }
-                                else if (itemWithValues.ItemType == typeof(ushort))
+                                else if (itemWithValues.ItemType == typeof(short))
                                 {
-                                    // Assume ushort types are received as two bytes.
+                                    // Assume short types are received as two bytes.
                                     if (itemValue.Length != 2)
                                     {
                                         MessageBox.Show(
