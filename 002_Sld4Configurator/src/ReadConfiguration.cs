@@ -371,6 +371,11 @@ namespace Sld4Configurator
                 GspiDebug.WriteException("IO Error Downloading Schema", exception);
                 OnError(new ErrorEventArgs(exception));
             }
+            catch (Exception exception) when (exception is InvalidDataException || exception is XmlException)
+            {
+                GspiDebug.WriteException("Invalid Schema Downloaded", exception);
+                OnError(new ErrorEventArgs(exception));
+            }
         }
         #endregion
 
