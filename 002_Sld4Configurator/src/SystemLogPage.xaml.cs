@@ -384,6 +384,8 @@ namespace Sld4Configurator
             dialog.FileName = String.Format("SLD4log {0}.txt", DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
             dialog.DefaultExt = ".txt";
             dialog.Filter = "txt files (*.txt)|*.txt|All files (*.*)|*.*";
+            // The schema check reads SLD4Schema.xsd from the current directory, which the dialog must not move.
+            dialog.RestoreDirectory = true;
             
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
