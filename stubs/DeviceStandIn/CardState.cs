@@ -24,6 +24,7 @@ namespace DeviceStandIn
         private const byte Generic = GenericExtensionMessage.ExtensionTypeId;
         private const byte IO = IOExtensionMessage.ExtensionTypeId;
         private const byte Loop = LoopExtensionMessage.ExtensionTypeId;
+        private const byte ConfigArea = 0x02;
         private const byte SystemLogArea = 0x81;
         private const byte LoopLogArea = 0x82;
         private const byte ItemSchemaArea = 0x84;
@@ -63,6 +64,7 @@ namespace DeviceStandIn
                     int.Parse(e.Attribute("size").Value, CultureInfo.InvariantCulture), (string)e.Element(ns + "default") ?? "0");
             }
 
+            this.areas[ConfigArea] = new List<byte>();
             this.areas[SystemLogArea] = new List<byte>();
             this.areas[LoopLogArea] = new List<byte>();
             this.areas[ItemSchemaArea] = new List<byte>(Encoding.ASCII.GetBytes(File.ReadAllText(schemaPath)));
