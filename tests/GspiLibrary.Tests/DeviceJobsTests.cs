@@ -300,8 +300,8 @@ namespace GspiLibrary.Tests
                 }
                 finally
                 {
-                    socat.Kill();
                     standIn.Stop();
+                    socat.Kill();
                     Directory.Delete(folder, true);
                 }
             }
