@@ -66,9 +66,10 @@ namespace GspiLibrary
         /// <returns>The frame's bytes.</returns>
         public byte[] ToBytes()
         {
+            var body = FrameBody();
             var frame = new Collection<byte> { StartByte };
-            frame.AddRange(FrameBody());
-            var crc = CalculateCrc();
+            frame.AddRange(body);
+            var crc = CalculateCrc(body);
             frame.Add((byte)(crc >> 8));
             frame.Add((byte)(crc & 0xFF));
             return frame.ToBytes();
@@ -82,7 +83,7 @@ namespace GspiLibrary
         /// <returns><c>true</c> when they equal this message's CRC.</returns>
         public bool CheckCrc(byte crcHigh, byte crcLow)
         {
-            return CalculateCrc() == ((crcHigh << 8) | crcLow);
+            return CalculateCrc(FrameBody()) == ((crcHigh << 8) | crcLow);
         }
 
         /// <summary>
@@ -98,10 +99,10 @@ namespace GspiLibrary
         /// <summary>
         /// CRC-16/CCITT (polynomial 0x1021, initial value 0xFFFF) over the length byte and body.
         /// </summary>
-        private ushort CalculateCrc()
+        private static ushort CalculateCrc(byte[] body)
         {
             ushort crc = 0xFFFF;
-            foreach (var value in FrameBody())
+            foreach (var value in body)
             {
                 crc ^= (ushort)(value << 8);
                 for (var bit = 0; bit < 8; bit++)
