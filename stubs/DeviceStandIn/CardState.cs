@@ -138,11 +138,11 @@ namespace DeviceStandIn
                 return null;
             }
 
-            var release = this.firmware.Substring(this.firmware.LastIndexOf('-') + 1).Split('.').Select(v => byte.Parse(v, CultureInfo.InvariantCulture));
             switch (type)
             {
                 case Types.RequestPeripheralTypeData:
                     // Compatibility number, 5 firmware characters, release word, hardware id, extensions served.
+                    var release = this.firmware.Substring(this.firmware.LastIndexOf('-') + 1).Split('.').Select(v => byte.Parse(v, CultureInfo.InvariantCulture));
                     return Reply(reply, Types.PeripheralTypeData, new byte[] { 1 }.Concat(Encoding.ASCII.GetBytes(this.firmware.PadRight(5).Substring(0, 5)))
                         .Concat(release).Concat(Bytes(1)).Concat(new[] { Generic, IO, Loop, SLD4ExtensionMessage.ExtensionTypeId }));
                 case Types.GetItems:
