@@ -61,6 +61,8 @@ namespace Sld4Configurator
     /// <returns></returns>
     public static string GetStringResource(string key)
     {
+      // An item without <help> has no HelpText, and TryFindResource throws on a null key.
+      if (key == null) { return string.Empty; }
       object resource = System.Windows.Application.Current.TryFindResource(key);
       if (resource != null) { return (string)resource; }
       return string.Empty;
