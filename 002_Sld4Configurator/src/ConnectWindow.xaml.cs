@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO.Ports;
 using System.Net;
+using System.Net.Sockets;
 using System.Windows;
 using Sld4Configurator.Properties;
 
@@ -30,7 +31,8 @@ namespace Sld4Configurator
             IPAddress address;
             int port;
             int timeout;
-            if (!IPAddress.TryParse(txtSimIP.Text, out address)
+            // SimGSPI opens an IPv4 socket, so only an IPv4 address can be used.
+            if (!IPAddress.TryParse(txtSimIP.Text, out address) || address.AddressFamily != AddressFamily.InterNetwork
                 || !int.TryParse(txtSimPort.Text, NumberStyles.Integer, CultureInfo.CurrentCulture, out port) || port < IPEndPoint.MinPort || port > IPEndPoint.MaxPort
                 || !int.TryParse(txtReadTimeout.Text, NumberStyles.Integer, CultureInfo.CurrentCulture, out timeout) || timeout <= 0)
             {
