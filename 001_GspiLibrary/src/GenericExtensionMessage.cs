@@ -430,8 +430,8 @@ namespace GspiLibrary
                         }
                         else if (receivedItem.ItemType == typeof(decimal))
                         {
-                            // A decimal item is checked against 4 bytes, but ToDecimal reads from
-                            // fixed offsets in the array.
+                            // A decimal item is checked against the 4 bytes that ToDecimal reads
+                            // from its start index.
                             ValidateLength(receivedItem, byteValue, 4);
                             managedItem = new DecimalItem();
                             tempManagedData =
