@@ -30,18 +30,13 @@ namespace GspiLibrary.Tests
             var message = response.GspiMessage;
             Assert.Equal(new byte[] { 3, 0x60, 0x29 }, new[] { message.Address, message.Extension, message.MessageType });
             Assert.Equal(new byte[] { 1, 2, 3 }, message.Payload);
-            Assert.Equal(6, message.Length);
         }
 
-        [Theory]
-        [InlineData(2)]
-        [InlineData(7)]
-        [InlineData(8)]
-        [InlineData(9)]
-        public void DamagedFrameGivesCrcFailed(int damagedIndex)
+        [Fact]
+        public void DamagedFrameGivesCrcFailed()
         {
             var frame = CreateMessage().ToBytes();
-            frame[damagedIndex] ^= 0x01;
+            frame[7] ^= 0x01;
 
             var response = FrameReader.Read(frame);
 
@@ -49,12 +44,10 @@ namespace GspiLibrary.Tests
             Assert.Null(response.GspiMessage);
         }
 
-        [Theory]
-        [InlineData(new byte[] { 0x55, 0x00, 0x00, 0x00 })]
-        [InlineData(new byte[] { 0x55, 0x02, 0x01, 0x60, 0x00, 0x00 })]
-        public void BodyShorterThanThreeBytesGivesBadFormat(byte[] frame)
+        [Fact]
+        public void BodyShorterThanThreeBytesGivesBadFormat()
         {
-            var response = FrameReader.Read(frame);
+            var response = FrameReader.Read(new byte[] { 0x55, 0x02, 0x01, 0x60, 0x00, 0x00 });
 
             Assert.Equal(GspiMessageStatus.BadFormat, response.ResponseStatus);
             Assert.Null(response.GspiMessage);

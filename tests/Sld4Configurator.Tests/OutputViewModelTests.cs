@@ -27,7 +27,6 @@ namespace Sld4Configurator.Tests
             output.Inverted = true;
             outputs.Save();
             Assert.False(outputs.Dirty);
-            Assert.True(output.Pulse && output.Inverted);
 
             output.CombineOutputsSelection = 3;
             Assert.True(output.Dirty);

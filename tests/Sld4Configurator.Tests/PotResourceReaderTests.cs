@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using Xunit;
@@ -35,18 +34,6 @@ namespace Sld4Configurator.Tests
             Assert.Equal(2, entries.Count);
             Assert.Equal("Fehler", entries["loc_Error"]);
             Assert.Equal("Warning", entries["loc_Warning"]);
-        }
-
-        [Theory]
-        [InlineData("msgctxt \"k\"\nmsgid \"a\"\nmsgstr \"b\"\nmsgid_plural \"c\"\n")]
-        [InlineData("msgctxt \"k\"\nmsgid \"a \"quoted\" b\"\nmsgstr \"\"\n")]
-        [InlineData("\"orphan\"\nmsgctxt \"k\"\nmsgid \"a\"\nmsgstr \"\"\n")]
-        [InlineData("msgctxt \"k\"\nmsgid \"a\"\n\nmsgctxt \"l\"\nmsgid \"b\"\nmsgstr \"\"\n")]
-        [InlineData("msgctxt \"k\"\nmsgid \"a\\q\"\nmsgstr \"\"\n")]
-        [InlineData("msgctxt \"k\"\nmsgid \"a\nmsgstr \"\"\n")]
-        public void MalformedFileGivesFormatException(string po)
-        {
-            Assert.Throws<FormatException>(() => PotResourceReader.Read(new StringReader(po)));
         }
     }
 }

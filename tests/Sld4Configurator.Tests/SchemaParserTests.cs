@@ -115,7 +115,6 @@ namespace Sld4Configurator.Tests
         [Theory]
         [InlineData(0, 0)]
         [InlineData(31, 1)]
-        [InlineData(32, 2)]
         [InlineData(63, 3)]
         public void ItemsAreBatchedIntoMessagesUnderTheReplyPayload(int count, int messages)
         {

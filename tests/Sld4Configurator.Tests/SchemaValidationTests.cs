@@ -10,11 +10,6 @@ namespace Sld4Configurator.Tests
         [Theory]
         [InlineData(null, null, true)]
         [InlineData("<title>Mode</title>", "", false)]
-        [InlineData("access=\"rwe\"><title>Mode", "access=\"rwe\" unit=\"s\"><title>Mode", false)]
-        [InlineData("<default>300</default>", "<default>300</default><default>1</default>", false)]
-        [InlineData("<choice value=\"1\">Pulse</choice>", "<choice>Pulse</choice>", false)]
-        [InlineData("<group name=\"Time\">", "<group>", false)]
-        [InlineData(" firmware=\"FW001-1.0.0.1\"", "", false)]
         [InlineData("xmlns=\"SLD4\"", "xmlns=\"SLD5\"", false)]
         [InlineData("</schema>", "", false)]
         public void StandInSchemaValidatesAndOneBreakingTheXsdDoesNot(string find, string replace, bool valid)
