@@ -49,14 +49,14 @@ namespace Sld4Configurator
         }
 
         /// <summary>
-        /// Reads the entries; the key is the msgctxt, or the msgid when there is none. The header
-        /// entry, whose msgid is empty, is left out.
+        /// Reads the entries that have a msgctxt, which is their key; the header entry has none
+        /// and is left out.
         /// </summary>
         internal static Dictionary<string, string> Read(TextReader reader)
         {
             Dictionary<string, string> entries = new Dictionary<string, string>();
             Dictionary<string, StringBuilder> entry = new Dictionary<string, StringBuilder>();
-            StringBuilder current = null;
+            StringBuilder current = new StringBuilder();
             string line;
             while ((line = reader.ReadLine()) != null)
             {
@@ -69,30 +69,20 @@ namespace Sld4Configurator
                 if (line.StartsWith("\"", StringComparison.Ordinal))
                 {
                     // A string on its own line continues the one before it.
-                    if (current == null)
-                    {
-                        throw new FormatException("String without a keyword: " + line);
-                    }
-
                     current.Append(Unquote(line));
                     continue;
                 }
 
-                int space = line.IndexOf(' ');
-                string keyword = space < 0 ? line : line.Substring(0, space);
-                if (keyword != "msgctxt" && keyword != "msgid" && keyword != "msgstr")
-                {
-                    throw new FormatException("Unknown keyword: " + line);
-                }
-
-                // msgctxt, or a keyword the entry already has, starts the next entry.
-                if (keyword == "msgctxt" || entry.ContainsKey(keyword))
+                // A keyword, a space and a string; a line without the space fails in Unquote.
+                int space = line.IndexOf(' ') + 1;
+                string keyword = line.Substring(0, space).Trim();
+                if (keyword == "msgctxt")
                 {
                     AddEntry(entries, entry);
                     entry.Clear();
                 }
 
-                current = new StringBuilder(Unquote(space < 0 ? string.Empty : line.Substring(space + 1).Trim()));
+                current = new StringBuilder(Unquote(line.Substring(space).Trim()));
                 entry[keyword] = current;
             }
 
@@ -102,7 +92,7 @@ namespace Sld4Configurator
 
         private static void AddEntry(Dictionary<string, string> entries, Dictionary<string, StringBuilder> entry)
         {
-            if (entry.Count == 0)
+            if (!entry.ContainsKey("msgctxt"))
             {
                 return;
             }
@@ -112,12 +102,8 @@ namespace Sld4Configurator
                 throw new FormatException("Entry without msgid or msgstr");
             }
 
-            string key = (entry.ContainsKey("msgctxt") ? entry["msgctxt"] : entry["msgid"]).ToString();
             string text = entry["msgstr"].Length > 0 ? entry["msgstr"].ToString() : entry["msgid"].ToString();
-            if (key.Length > 0)
-            {
-                entries[key] = text;
-            }
+            entries[entry["msgctxt"].ToString()] = text;
         }
 
         private static string Quote(string text)
@@ -136,26 +122,25 @@ namespace Sld4Configurator
             for (int i = 1; i < quoted.Length - 1; i++)
             {
                 char c = quoted[i];
-                if (c == '"')
-                {
-                    throw new FormatException("Unescaped quote in: " + quoted);
-                }
-
                 if (c == '\\')
                 {
-                    if (++i == quoted.Length - 1)
-                    {
-                        throw new FormatException("Escape at the end of: " + quoted);
-                    }
-
+                    // The writer escapes backslash, quote, CR, LF and tab; any other character
+                    // after a backslash stands for itself.
+                    i++;
                     switch (quoted[i])
                     {
-                        case '\\': c = '\\'; break;
-                        case '"': c = '"'; break;
-                        case 'n': c = '\n'; break;
-                        case 'r': c = '\r'; break;
-                        case 't': c = '\t'; break;
-                        default: throw new FormatException("Unknown escape in: " + quoted);
+                        case 'n':
+                            c = '\n';
+                            break;
+                        case 'r':
+                            c = '\r';
+                            break;
+                        case 't':
+                            c = '\t';
+                            break;
+                        default:
+                            c = quoted[i];
+                            break;
                     }
                 }
 
