@@ -371,7 +371,12 @@ namespace Sld4Configurator
                 GspiDebug.WriteException("IO Error Downloading Schema", exception);
                 OnError(new ErrorEventArgs(exception));
             }
-            catch (Exception exception) when (exception is InvalidDataException || exception is XmlException)
+            catch (InvalidDataException exception)
+            {
+                GspiDebug.WriteException("Invalid Schema Downloaded", exception);
+                OnError(new ErrorEventArgs(exception));
+            }
+            catch (XmlException exception)
             {
                 GspiDebug.WriteException("Invalid Schema Downloaded", exception);
                 OnError(new ErrorEventArgs(exception));
