@@ -220,10 +220,9 @@ namespace GspiLibrary
                     GspiDebug.WriteDebugGeneral("UploadReplyBlock message is too short");
                     return null;
                 }
-                // The block number takes two bytes, but the data loop starts at offset 1, so the
-                // low byte of the block number is also copied as the first data byte.
+                // The block number takes two bytes; the data follows it.
                 uploadMessage.BlockNumber = BigEndianBitConverter.ToUInt16(uploadMessagePayload, 0);
-                for (var i = 1; i < uploadMessagePayload.Length; i++)
+                for (var i = sizeof(UInt16); i < uploadMessagePayload.Length; i++)
                 {
                     uploadMessage.UploadData.Add(uploadMessagePayload[i]);
                 }
@@ -372,7 +371,7 @@ namespace GspiLibrary
                             {
                                 ValidateLength(receivedItem, byteValue, 1);
                                 tempManagedData =
-                                    Convert.ToInt32(byteValue[0]);
+                                    Convert.ToInt32((sbyte)byteValue[0]);
                             }
                             else if (receivedItem.ItemType == typeof(Int16))
                             {
@@ -623,9 +622,8 @@ namespace GspiLibrary
             {
                 totalBytesCopied += 4; // Lenght of Ext ID(1) + Item ID(2) + Payload Lenght(1)
                 totalBytesCopied += item.Size;
-                // An item that is by itself 252 bytes or more still gets a batch of its own. When
-                // the first item overflows, an empty batch is added before it.
-                if (totalBytesCopied < 0xFC) // 252 Max
+                // An item that is by itself 252 bytes or more still gets a batch of its own.
+                if (totalBytesCopied < 0xFC || tempSubList.Count == 0) // 252 Max
                 {
                     tempSubList.Add(item);
                 }
@@ -650,8 +648,7 @@ namespace GspiLibrary
         #region Child classes necessary for Set Items
         /// <summary>
         /// The collection acts as its own enumerator and shares a single position. Only one
-        /// enumeration can run at a time, and a new foreach does not reset the position, so Reset
-        /// or ClearList must be called before enumerating again.
+        /// enumeration can run at a time; each new foreach starts again from the first item.
         /// </summary>
         public sealed class SetItemsMessageItemsCollection : IEnumerable<Item>, IEnumerator<Item>
         {
@@ -777,6 +774,7 @@ namespace GspiLibrary
             /// </returns>
             public IEnumerator<Item> GetEnumerator()
             {
+                Reset();
                 return this;
             }
 

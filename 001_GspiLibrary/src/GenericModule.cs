@@ -465,9 +465,6 @@ namespace GspiLibrary
                     {
                         // move all the data into the final data collection
                         var block = uploaded.UploadData;
-                        // The first byte of each block is its number, leaving 128 data bytes to
-                        // copy.
-                        block.RemoveAt(0); // remove the block number
                         block.CopyTo(data, i * 128);
                     }
                     else
@@ -475,7 +472,7 @@ namespace GspiLibrary
                         throw new IOException("Error reading data from device");
                     }
                     if (progressUpdated != null)
-                        progressUpdated((i / (double)blocks) * 100.0);
+                        progressUpdated(((i + 1) / (double)blocks) * 100.0);
                 }
 
                 return data;

@@ -69,7 +69,7 @@ namespace GspiLibrary
         /// <summary>
         /// Frame format: 0x55, then a length byte N, then N body bytes (address, extension, type
         /// and payload), then 2 CRC bytes. Read blocks until the start byte arrives or the stream
-        /// times out.
+        /// times out; a stream that ends before the frame does throws EndOfStreamException.
         /// </summary>
         protected static byte[] ReadFrame(Stream stream)
         {
@@ -95,11 +95,18 @@ namespace GspiLibrary
                             {
                                 GspiDebug.WriteDebugUnhandledReceive("Byte not handled: " + String.Format(CultureInfo.InvariantCulture, "{0:X}", tempBuffer[0]));
                             }
-                            stream.Read(tempBuffer, 0, 1);
+                            // A read of no bytes means the stream has ended.
+                            if (stream.Read(tempBuffer, 0, 1) == 0)
+                            {
+                                throw new EndOfStreamException();
+                            }
                         } while (tempBuffer[0] != gspiStartByte);
                         frameBuffer[idx++] = tempBuffer[0];
 
-                        stream.Read(tempBuffer, 0, 1);
+                        if (stream.Read(tempBuffer, 0, 1) == 0)
+                        {
+                            throw new EndOfStreamException();
+                        }
                         mid = frameBuffer[idx++] = tempBuffer[0];
 
                         payloadBuffer = new byte[mid];
@@ -112,6 +119,10 @@ namespace GspiLibrary
                         while (totalRead < mid)
                         {
                             currentRead = stream.Read(payloadBuffer, totalRead, remaining);
+                            if (currentRead == 0)
+                            {
+                                throw new EndOfStreamException();
+                            }
                             totalRead += currentRead;
                             if (totalRead < mid)
                             {
@@ -126,6 +137,10 @@ namespace GspiLibrary
                         while (totalRead < BufferSize)
                         {
                             currentRead = stream.Read(tempBuffer, totalRead, remaining);
+                            if (currentRead == 0)
+                            {
+                                throw new EndOfStreamException();
+                            }
                             totalRead += currentRead;
                             if (totalRead < BufferSize)
                             {

@@ -4,7 +4,6 @@ namespace GspiLibrary
     using System.Diagnostics;
     using System.Globalization;
     using System.IO;
-    using System.Security.AccessControl;
     using System.Text;
 
     /// <summary>
@@ -178,13 +177,8 @@ namespace GspiLibrary
 
                 if (!Directory.Exists(logDirectory))
                 {
-                    // A new log folder grants Everyone full control, inherited by files and
-                    // subfolders, so other accounts can append to the logs.
-                    var directoryInfo = Directory.CreateDirectory(logDirectory);
-                    DirectorySecurity directorySecurity = directoryInfo.GetAccessControl();
-                    var everyoneAccount = new FileSystemAccessRule("everyone", FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
-                    directorySecurity.AddAccessRule(everyoneAccount);
-                    directoryInfo.SetAccessControl(directorySecurity);
+                    // A new log folder keeps the access rules it inherits from its parent folder.
+                    Directory.CreateDirectory(logDirectory);
                 }
 
                 var filePath = Path.Combine(logDirectory, "SLD4Log_" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");

@@ -153,13 +153,13 @@ namespace GspiLibrary
         /// <exception cref="GspiLibrary.GspiMessageStatusException">If request fails for any reason.</exception>
         public PortInformationCollection GetAndSetPortStates(byte cardAddress, bool resetEventLog, bool acknowledgeEvents, byte maxEvents, PortInformationCollection portInfo)
         {
-            // The caller's collection is cloned before use. The clone is rebuilt from each port's
-            // direction, so the port IDs and directions of every bit are carried over.
+            // The caller's collection is cloned before use. The clone carries each bit's
+            // availability, direction, event setting and state over.
             PortInformationCollection ports = portInfo.Clone() as PortInformationCollection;
 
             IOExtensionMessage message = new IOExtensionMessage(cardAddress);
-            // The set part of the request comes from the clone's bits, so any state on the
-            // original ports that Clone does not copy is not sent.
+            // The set part of the request comes from the clone's bits, which hold the states set on
+            // the original ports.
             message.CreateGetAndSetPortStates(resetEventLog, acknowledgeEvents, maxEvents, ports.Ports);
             GspiResponse response = GSPIConnection.InterrogateDevice(message);
 

@@ -10,7 +10,7 @@ namespace GspiLibrary
 
         public string Id
         {
-            get { return string.Format("0x{0:X}{1:X}", ExtId, ItemId); }
+            get { return string.Format("0x{0:X2}{1:X4}", ExtId, ItemId); }
         }
 
         public string Title { get; set; }
@@ -54,7 +54,7 @@ namespace GspiLibrary
                 }
 
                 T outValue;
-                if (this.TryGetValue(mv.ToString(), out outValue))
+                if (this.TryGetValue(mv?.ToString(), out outValue))
                 {
                     return outValue;
                 }

@@ -41,13 +41,18 @@ namespace GspiLibrary
 
             foreach (var port in Ports)
             {
-                // The port is rebuilt from its required masks, not from its original availability.
-                // Bits whose direction is now NotAvailable lose their availability, and event
-                // settings and states are not copied.
-                list.Add(new PortInformation(port.PortId, port.RequiredInputs, port.RequiredOutputs, port.DirectionBitmap));
+                // Each bit is copied with its availability, direction, event setting and state.
+                var copy = new PortInformation(port.PortId, 0, 0, 0);
+                copy.Bits.Clear();
+                foreach (var bit in port.Bits)
+                {
+                    copy.Bits.Add(new PortBit(bit.Index, bit.InputAvailable, bit.OutputAvailable, bit.EventsCollected, bit.Direction) { Active = bit.Active });
+                }
+
+                list.Add(copy);
             }
 
-            return new PortInformationCollection(list);
+            return new PortInformationCollection(list) { Events = Events };
         }
     }
 }

@@ -65,6 +65,7 @@ namespace GspiLibrary
             clonedItem.DataBufferStartTimer = this.DataBufferStartTimer;
             clonedItem.DataBufferSamplePeriod = this.DataBufferSamplePeriod;
             clonedItem.DataThreshold = this.DataThreshold;
+            clonedItem.DataBuffer = this.DataBuffer;
             return clonedItem;
         }
 

@@ -66,6 +66,7 @@ namespace GspiLibrary
 				}
 				catch (SocketException)
 				{
+					this.clientSocket.Close();
 					return ConnectionStatus.SocketError;
 				}
 

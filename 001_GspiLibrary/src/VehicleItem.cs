@@ -13,7 +13,7 @@ namespace GspiLibrary
     public class VehicleItem : ICloneable, IDataErrorInfo
     {
         /// <summary>
-        /// 69.444 m/s is about 250 km/h; faster values zero the derived km/h and mph.
+        /// 69.444 m/s is about 250 km/h; faster or negative values zero the derived km/h and mph.
         /// </summary>
         public const decimal MaxSpeedMps = 69.444m;
         public const decimal MaxLength = 50;
@@ -66,7 +66,7 @@ namespace GspiLibrary
             set 
             {
                 this._speedMps = value;
-                if (value > MaxSpeedMps)
+                if (value > MaxSpeedMps || value < 0)
                 {
                     SpeedKph = 0;
                     SpeedMph = 0;
@@ -148,7 +148,7 @@ namespace GspiLibrary
                         result = "SecondaryOccupiedTimeLane";
                     }
                 }
-                else if (columnName == "SpeedMPS")
+                else if (columnName == "SpeedMps")
                 {
                     if (this.SpeedMps < 0 || this.SpeedMps > MaxSpeedMps)
                     {
@@ -307,6 +307,8 @@ namespace GspiLibrary
             newItem.SpeedKph = this.SpeedKph;
             newItem.SpeedMph = this.SpeedMph;
             newItem.Length = this.Length;
+            newItem.Width = this.Width;
+            newItem.Height = this.Height;
             newItem.Classification = this.Classification;
             newItem.TravelTime = this.TravelTime;
             newItem.dataBuffer = this.dataBuffer;

@@ -189,10 +189,8 @@ namespace Sld4Configurator
                     {
                         var tempUploadData = uploadData.UploadData;
 
-                        // Drop first byte; is always 0, and is not part of Log data, does not offset with even/odd data, and is at start of every data block.
-                        tempUploadData.RemoveAt(0);
-                        // Assumes at most 128 bytes remain after the first byte is dropped; more
-                        // would overflow into the next slot or past the end of the buffer.
+                        // Assumes a block holds at most 128 bytes; more would overflow into the
+                        // next slot or past the end of the buffer.
                         tempUploadData.CopyTo(uploadedData, uploadDataBlockNumber * UploadByteCount);
                         // Progress is posted to the UI thread. Example: cumulative 12 and this
                         // card's 5 blocks put block 0 at 8 of 12 plus the estimate.

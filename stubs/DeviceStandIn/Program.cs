@@ -16,8 +16,7 @@ namespace DeviceStandIn
         {
             // The library's read timeout also bounds the stand-in's reads of a request's frame.
             GspiBase.ReadTimeout = 1000;
-            // Under Mono, GspiDebug cannot set access rules on a log folder it creates, so the library's
-            // log goes to the stand-in's own folder, which exists.
+            // The library's log goes to the stand-in's own folder.
             GspiDebug.LogDirectory = AppDomain.CurrentDomain.BaseDirectory;
             var card = new CardStandIn(CardStandIn.DefaultSchemaPath);
             var where = args.Length > 0 ? args[0] : "50010";

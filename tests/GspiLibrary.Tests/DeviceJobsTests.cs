@@ -228,6 +228,12 @@ namespace GspiLibrary.Tests
 
             Assert.True(io.AcknowledgeEvents(Card));
             Assert.Empty(io.GetPortStates(Card, false, false, 10, ports).Events);
+
+            // The states to set and each bit's availability go through the copy of the caller's ports.
+            port0.Bits[5].Active = true;
+            var set = io.GetAndSetPortStates(Card, false, false, 0, ports);
+            Assert.Equal((byte?)0x30, set.Ports.First().CurrentState);
+            Assert.True(set.Ports.Last().Bits[0].OutputAvailable);
         }
     }
 

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
 using GspiLibrary;
 using Xunit;
 
@@ -42,6 +45,20 @@ namespace GspiLibrary.Tests
 
             Assert.Equal(GspiMessageStatus.CrcFailed, response.ResponseStatus);
             Assert.Null(response.GspiMessage);
+        }
+
+        // The stream ends while hunting the start byte, before the length, in the body, in the CRC.
+        [Theory]
+        [InlineData(new byte[] { 0x00 })]
+        [InlineData(new byte[] { 0x55 })]
+        [InlineData(new byte[] { 0x55, 0x06, 0x03, 0x60 })]
+        [InlineData(new byte[] { 0x55, 0x02, 0x01, 0x60, 0x00 })]
+        public void StreamEndingInsideFrameThrowsEndOfStream(byte[] cut)
+        {
+            var read = Task.Run(() => FrameReader.Read(cut));
+
+            var thrown = Assert.Throws<AggregateException>(() => read.Wait(5000));
+            Assert.IsType<EndOfStreamException>(thrown.InnerException);
         }
 
         [Fact]

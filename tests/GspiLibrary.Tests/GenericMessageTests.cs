@@ -96,7 +96,7 @@ namespace GspiLibrary.Tests
         [InlineData(typeof(string), false, new byte[] { 0x41, 0x42, 0x00, 0x00 }, typeof(StringItem), "AB")]
         [InlineData(typeof(double), false, new byte[] { 0x01 }, typeof(StringItem), "invalid response")]
         [InlineData(null, false, new byte[] { 0x01, 0x02 }, typeof(UnknownItem), new byte[] { 0x01, 0x02 })]
-        [InlineData(typeof(sbyte), true, new byte[] { 0x05 }, typeof(EnumItem), 5)]
+        [InlineData(typeof(sbyte), true, new byte[] { 0xFE }, typeof(EnumItem), -2)]
         [InlineData(typeof(short), true, new byte[] { 0x01, 0x02 }, typeof(EnumItem), 258)]
         [InlineData(typeof(int), true, new byte[] { 0x00, 0x01, 0x00, 0x02 }, typeof(EnumItem), 65538)]
         public void ConvertToManagedItemsMapsEachType(Type itemType, bool isEnum, byte[] value, Type managedType, object expected)
@@ -106,6 +106,7 @@ namespace GspiLibrary.Tests
             Assert.IsType(managedType, managed);
             Assert.Equal(0x60, managed.ExtId);
             Assert.Equal(7, managed.ItemId);
+            Assert.Equal("0x600007", managed.Id);
             Assert.Equal(itemType, managed.Type);
             Assert.Equal("Title", managed.Title);
             var typedValue = managed is EnumItem ? ((EnumItem)managed).Value
@@ -157,6 +158,15 @@ namespace GspiLibrary.Tests
         }
 
         [Fact]
+        public void UploadReplyBlockDataFollowsTheTwoByteBlockNumber()
+        {
+            var block = GenericExtensionMessage.ParseUploadReplyBlock(Generic(0x22, 0x01, 0x02, 0xAA, 0xBB));
+
+            Assert.Equal(0x0102, block.BlockNumber);
+            Assert.Equal(new byte[] { 0xAA, 0xBB }, block.UploadData);
+        }
+
+        [Fact]
         public void UploadedLogDropsRecordsWithExtensionAndCodeZero()
         {
             var data = LogRecord(0x00010203, 0x80, 0x60, 0x00)
@@ -194,6 +204,7 @@ namespace GspiLibrary.Tests
         [InlineData(new[] { 100, 144 }, new[] { 1, 1 })]
         [InlineData(new[] { 100, 144, 100 }, new[] { 1, 1, 1 })]
         [InlineData(new[] { 100, 144, 99 }, new[] { 1, 2 })]
+        [InlineData(new[] { 248, 10 }, new[] { 1, 1 })]
         public void ItemBatchesStayUnder252Bytes(int[] sizes, int[] batchSizes)
         {
             var items = sizes.Select(size => new Item { Size = size }).ToList();

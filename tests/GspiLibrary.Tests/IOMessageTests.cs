@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Linq;
 using GspiLibrary;
+using TypeExtensions;
 using Xunit;
 
 namespace GspiLibrary.Tests
@@ -24,6 +26,14 @@ namespace GspiLibrary.Tests
             Assert.Equal(new[] { true, true, true, true, false, false, false, false }, ports[0].Bits.Select(b => b.InputAvailable));
             Assert.Equal(new[] { N, N, N, N, O, O, O, O }, ports[1].Bits.Select(b => b.Direction).ToArray());
             Assert.Equal(new[] { false, false, false, false, true, true, true, true }, ports[1].Bits.Select(b => b.OutputAvailable));
+        }
+
+        [Fact]
+        public void BitsBeyondWholeBytesFillLastByteFromItsLowBit()
+        {
+            var bits = new BitArray(new[] { true, false, false, false, false, false, false, true, false, true });
+
+            Assert.Equal(new byte[] { 0x81, 0x02 }, bits.ToByteArray());
         }
 
         [Fact]

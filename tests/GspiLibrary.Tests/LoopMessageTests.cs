@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using GspiLibrary;
+using TypeExtensions;
 using Xunit;
 
 namespace GspiLibrary.Tests
@@ -50,6 +51,13 @@ namespace GspiLibrary.Tests
             Assert.Equal(9, vehicle.DataBufferSamplePeriod);
             Assert.Equal(100u, vehicle.DataThreshold);
             Assert.Equal(new[] { 1, 2, 255 }, vehicle.DataBuffer);
+            vehicle.Width = 2.5m;
+            vehicle.Height = 1.5m;
+            var copy = Assert.IsType<SLD4VehicleItem>(vehicle.Clone());
+            Assert.Equal(new { vehicle.Width, vehicle.Height, vehicle.DataBuffer }, new { copy.Width, copy.Height, copy.DataBuffer });
+            // A negative speed is left for validation to refuse.
+            vehicle.SpeedMps = -1m;
+            Assert.False(vehicle.Valid);
             var overflow = vehicles[1];
             Assert.Equal(LoopId.Overflow, overflow.LoopId);
             Assert.Equal(5u, overflow.OverflowCount);
@@ -96,6 +104,15 @@ namespace GspiLibrary.Tests
 
             Assert.Equal(bytes, BigEndianBitConverter.GetBytes(value));
             Assert.Equal(value, BigEndianBitConverter.ToDecimal(new byte[] { 0xEE }.Concat(bytes).ToArray(), 1));
+        }
+
+        // The minus sign is no figure.
+        [Theory]
+        [InlineData("-12.3456", 4, "-12.35")]
+        [InlineData("-1234567", 5, "-1234600")]
+        public void NegativeNumbersKeepTheirSignificantFigures(string text, int figures, string rounded)
+        {
+            Assert.Equal(decimal.Parse(rounded, CultureInfo.InvariantCulture), decimal.Parse(text, CultureInfo.InvariantCulture).ToSignificantFigures(figures));
         }
     }
 }

@@ -25,14 +25,12 @@ namespace GspiLibrary.Tests
     {
         /// <summary>
         /// GspiDebug opens its file once per process, at the first write from any test, so the
-        /// log folder is set before any test runs. The folder is created here because under Mono
-        /// GspiDebug's own creation of it throws PlatformNotSupportedException (GetAccessControl).
+        /// log folder is set before any test runs. GspiDebug creates the folder itself.
         /// </summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void SetLogDirectory()
         {
             var directory = Path.Combine(Path.GetTempPath(), "GspiLibrary.Tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(directory);
             GspiDebug.LogDirectory = directory;
             AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
             {

@@ -29,15 +29,14 @@ namespace TypeExtensions
             var bytes = new byte[numberOfBytes];
             int bytesIdx = 0;
             int shifter = 0;
-            for (int bitIdx = 0; bitIdx < bits.Count; bitIdx++)
+            for (int bitIdx = 0; bitIdx < numberOfBytes * 8; bitIdx++)
             {
                 // Bit 0 of each group of eight reads the group's last entry, so the bits are
                 // reversed within a byte: entry 7 ends up as 0x80.
                 int index = (7 - (bitIdx % 8)) + (bytesIdx * 8);
 
-                // When the count is not a multiple of eight this index passes the end of the array
-                // and throws.
-                if (bits[index])
+                // In a last, partial byte the entries past the end of the array stay 0.
+                if (index < bits.Count && bits[index])
                     bytes[bytesIdx] |= (byte) (1 << (7 - shifter));
 
                 shifter++;
@@ -105,7 +104,8 @@ namespace TypeExtensions
             {
                 // 大于100万，小于-100万
                 var intpart = decimal.Truncate(number);
-                var intstr = intpart.ToString(CultureInfo.InvariantCulture);
+                // The sign is left out, so it is not counted as a digit.
+                var intstr = Math.Abs(intpart).ToString(CultureInfo.InvariantCulture);
                 var len = intstr.Trim(new[] { '0' }).Length;
                 if (len <= significantFigures)
                 {
@@ -131,7 +131,7 @@ namespace TypeExtensions
             {
                 // The integer part's digit count limits the decimals; once it meets the figure
                 // count the fraction is cut off, not rounded.
-                var integer = ((int)number).ToString(CultureInfo.InvariantCulture).Length;
+                var integer = Math.Abs((int)number).ToString(CultureInfo.InvariantCulture).Length;
                 int digits = significantFigures - integer;
                 if (digits > 0)
                     result = decimal.Round(number, digits);
