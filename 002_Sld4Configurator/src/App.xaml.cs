@@ -209,7 +209,11 @@ namespace Sld4Configurator
       // that needs to be used.
       if ((newLang == null) && (Resources.MergedDictionaries.Count > 2))
       {
-        Resources.MergedDictionaries.Remove(curDict);
+        if (curDict != Resources.MergedDictionaries[2])
+        {
+          Resources.MergedDictionaries.Remove(curDict);
+        }
+
         CurrentLanguage = Resources.MergedDictionaries[2];
         return;
       }

@@ -253,17 +253,18 @@ namespace Sld4Configurator
       List<Item> allNoReply = new List<Item>();
       List<Item> allReply = new List<Item>();
 
-      // Runs on a background thread. Each message set is sent as one sequence, and a set that
-      // succeeds resets the retry counter, so the limit of five counts only consecutive failed
-      // sets.
+      // Runs on a background thread. Each message set is sent as one sequence, and a set answered
+      // with a reply error is sent again, up to five times in a row; a set that succeeds resets
+      // the retry counter.
       List<Item> items = this.Parser.GetSchemaItems(true);
       List<List<Item>> messageSets = SchemaParser.GetMessagesForItems(items);
 
       // Write an eeprom application of some item with the proper string format to the module.
       GenericModule module = new GenericModule(SharedInfo.Gspi);
 
-      foreach (List<Item> messageSet in messageSets)
+      for (int set = 0; set < messageSets.Count; set++)
       {
+        List<Item> messageSet = messageSets[set];
         if (!SharedInfo.SharedBindings.IsConnected)
         {
           break;
@@ -277,6 +278,9 @@ namespace Sld4Configurator
           this.Dispatcher.BeginInvoke(new RunFunction(this.StepProgress), null, new ProgressChangedEventArgs(100, null));
           allNoReply.AddRange(results);
           repeat = 0;
+          // The resent set went through, so its earlier reply errors no longer count.
+          allReply.Clear();
+          receivedReplyError = false;
         }
         catch (GspiMessageStatusException exc)
         {
@@ -284,7 +288,7 @@ namespace Sld4Configurator
           if ((int)exc.Status < 8)
           {
             repeat++;
-            // The sixth consecutive reply error stops the write, leaving repeat at 5. The closing
+            // The fifth consecutive reply error stops the write, leaving repeat at 5. The closing
             // branches use repeat < 5 to tell an exhausted retry apart from a recoverable one.
             if (repeat > 4) // If we repeat 5 times that's enough
             {
@@ -299,6 +303,7 @@ namespace Sld4Configurator
 
             receivedReplyError = true;
             this.Dispatcher.BeginInvoke(new RunFunction(this.StepProgress), null, new ProgressChangedEventArgs(100, null));
+            set--;
           }
           else
           { // OH NO! Something bad happend. Better to stop trying.
@@ -386,7 +391,14 @@ namespace Sld4Configurator
           SchemaInfo schema = fileSchemas.SingleOrDefault(s => s.HardwarePartNumber == peripheralData.HardwarePartNumber && s.FirmwareVersion == peripheralData.FirmwareFullVersion);
           if (schema != null)
           {
+            SchemaParser oldParser = this.Parser;
             this.LoadSchema(schema);
+            if (this.Parser == oldParser)
+            {
+              SharedInfo.SharedBindings.IsCommunicating = false;
+              return;
+            }
+
             // The document is cleared before the background read fills it, so values from the
             // previous document never mix into the result.
             this.Parser.BindToEmptyDocument(false);
@@ -482,10 +494,11 @@ namespace Sld4Configurator
 
         if (SchemaValidation.ValidateSchema(newSchema.FilePath))
         {
+          SchemaParser oldParser = this.Parser;
           this.LoadSchema(newSchema);
           // LoadSchema catches its own errors and can leave the parser unchanged or null. This
           // check keeps a failed load from opening a document.
-          if (this.Parser != null)
+          if (this.Parser != oldParser)
           {
             this.Parser.BindToEmptyDocument(true);
             this.ReloadInterface(true);
@@ -609,7 +622,10 @@ namespace Sld4Configurator
       ItemBase doinvert = doitems.SingleOrDefault(item => item.Name.Equals("OutInversion"));
       // The whole-module inversion mask is written as a decimal number, using the invariant
       // culture so that it parses back the same way.
-      doinvert.Value = viewModel.GetOutputInversionMask().ToString(CultureInfo.InvariantCulture);
+      if (doinvert != null)
+      {
+        doinvert.Value = viewModel.GetOutputInversionMask().ToString(CultureInfo.InvariantCulture);
+      }
       for (int i = 0; i < viewModel.Outputs.Count; ++i)
       {
         OutputViewModel vm = viewModel.Outputs[i];
@@ -732,9 +748,8 @@ namespace Sld4Configurator
           }
         }
 
-        // This line expects both the Selection and Inversion items to exist for every index from 0
-        // to 8.
-        OutputViewModel ovm = new OutputViewModel(i.ToString(), selectionValue, invValue, pulseValue, delayValue, extensionValue, outputInversion[i], (selection.WriteEnabled && inv.WriteEnabled), combineSelectionValue);
+        // A missing Selection or Inversion item does not keep the output from being edited.
+        OutputViewModel ovm = new OutputViewModel(i.ToString(), selectionValue, invValue, pulseValue, delayValue, extensionValue, outputInversion[i], ((selection == null || selection.WriteEnabled) && (inv == null || inv.WriteEnabled)), combineSelectionValue);
 
         current.Outputs.Add(ovm);
       }
@@ -767,6 +782,16 @@ namespace Sld4Configurator
       catch (XmlException)
       {
         MessageBox.Show(SharedInfo.GetStringResource("loc_Error_CorruptData"), SharedInfo.GetStringResource("loc_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+        return;
+      }
+      catch (IOException)
+      {
+        MessageBox.Show(SharedInfo.GetStringResource("loc_Error_ConfigNotRead"), SharedInfo.GetStringResource("loc_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+        return;
+      }
+      catch (UnauthorizedAccessException)
+      {
+        MessageBox.Show(SharedInfo.GetStringResource("loc_Error_ConfigNotRead"), SharedInfo.GetStringResource("loc_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
         return;
       }
 
@@ -816,7 +841,16 @@ namespace Sld4Configurator
         System.Threading.Thread.CurrentThread.CurrentCulture = newCulture;
       }
 
+      // LoadSchema shows its own error and leaves the old parser, or null, when the schema
+      // cannot be loaded; the file is then not bound and the culture is restored.
+      SchemaParser oldParser = this.Parser;
       this.LoadSchema(schema);
+      if (this.Parser == oldParser)
+      {
+        System.Threading.Thread.CurrentThread.CurrentCulture = oldCulture;
+        return;
+      }
+
       this.Model.Parser.BindToXDocument(configurationDocument, false);
 
       System.Threading.Thread.CurrentThread.CurrentCulture = oldCulture;

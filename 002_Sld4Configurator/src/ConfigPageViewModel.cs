@@ -27,7 +27,8 @@ namespace Sld4Configurator {
                     GenericModule module = new GenericModule(SharedInfo.Gspi);
                     PeripheralTypeDataItem item
                         = module.GetPeripheralData(SharedInfo.CardAddress);
-                    return ((Parser.Info.HardwarePartNumber == item.HardwarePartNumber)
+                    return (Parser != null)
+                        && ((Parser.Info.HardwarePartNumber == item.HardwarePartNumber)
                         && (Parser.Info.FirmwareVersion == item.FirmwareFullVersion));
                 } else
                     return (Parser == null);

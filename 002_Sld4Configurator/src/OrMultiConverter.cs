@@ -22,8 +22,8 @@ namespace Sld4Configurator
             // Simply checks if any parameter is true.
             foreach (var value in values)
             {
-                // Every value must be a boxed bool. A null or an unset value throws on unboxing.
-                if ((bool)value)
+                // A null, an unset value or any other non-bool counts as false.
+                if (value is bool && (bool)value)
                 {
                     // Returns at the first true and never inspects the remaining values.
                     return true;

@@ -66,7 +66,9 @@ namespace Sld4Configurator
                 ? false : (CompareTo(obj as SchemaInfo) == 0);
         }
         public override Int32 GetHashCode() {
-            return base.GetHashCode();
+            // Built from the same two fields Equals compares, so equal schemas share a hash code.
+            return (HardwarePartNumber ?? String.Empty).GetHashCode()
+                ^ (FirmwareVersion ?? String.Empty).GetHashCode();
         }
         #endregion
     }

@@ -416,9 +416,9 @@ namespace Sld4Configurator
         /// <returns>A value indicating the relative order of the two schemas.</returns>
         private static int CompareSchemaInfoByFirmwareVersion(SchemaInfo l, SchemaInfo r)
         {
-            // Only runs of digits and dots are matched, so "1.2.3" becomes a single token and
-            // letters split the string into several tokens.
-            string pattern = @"[0-9.]+"; // Regex for extracting only the dotted version part.
+            // Only runs of digits are matched, so "1.2.3" gives the tokens 1, 2 and 3, compared
+            // as numbers.
+            string pattern = @"[0-9]+"; // Regex for extracting the numbers of the dotted version part.
             var lBuilds = System.Text.RegularExpressions.Regex.Matches(l.FirmwareVersion, pattern);
             var rBuilds = System.Text.RegularExpressions.Regex.Matches(r.FirmwareVersion, pattern);
             int i = -1;
@@ -443,7 +443,7 @@ namespace Sld4Configurator
                 }
 
                 int lBuild, rBuild;
-                // A token like "1.2" fails int parsing, so such tokens fall to the character
+                // A token too long for an int fails int parsing and falls to the character
                 // comparison below.
                 bool isLint = int.TryParse(lBuilds[i].Value, out lBuild);
                 bool isRint = int.TryParse(rBuilds[i].Value, out rBuild);
@@ -697,7 +697,8 @@ namespace Sld4Configurator
                         // used, unlike the integer parsing.
                         if (!decimal.TryParse(child.Value, out value))
                         {
-                            // Left null, the send loop below throws when it enumerates this value.
+                            // Left null, the item is sent without a value and the rest of the
+                            // write goes on.
                             valueAsBytes = null;
                             GspiDebug.WriteDebugInvalidSchemaValueType(child.ToString());
                         }
@@ -770,8 +771,8 @@ namespace Sld4Configurator
                     if (toSend)
                     {
                         // valueAsBytes is set for every sendable type; a failed decimal parse
-                        // leaves it null.
-                        foreach (var b in valueAsBytes) item.Value.Add(b);
+                        // leaves it null, and the item then goes without a value.
+                        if (valueAsBytes != null) foreach (var b in valueAsBytes) item.Value.Add(b);
                     }
 
                     items.Add(item);
@@ -1339,12 +1340,12 @@ namespace Sld4Configurator
                                 string strVal = val.ToString();
 
                                 // Trailing zeros are trimmed only if the current separator is
-                                // present; e.g. "2.500" becomes "2.5" and "3.0" becomes "3.".
+                                // present; e.g. "2.500" becomes "2.5" and "3.0" becomes "3".
                                 item.Value = string.Format(
                                     CultureInfo.CurrentCulture,
                                     "{0}",
                                     strVal.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
-                                        ? strVal.TrimEnd('0')
+                                        ? strVal.TrimEnd('0').TrimEnd(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator.ToCharArray())
                                         : strVal);
                             }
                             else if (itemWithValues.ItemType == typeof(string))

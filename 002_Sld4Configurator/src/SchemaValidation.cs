@@ -44,17 +44,18 @@ namespace Sld4Configurator
                 readerSettings.ValidationEventHandler += ValidationCallBack;
 
                 //instantiate the Xml reader with the required settings
-                var reader = XmlReader.Create(schemaPath, readerSettings);
-
-                //Iterate through the reader, validating it against the assigned schema
-                while (reader.Read() && validXML)
+                using (var reader = XmlReader.Create(schemaPath, readerSettings))
                 {
-                }
+                    //Iterate through the reader, validating it against the assigned schema
+                    while (reader.Read() && validXML)
+                    {
+                    }
 
-                // On a validation failure the loop stops early, so the rest of the document is
-                // never read.
-                reader.Close();
-                return validXML;
+                    // On a validation failure the loop stops early, so the rest of the document is
+                    // never read.
+                    reader.Close();
+                    return validXML;
+                }
             }
             catch (XmlException)
             {

@@ -149,7 +149,18 @@ namespace Sld4Configurator
         /// <param name="e">The routed event arguments</param>
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            this.ViewModel.SaveVehicles();
+            try
+            {
+                this.ViewModel.SaveVehicles();
+            }
+            catch (System.IO.IOException)
+            {
+                MessageBox.Show(
+                    SharedInfo.GetStringResource("loc_SaveUnsuccessful"),
+                    SharedInfo.GetStringResource("loc_SaveUnsuccessful"),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Warning);
+            }
         }
 
         /// <summary>
@@ -160,12 +171,10 @@ namespace Sld4Configurator
         /// <param name="e">The routed event arguments</param>
         private void MoveDown_Click(object sender, RoutedEventArgs e)
         {
-            // If nothing is selected, SelectedIndex is -1. That passes the check, so SwapItems
-            // gets (-1, 0).
             int index = this.lstVehicles.SelectedIndex;
             // The last row cannot move down. With 5 rows, only indexes 0 to 3 swap with the next
-            // row.
-            if (index < this.ViewModel.Vehicles.Count - 1)
+            // row. Index -1, meaning no selection, also fails this check.
+            if (index >= 0 && index < this.ViewModel.Vehicles.Count - 1)
             {
                 ////Fix odd bug - need to set selected index to null before attempting to move down
                 this.lstVehicles.SelectedItem = null;
@@ -234,9 +243,9 @@ namespace Sld4Configurator
             {
                 this.lstVehicles.SelectedIndex = 0;
             }
-            else if (index < this.ViewModel.Vehicles.Count)
+            else
             {
-                this.lstVehicles.SelectedIndex = index;
+                this.lstVehicles.SelectedIndex = Math.Min(index, this.ViewModel.Vehicles.Count - 1);
             }
 
             this.lstVehicles.Focus();
@@ -283,10 +292,15 @@ namespace Sld4Configurator
         /// <param name="e">The routed event arguments</param>
         private void Duplicate_Click(object sender, RoutedEventArgs e)
         {
-            int selectedIndex = this.lstVehicles.SelectedIndex;
+            // The index in Vehicles, which differs from the displayed one once a column is sorted.
+            int selectedIndex = this.ViewModel.Vehicles.IndexOf(this.lstVehicles.SelectedItem as VehicleItemViewModel);
+            if (selectedIndex < 0)
+            {
+                return;
+            }
+
             this.ViewModel.InsertDuplicate(selectedIndex);
-            // Reselects the row at selectedIndex after the duplicate is inserted. With no
-            // selection (-1), this indexer throws.
+            // Reselects the row at selectedIndex after the duplicate is inserted.
             this.lstVehicles.SelectedItem = this.ViewModel.Vehicles[selectedIndex];
         }
 
@@ -777,9 +791,11 @@ namespace Sld4Configurator
                     var selectedListViewItem =
                         this.lstVehicles.ItemContainerGenerator.ContainerFromItem(this.lstVehicles.SelectedItem)
                         as ListViewItem;
-                    // ContainerFromItem returns null for rows that are not realized. This line
-                    // does not check for it.
-                    selectedListViewItem.Focus();
+                    // ContainerFromItem returns null for rows that are not realized.
+                    if (selectedListViewItem != null)
+                    {
+                        selectedListViewItem.Focus();
+                    }
                 }
             }
         }
@@ -826,9 +842,9 @@ namespace Sld4Configurator
             int maxY = 0;
             uint threshold = 0;
 
-            // SelectionChanged from the ComboBoxes inside rows would also bubble here. The cast
-            // assumes the source is a ListBox.
-            var source = (ListBox)e.OriginalSource;
+            // SelectionChanged from a selector inside a row would also bubble here, so the list
+            // is taken from the sender, where the handler is attached.
+            var source = (ListBox)sender;
 
             if (source.SelectedItems.Count > 0)
             {

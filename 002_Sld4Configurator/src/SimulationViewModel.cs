@@ -176,11 +176,13 @@ namespace Sld4Configurator
                // The list is cleared before reading, so a file that fails to parse leaves it
                // empty.
                Vehicles.Clear();
-               Stream stream = dialog.OpenFile();
-               // DTD processing is prohibited and no resolver is used, so the file cannot pull in
-               // external content.
-               var items = (List<SLD4VehicleItem>)serializer.Deserialize(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
-               stream.Close();
+               List<SLD4VehicleItem> items;
+               using (Stream stream = dialog.OpenFile())
+               {
+                  // DTD processing is prohibited and no resolver is used, so the file cannot pull
+                  // in external content.
+                  items = (List<SLD4VehicleItem>)serializer.Deserialize(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
+               }
 
                foreach (SLD4VehicleItem item in items)
                {
@@ -210,7 +212,6 @@ namespace Sld4Configurator
             try
             {
                var items = (List<SLD4VehicleItem>)serializer.Deserialize(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
-               stream.Close();
 
                foreach (SLD4VehicleItem item in items)
                {
@@ -221,6 +222,10 @@ namespace Sld4Configurator
             {
                MessageBox.Show(SharedInfo.GetStringResource("loc_InvalidFile"),
                   SharedInfo.GetStringResource("loc_Caption_InvalidFile"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            }
+            finally
+            {
+               stream.Close();
             }
 
             // Raised even after a failed load, so the card list matches the now-cleared vehicles.
@@ -244,9 +249,10 @@ namespace Sld4Configurator
          if (dialog.ShowDialog() == true)
          {
             var items = new List<SLD4VehicleItem>(Vehicles.Cast<VehicleItemViewModel>().Select(i => i.Vehicle));
-            Stream stream = dialog.OpenFile();
-            serializer.Serialize(stream, items);
-            stream.Close();
+            using (Stream stream = dialog.OpenFile())
+            {
+               serializer.Serialize(stream, items);
+            }
          }
       }
 
@@ -348,14 +354,14 @@ namespace Sld4Configurator
                // build list of cards that were not simulated successfully
                var failedToSimCard = CardAddressToCardName.Convert(cardItems.Key);
                // Keeps the failed card list newline-separated with no repeats.
-               if (!unsuccessfulCards.Contains(failedToSimCard))
+               if (!unsuccessfulCards.Contains(failedToSimCard + "\n"))
                {
                   unsuccessfulCards += failedToSimCard + "\n";
                }
             }
          }
 
-         return success;
+         return unsuccessfulCards.Length == 0;
       }
 
       public void BeginSimulation(Action<Exception> errorAction)
@@ -377,7 +383,7 @@ namespace Sld4Configurator
          ICollectionView view = CollectionViewSource.GetDefaultView(Vehicles);
          // The item list is taken here, on the calling thread, and handed to the worker as its
          // argument.
-         IEnumerable<SLD4VehicleItem> items = view.Cast<VehicleItemViewModel>().Select(v => v.Vehicle).Reverse();
+         IEnumerable<SLD4VehicleItem> items = view.Cast<VehicleItemViewModel>().Select(v => v.Vehicle).Reverse().ToList();
 
          var worker = new BackgroundWorker();
          worker.DoWork += DoSimulations;

@@ -139,10 +139,9 @@ namespace Sld4Configurator
             // UseSim is read from Settings.Default, the same object held in settings.
             if (Settings.Default.UseSim)
             {
-                // IPAddress.Parse throws on a malformed address rather than returning null, so the
-                // loopback fallback never runs; an invalid SimIP throws out of Connect.
-                IPAddress ipAddr = IPAddress.Parse(settings.SimIP);
-                if (ipAddr == null)
+                // An empty or malformed SimIP falls back to the loopback address.
+                IPAddress ipAddr;
+                if (!IPAddress.TryParse(settings.SimIP, out ipAddr))
                 {
                     ipAddr = IPAddress.Loopback;
                 }
@@ -860,10 +859,10 @@ namespace Sld4Configurator
             }
             else
             {
-                // Selecting index 1 re-enters this handler; with only one entry it leaves the
-                // selection unchanged, and CardAddress stays 1.
+                // Selecting index 0, the entry for card address 1, re-enters this handler when the
+                // list has entries; an empty list leaves the selection unchanged.
                 SharedInfo.CardAddress = 1;
-                this.cmbCardAddress.SelectedIndex = 1;
+                this.cmbCardAddress.SelectedIndex = 0;
             }
         }
 

@@ -161,12 +161,16 @@ namespace Sld4Configurator
             }
             catch (System.IO.FileNotFoundException exception)
             {
-                // Only a missing GspiLibrary is reported and ends the application; any other
-                // file-not-found is swallowed and the splash stays open.
+                // A missing GspiLibrary is reported here and ends the application; any other
+                // file-not-found goes on to the unhandled-exception handler.
                 if (exception.Message.Contains("GspiLibrary"))
                 {
                     MessageBox.Show("GSPI Library DLL could not be found.", "Library Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     Application.Current.Shutdown();
+                }
+                else
+                {
+                    throw;
                 }
             }
         }

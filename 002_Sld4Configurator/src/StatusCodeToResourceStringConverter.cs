@@ -92,19 +92,19 @@ namespace Sld4Configurator
                     break;
             }
 
-            // An event-active value of 0 marks a cleared event, and a suffix is appended.
-            if (values.Length > 3 && int.Parse(values[3].ToString(), CultureInfo.InvariantCulture) == 0)
-            {
-                // event cleared
-                result = result + " " + SharedInfo.GetStringResource("loc_EventCleared");
-            }
-
             if (string.IsNullOrEmpty(result))
             {
                 // Unknown codes fall back to the generic 0x60/0x00 message, and the missing key is
                 // logged.
                 result = SharedInfo.GetStringResource("loc_Status_0x60_0x00");
                 GspiDebug.WriteDebugGeneral("Status code could not be found in dictionary: " + resourceString);
+            }
+
+            // An event-active value of 0 marks a cleared event, and a suffix is appended.
+            if (values.Length > 3 && values[3] != null && int.Parse(values[3].ToString(), CultureInfo.InvariantCulture) == 0)
+            {
+                // event cleared
+                result = result + " " + SharedInfo.GetStringResource("loc_EventCleared");
             }
 
             return result;

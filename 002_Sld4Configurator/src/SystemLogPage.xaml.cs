@@ -157,6 +157,11 @@ namespace Sld4Configurator
                 catch (GspiMessageStatusException gspiException)
                 {
                     GspiDebug.WriteDebugGspiInterrogationResponseStatus("ReadSpecficLog", gspiException.Status);
+                    MessageBox.Show(
+                        string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_UploadOpenFailed"), log),
+                        SharedInfo.GetStringResource("loc_Error"),
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error);
                 }
             }
             else
@@ -409,6 +414,9 @@ namespace Sld4Configurator
                             sw.WriteLine(CardAddressToCardName.Convert(item.CardAddress) + ", " + item.Timestamp + ", " + item.EstimatedTime + ", " + item.Message);
                         }
 
+                        // Written out before the success message, so a failing write is not
+                        // reported as saved.
+                        sw.Flush();
                         MessageBox.Show(
                             SharedInfo.GetStringResource("loc_FileSaved"),
                             SharedInfo.GetStringResource("loc_SaveSuccessful"),
@@ -420,6 +428,14 @@ namespace Sld4Configurator
                 {
                     MessageBox.Show(
                         SharedInfo.GetStringResource("loc_IncorrectSavePermissions"),
+                        SharedInfo.GetStringResource("loc_SaveUnsuccessful"),
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
+                }
+                catch (IOException)
+                {
+                    MessageBox.Show(
+                        SharedInfo.GetStringResource("loc_SaveUnsuccessful"),
                         SharedInfo.GetStringResource("loc_SaveUnsuccessful"),
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);

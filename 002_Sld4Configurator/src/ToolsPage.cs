@@ -531,6 +531,8 @@ namespace Sld4Configurator
 			}
 			catch (Win32Exception)
 			{
+				SharedInfo.SharedBindings.IsCommunicating = false;
+				SharedInfo.SharedBindings.IsConnected = false;
 				MessageBox.Show(SharedInfo.GetStringResource("loc_FlashLoaderFilesMissing") + "\n\n" + App.ExecutablePath + "\\STM32\\STMFLashLoader.exe", SharedInfo.GetStringResource("loc_Caption_FlashLoaderMissingFiles"), MessageBoxButton.OK, MessageBoxImage.Hand);
 			}
 		}

@@ -111,6 +111,34 @@ namespace Sld4Configurator.Tests
             }
         }
 
+        [Fact]
+        public void AnUnparsableFloatIsSentWithoutAValueInsteadOfEndingTheWrite()
+        {
+            var parser = StandInParser();
+            parser.BindToEmptyDocument(true);
+            Named(parser, "Threshold").Value = "abc";
+            // The bad value is logged in the temp folder.
+            GspiDebug.LogDirectory = Path.GetTempPath();
+
+            Assert.Empty(parser.GetSchemaItems(true).Single(i => i.ItemId == 4).Value);
+        }
+
+        [Fact]
+        public void FirmwareVersionsCompareByEachDottedNumber()
+        {
+            var compare = typeof(SchemaParser).GetMethod("CompareSchemaInfoByFirmwareVersion", BindingFlags.Static | BindingFlags.NonPublic);
+
+            Assert.Equal(1, compare.Invoke(null, new object[] { new SchemaInfo { FirmwareVersion = "FW001-1.10" }, new SchemaInfo { FirmwareVersion = "FW001-1.9" } }));
+        }
+
+        [Fact]
+        public void SchemasWithTheSamePartNumberAndFirmwareAreOneKey()
+        {
+            var schemas = new HashSet<SchemaInfo> { new SchemaInfo { HardwarePartNumber = "HW-0001", FirmwareVersion = "1.0", FilePath = "a.mid" } };
+
+            Assert.Contains(new SchemaInfo { HardwarePartNumber = "HW-0001", FirmwareVersion = "1.0", FilePath = "b.mid" }, schemas);
+        }
+
         // Each item costs its size plus 4 header bytes, and a message stays under the 252-byte reply payload.
         [Theory]
         [InlineData(0, 0)]

@@ -190,6 +190,7 @@ namespace Sld4Configurator.GraphControls
 
                 // remember last distance so far
                 var lastPoint = point;
+                var previousPoint = point;
 
                 // now draw the points
                 for (var j = i; j < this.Data.Count; j += displayMode)
@@ -203,7 +204,7 @@ namespace Sld4Configurator.GraphControls
                     // point and only then to the new one.
                     if (distance > 50)
                     {
-                        context.LineTo(lastPoint, true, true);
+                        context.LineTo(previousPoint, true, true);
                         lastPoint = pnt;
                     }
 
@@ -214,6 +215,8 @@ namespace Sld4Configurator.GraphControls
                         context.LineTo(pnt, true, true);
                         lastPoint = pnt;
                     }
+
+                    previousPoint = pnt;
                 }
             }
 

@@ -46,6 +46,7 @@ namespace Sld4Configurator.GraphControls
 			if (graph.VehicleData == null || graph.VehicleData.Data == null || graph.VehicleData.Data.Count == 0)
 			{
 				graph.End = 0;
+				graph.OnPropertyChanged(nameof(End));
 				graph.profilePlot.Data = null;
 				graph.thresholdPlot.Data = null;
 				return;
