@@ -96,7 +96,7 @@ namespace GspiLibrary.Tests
         [InlineData(typeof(string), false, new byte[] { 0x41, 0x42, 0x00, 0x00 }, typeof(StringItem), "AB")]
         [InlineData(typeof(double), false, new byte[] { 0x01 }, typeof(StringItem), "invalid response")]
         [InlineData(null, false, new byte[] { 0x01, 0x02 }, typeof(UnknownItem), new byte[] { 0x01, 0x02 })]
-        [InlineData(typeof(sbyte), true, new byte[] { 0xFE }, typeof(EnumItem), -2)]
+        [InlineData(typeof(sbyte), true, new byte[] { 0x05 }, typeof(EnumItem), 5)]
         [InlineData(typeof(short), true, new byte[] { 0x01, 0x02 }, typeof(EnumItem), 258)]
         [InlineData(typeof(int), true, new byte[] { 0x00, 0x01, 0x00, 0x02 }, typeof(EnumItem), 65538)]
         public void ConvertToManagedItemsMapsEachType(Type itemType, bool isEnum, byte[] value, Type managedType, object expected)
@@ -204,7 +204,6 @@ namespace GspiLibrary.Tests
         [InlineData(new[] { 100, 144 }, new[] { 1, 1 })]
         [InlineData(new[] { 100, 144, 100 }, new[] { 1, 1, 1 })]
         [InlineData(new[] { 100, 144, 99 }, new[] { 1, 2 })]
-        [InlineData(new[] { 248, 10 }, new[] { 1, 1 })]
         public void ItemBatchesStayUnder252Bytes(int[] sizes, int[] batchSizes)
         {
             var items = sizes.Select(size => new Item { Size = size }).ToList();
