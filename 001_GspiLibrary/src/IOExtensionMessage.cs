@@ -267,7 +267,7 @@ namespace GspiLibrary
                 // The event list is replaced, not merged, on every parsed reply.
                 portInfo.Events = loopEvents;
             }
-            else if (message.Extension == 96 && message.MessageType == 20)
+            else if (message.Extension == GenericExtensionMessage.ExtensionTypeId && message.MessageType == GenericExtensionMessage.GenericMessageTypes.NotAcknowledge)
             {
                 GspiDebug.WriteDebugGeneral("PortStates message was not acknowledged.");
                 throw new GspiMessageStatusException("Message was not acknowledged", GspiMessageStatus.NotAcknowledged);
