@@ -46,7 +46,7 @@ namespace GspiLibrary
             var outputData = base.ToByteArray();
 
             // Tag 129 identifies the peak deviation field.
-            outputData[46] = 129;
+            outputData[46] = (byte)SLD4VehicleItemId.DataPeakDev;
             outputData[47] = 4;
 
             Array.Copy(BigEndianBitConverter.GetBytes(this.DataPeakDeviation), 0, outputData, 48, 4);

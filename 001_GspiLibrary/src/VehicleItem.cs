@@ -245,36 +245,36 @@ namespace GspiLibrary
             // Remaining length after the header: 40 for the base record.
             outputData[5] = (byte)(this.VehicleItemSizeToSend - MandatoryItemSize);
 
-            outputData[6] = 1;
+            outputData[6] = (byte)VehicleItemId.Direction;
             outputData[7] = 1;
             outputData[8] = (byte)this.Direction;
 
-            outputData[9] = 2;
+            outputData[9] = (byte)VehicleItemId.PrecedingGap;
             outputData[10] = 4;
             Array.Copy(BigEndianBitConverter.GetBytes(this.PrecedingGap), 0, outputData, 11, 4);
 
-            outputData[15] = 3;
+            outputData[15] = (byte)VehicleItemId.PrimaryOccupancy;
             outputData[16] = 4;
             Array.Copy(BigEndianBitConverter.GetBytes(this.PrimaryOccupiedTime), 0, outputData, 17, 4);
 
-            outputData[21] = 4;
+            outputData[21] = (byte)VehicleItemId.SecondaryOccupancy;
             outputData[22] = 4;
             Array.Copy(BigEndianBitConverter.GetBytes(this.SecondaryOccupiedTime), 0, outputData, 23, 4);
 
-            outputData[27] = 5;
+            outputData[27] = (byte)VehicleItemId.SpeedMps;
             outputData[28] = 4;
             // SpeedMps and Length are decimals encoded through BigEndianBitConverter into 4 bytes.
             Array.Copy(BigEndianBitConverter.GetBytes(this.SpeedMps), 0, outputData, 29, 4);
 
-            outputData[33] = 8;
+            outputData[33] = (byte)VehicleItemId.Length;
             outputData[34] = 4;
             Array.Copy(BigEndianBitConverter.GetBytes(this.Length), 0, outputData, 35, 4);
 
-            outputData[39] = 11;
+            outputData[39] = (byte)VehicleItemId.Class;
             outputData[40] = 1;
             outputData[41] = this.Classification;
 
-            outputData[42] = 12;
+            outputData[42] = (byte)VehicleItemId.TravelTime;
             outputData[43] = 2;
             Array.Copy(BigEndianBitConverter.GetBytes(this.TravelTime), 0, outputData, 44, 2);
 
