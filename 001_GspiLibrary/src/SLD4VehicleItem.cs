@@ -90,7 +90,7 @@ namespace GspiLibrary
 
         public override bool Validate()
         {
-            return base.Validate() || this.DataPeakDeviation > SLD4VehicleItem.MaxDataPeakDeviation;
+            return base.Validate() || this.DataPeakDeviation > MaxDataPeakDeviation;
         }
     }
 }

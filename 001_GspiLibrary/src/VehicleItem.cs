@@ -121,16 +121,16 @@ namespace GspiLibrary
                 }
                 else if (columnName == "PrecedingGap")
                 {
-                    if (this.PrecedingGap < 0 || this.PrecedingGap > VehicleItem.MaxPrecedingGap)
+                    if (this.PrecedingGap < 0 || this.PrecedingGap > MaxPrecedingGap)
                     {
-                        result = string.Format(CultureInfo.InvariantCulture, "PrecedingGap:{0:D}", VehicleItem.MaxPrecedingGap);
+                        result = string.Format(CultureInfo.InvariantCulture, "PrecedingGap:{0:D}", MaxPrecedingGap);
                     }
                 }
                 else if (columnName == "PrimaryOccupiedTime")
                 {
                     if (this.PrimaryOccupiedTime < 0 || this.PrimaryOccupiedTime > MaxPrimaryOccupiedTime)
                     {
-                        result = string.Format(CultureInfo.InvariantCulture, "PrimaryOccupiedTime:{0:D}", VehicleItem.MaxPrimaryOccupiedTime);
+                        result = string.Format(CultureInfo.InvariantCulture, "PrimaryOccupiedTime:{0:D}", MaxPrimaryOccupiedTime);
                     }
                     else if (new[] { LoopId.Loop1, LoopId.Loop2, LoopId.Loop3, LoopId.Loop4, LoopId.Lane1, LoopId.Lane2 }.Contains(this.LoopId) && this.PrimaryOccupiedTime <= 0)
                     {
@@ -141,7 +141,7 @@ namespace GspiLibrary
                 {
                     if (this.SecondaryOccupiedTime < 0 || this.SecondaryOccupiedTime > MaxSecondaryOccupiedTime)
                     {
-                        result = string.Format(CultureInfo.InvariantCulture, "SecondaryOccupiedTime:{0:D}", VehicleItem.MaxSecondaryOccupiedTime);
+                        result = string.Format(CultureInfo.InvariantCulture, "SecondaryOccupiedTime:{0:D}", MaxSecondaryOccupiedTime);
                     }
                     else if ((this.LoopId == LoopId.Lane1 || this.LoopId == LoopId.Lane2) && this.SecondaryOccupiedTime <= 0)
                     {
@@ -166,7 +166,7 @@ namespace GspiLibrary
                 {
                     if (this.Classification < 0 || this.Classification > MaxClassification)
                     {
-                        result = string.Format(CultureInfo.InvariantCulture, "Classification:{0:D}", VehicleItem.MaxClassification);
+                        result = string.Format(CultureInfo.InvariantCulture, "Classification:{0:D}", MaxClassification);
                     }
                 }
                 else if (columnName == "TravelTime")
@@ -212,21 +212,21 @@ namespace GspiLibrary
             switch (name)
             {
                 case "PrecedingGap":
-                    return VehicleItem.MaxPrecedingGap;
+                    return MaxPrecedingGap;
                 case "PrimaryOccupiedTime":
-                    return VehicleItem.MaxPrimaryOccupiedTime;
+                    return MaxPrimaryOccupiedTime;
                 case "SecondaryOccupiedTime":
-                    return VehicleItem.MaxSecondaryOccupiedTime;
+                    return MaxSecondaryOccupiedTime;
                 case "SpeedMPS":
-                    return VehicleItem.MaxSpeedMps;
+                    return MaxSpeedMps;
                 case "Length":
-                    return VehicleItem.MaxLength;
+                    return MaxLength;
                 case "Classification":
-                    return VehicleItem.MaxClassification;
+                    return MaxClassification;
                 case "TravelTime":
-                    return VehicleItem.MaxTravelTime;
+                    return MaxTravelTime;
                 case "DataPeakDeviation":
-                    return VehicleItem.MaxTimestamp;
+                    return MaxTimestamp;
             }
 
             return null;
