@@ -121,16 +121,16 @@ namespace GspiLibrary
                 }
                 else if (columnName == "PrecedingGap")
                 {
-                    if (this.PrecedingGap < 0 || this.PrecedingGap > VehicleItem.MaxPrecedingGap)
+                    if (this.PrecedingGap < 0 || this.PrecedingGap > MaxPrecedingGap)
                     {
-                        result = string.Format(CultureInfo.InvariantCulture, "PrecedingGap:{0:D}", VehicleItem.MaxPrecedingGap);
+                        result = string.Format(CultureInfo.InvariantCulture, "PrecedingGap:{0:D}", MaxPrecedingGap);
                     }
                 }
                 else if (columnName == "PrimaryOccupiedTime")
                 {
                     if (this.PrimaryOccupiedTime < 0 || this.PrimaryOccupiedTime > MaxPrimaryOccupiedTime)
                     {
-                        result = string.Format(CultureInfo.InvariantCulture, "PrimaryOccupiedTime:{0:D}", VehicleItem.MaxPrimaryOccupiedTime);
+                        result = string.Format(CultureInfo.InvariantCulture, "PrimaryOccupiedTime:{0:D}", MaxPrimaryOccupiedTime);
                     }
                     else if (new[] { LoopId.Loop1, LoopId.Loop2, LoopId.Loop3, LoopId.Loop4, LoopId.Lane1, LoopId.Lane2 }.Contains(this.LoopId) && this.PrimaryOccupiedTime <= 0)
                     {
@@ -141,7 +141,7 @@ namespace GspiLibrary
                 {
                     if (this.SecondaryOccupiedTime < 0 || this.SecondaryOccupiedTime > MaxSecondaryOccupiedTime)
                     {
-                        result = string.Format(CultureInfo.InvariantCulture, "SecondaryOccupiedTime:{0:D}", VehicleItem.MaxSecondaryOccupiedTime);
+                        result = string.Format(CultureInfo.InvariantCulture, "SecondaryOccupiedTime:{0:D}", MaxSecondaryOccupiedTime);
                     }
                     else if ((this.LoopId == LoopId.Lane1 || this.LoopId == LoopId.Lane2) && this.SecondaryOccupiedTime <= 0)
                     {
@@ -166,7 +166,7 @@ namespace GspiLibrary
                 {
                     if (this.Classification < 0 || this.Classification > MaxClassification)
                     {
-                        result = string.Format(CultureInfo.InvariantCulture, "Classification:{0:D}", VehicleItem.MaxClassification);
+                        result = string.Format(CultureInfo.InvariantCulture, "Classification:{0:D}", MaxClassification);
                     }
                 }
                 else if (columnName == "TravelTime")
@@ -212,21 +212,21 @@ namespace GspiLibrary
             switch (name)
             {
                 case "PrecedingGap":
-                    return VehicleItem.MaxPrecedingGap;
+                    return MaxPrecedingGap;
                 case "PrimaryOccupiedTime":
-                    return VehicleItem.MaxPrimaryOccupiedTime;
+                    return MaxPrimaryOccupiedTime;
                 case "SecondaryOccupiedTime":
-                    return VehicleItem.MaxSecondaryOccupiedTime;
+                    return MaxSecondaryOccupiedTime;
                 case "SpeedMPS":
-                    return VehicleItem.MaxSpeedMps;
+                    return MaxSpeedMps;
                 case "Length":
-                    return VehicleItem.MaxLength;
+                    return MaxLength;
                 case "Classification":
-                    return VehicleItem.MaxClassification;
+                    return MaxClassification;
                 case "TravelTime":
-                    return VehicleItem.MaxTravelTime;
+                    return MaxTravelTime;
                 case "DataPeakDeviation":
-                    return VehicleItem.MaxTimestamp;
+                    return MaxTimestamp;
             }
 
             return null;
@@ -245,36 +245,36 @@ namespace GspiLibrary
             // Remaining length after the header: 40 for the base record.
             outputData[5] = (byte)(this.VehicleItemSizeToSend - MandatoryItemSize);
 
-            outputData[6] = 1;
+            outputData[6] = (byte)VehicleItemId.Direction;
             outputData[7] = 1;
             outputData[8] = (byte)this.Direction;
 
-            outputData[9] = 2;
+            outputData[9] = (byte)VehicleItemId.PrecedingGap;
             outputData[10] = 4;
             Array.Copy(BigEndianBitConverter.GetBytes(this.PrecedingGap), 0, outputData, 11, 4);
 
-            outputData[15] = 3;
+            outputData[15] = (byte)VehicleItemId.PrimaryOccupancy;
             outputData[16] = 4;
             Array.Copy(BigEndianBitConverter.GetBytes(this.PrimaryOccupiedTime), 0, outputData, 17, 4);
 
-            outputData[21] = 4;
+            outputData[21] = (byte)VehicleItemId.SecondaryOccupancy;
             outputData[22] = 4;
             Array.Copy(BigEndianBitConverter.GetBytes(this.SecondaryOccupiedTime), 0, outputData, 23, 4);
 
-            outputData[27] = 5;
+            outputData[27] = (byte)VehicleItemId.SpeedMps;
             outputData[28] = 4;
             // SpeedMps and Length are decimals encoded through BigEndianBitConverter into 4 bytes.
             Array.Copy(BigEndianBitConverter.GetBytes(this.SpeedMps), 0, outputData, 29, 4);
 
-            outputData[33] = 8;
+            outputData[33] = (byte)VehicleItemId.Length;
             outputData[34] = 4;
             Array.Copy(BigEndianBitConverter.GetBytes(this.Length), 0, outputData, 35, 4);
 
-            outputData[39] = 11;
+            outputData[39] = (byte)VehicleItemId.Class;
             outputData[40] = 1;
             outputData[41] = this.Classification;
 
-            outputData[42] = 12;
+            outputData[42] = (byte)VehicleItemId.TravelTime;
             outputData[43] = 2;
             Array.Copy(BigEndianBitConverter.GetBytes(this.TravelTime), 0, outputData, 44, 2);
 
