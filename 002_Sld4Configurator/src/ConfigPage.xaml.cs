@@ -285,7 +285,7 @@ namespace Sld4Configurator
         catch (GspiMessageStatusException exc)
         {
           // Due to sequence manager, we don't know which messages were responded to, we can only repeat the communication a several times.
-          if ((int)exc.Status < 8)
+          if (exc.Status < GspiMessageStatus.MessageErrors)
           {
             repeat++;
             // The fifth consecutive reply error stops the write, leaving repeat at 5. The closing

@@ -144,7 +144,7 @@ namespace Sld4Configurator
 
                     // Statuses numerically below 8 count as a failure of this message. Any other
                     // status is treated as a lost connection.
-                    if ((int)ex.Status < 8)
+                    if (ex.Status < GspiMessageStatus.MessageErrors)
                     {
                         // The failed message is not sent again. Its items are recorded and the
                         // loop moves on to the next message.
