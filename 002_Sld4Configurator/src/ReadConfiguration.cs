@@ -254,8 +254,7 @@ namespace Sld4Configurator
             {
                 if (syncObject != null && !syncObject.CheckAccess())
                 {
-                    syncObject.Dispatcher.Invoke(new OnProgressDelegate(OnProgressUpdate),
-                        new object[] { e });
+                    syncObject.Dispatcher.Invoke(new OnProgressDelegate(OnProgressUpdate), e);
                 }
                 else
                 {
