@@ -296,9 +296,9 @@ namespace Sld4Configurator
             }
 
             // Reply came with error, therefore we retry the sequence write for all messages in this messageSet.
-            foreach (var items1 in messageSet)
+            foreach (var item in messageSet)
             {
-              allReply.Add(items1);
+              allReply.Add(item);
             }
 
             receivedReplyError = true;
@@ -577,12 +577,12 @@ namespace Sld4Configurator
           {
             if (item is EnumItem)
             {
-              EnumItem enuf = item as EnumItem;
-              List<EnumItem.EnumSubItem> eitems = enuf.EnumItems;
+              EnumItem enumItem = item as EnumItem;
+              List<EnumItem.EnumSubItem> eitems = enumItem.EnumItems;
               // If no enum entry matches the default value, the first entry is used. An empty
               // EnumItems list would throw here.
               EnumItem.EnumSubItem defaultItem = eitems.FirstOrDefault(i => i.Value == item.DefaultValue);
-              enuf.SelectedItem = defaultItem ?? enuf.EnumItems[0];  // default to the first
+              enumItem.SelectedItem = defaultItem ?? enumItem.EnumItems[0];  // default to the first
             }
             else
             {
