@@ -90,7 +90,7 @@ namespace Sld4Configurator
             get
             {
                 // SingleOrDefault throws if two sub-items share the default's Value.
-                EnumItem.EnumSubItem defaultEnumItem = this.EnumItems.SingleOrDefault(e => e.Value == this.DefaultValue);
+                EnumSubItem defaultEnumItem = this.EnumItems.SingleOrDefault(e => e.Value == this.DefaultValue);
 
                 string defaultValue = this.DefaultValue;
                 if (defaultEnumItem != null)
