@@ -48,14 +48,14 @@ namespace Sld4Configurator
 
             // Ordinal comparison goes character by character, not numerically, so firmware "1.10"
             // sorts before "1.9".
-            Int32 befoerResult
+            Int32 partNumberResult
                 = String.Compare(this.HardwarePartNumber, other.HardwarePartNumber,
                                     StringComparison.Ordinal);
 
-            return (befoerResult == 0)
+            return (partNumberResult == 0)
                 ? String.Compare(this.FirmwareVersion, other.FirmwareVersion,
                                     StringComparison.Ordinal)
-                : befoerResult;
+                : partNumberResult;
         }
         #endregion
 
