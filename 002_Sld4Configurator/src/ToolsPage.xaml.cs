@@ -17,7 +17,7 @@ using System.Windows.Threading;
 using System.Xml;
 namespace Sld4Configurator
 {
-	public sealed partial class ToolsPage : Page, IComponentConnector
+	public sealed partial class ToolsPage : Page
 	{
 		private const int MaxRetries = 2;
 
@@ -29,7 +29,7 @@ namespace Sld4Configurator
 
 		private string firmwarePartNumber;
 
-		private ToolsPage.FirmwareUpdateStatus firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.NotRun;
+		private FirmwareUpdateStatus firmwareUpdateStatus = FirmwareUpdateStatus.NotRun;
 
 		private string tempHexFilePath;
 
@@ -39,11 +39,11 @@ namespace Sld4Configurator
 		{
 			get
 			{
-				return (bool)base.GetValue(ToolsPage.PackageFileValidProperty);
+				return (bool)this.GetValue(PackageFileValidProperty);
 			}
 			set
 			{
-				base.SetValue(ToolsPage.PackageFileValidProperty, value);
+				this.SetValue(PackageFileValidProperty, value);
 			}
 		}
 
@@ -153,7 +153,7 @@ namespace Sld4Configurator
 								this.tempHexFilePath = Path.GetTempPath() + "SLD4Firmware.hex";
 								using (FileStream fileStream = new FileStream(this.tempHexFilePath, FileMode.Create, FileAccess.Write))
 								{
-									ToolsPage.CopyStream(packagePart2.GetStream(), fileStream);
+									CopyStream(packagePart2.GetStream(), fileStream);
 								}
 								this.PackageFileValid = true;
 								this.txtFirmwareToLoad.Text = openFileDialog.FileName;
@@ -195,7 +195,7 @@ namespace Sld4Configurator
 			}
 			// The result is a newline-separated list of the missing loader paths, and it is empty
 			// when everything is present.
-			string missingFiles = ToolsPage.GetMissingFiles();
+			string missingFiles = GetMissingFiles();
 			if (missingFiles.Length == 0)
 			{
 				// The update runs on its own foreground thread so the UI stays responsive. Every
@@ -371,14 +371,14 @@ namespace Sld4Configurator
 			bool isConnected = SharedInfo.SharedBindings.IsConnected;
 			this.RunSTMFlashLoader(hexFilePath, 0, false);
 			// This resets the progress display on the UI thread after all attempts have finished.
-			base.Dispatcher.BeginInvoke(new Action(delegate
+			this.Dispatcher.BeginInvoke(new Action(delegate
 			{
 				this.UpdateOperationText(string.Empty);
 				this.UpdateOperationStatusText(string.Empty);
 				this.SetProgressMode(false);
 				this.SetProgress(1, 0);
 			}), new object[0]);
-			if (!isConnected && this.firmwareUpdateStatus != ToolsPage.FirmwareUpdateStatus.Success)
+			if (!isConnected && this.firmwareUpdateStatus != FirmwareUpdateStatus.Success)
 			{
 				SharedInfo.Gspi.Disconnect();
 			}
@@ -396,7 +396,7 @@ namespace Sld4Configurator
 			{
 				if (!SharedInfo.SharedBindings.IsConnected)
 				{
-					base.Dispatcher.Invoke(new Action(delegate
+					this.Dispatcher.Invoke(new Action(delegate
 					{
 						Sld4MainWindow.Instance.Connect(true, false);
 					}), new object[0]);
@@ -426,7 +426,7 @@ namespace Sld4Configurator
 					versionConfirmed = true;
 				}
 			}
-			base.Dispatcher.Invoke(new Action(delegate
+			this.Dispatcher.Invoke(new Action(delegate
 			{
 				this.SetProgressMode(true);
 				this.txtOperation.Text = string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Operation_Connecting"), new object[]
@@ -461,7 +461,7 @@ namespace Sld4Configurator
 			// and the failure paths.
 			SharedInfo.SharedBindings.IsCommunicating = true;
 			SharedInfo.SharedBindings.IsConnected = true;
-			Process process = ToolsPage.CreateFlashLoaderProcess();
+			Process process = CreateFlashLoaderProcess();
 			// The -i map name must match the STM32_High-density_256K.STmap file that
 			// GetMissingFiles checks for.
 			string str = process.StartInfo.Arguments + " -i STM32_High-density_256K";
@@ -476,7 +476,7 @@ namespace Sld4Configurator
 			process.StartInfo.Arguments = str;
 			// The status is reset before every run, and only output lines move it. If the loader
 			// prints nothing recognised, the run ends as NotRun and counts as a failure.
-			this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.NotRun;
+			this.firmwareUpdateStatus = FirmwareUpdateStatus.NotRun;
 			try
 			{
 				process.Start();
@@ -488,7 +488,7 @@ namespace Sld4Configurator
 				// "loc_FirmwareUpdateStatus_3" and Success gives "loc_FirmwareUpdateStatus_0".
 				string text = "loc_FirmwareUpdateStatus_";
 				text += this.firmwareUpdateStatus.ToString("d");
-				if (this.firmwareUpdateStatus != ToolsPage.FirmwareUpdateStatus.Success)
+				if (this.firmwareUpdateStatus != FirmwareUpdateStatus.Success)
 				{
 					this.Dispatcher.BeginInvoke(new Action(delegate
 					{
@@ -570,7 +570,7 @@ namespace Sld4Configurator
 			{
 				if (!SharedInfo.SharedBindings.IsConnected)
 				{
-					base.Dispatcher.Invoke(new Action(delegate
+					this.Dispatcher.Invoke(new Action(delegate
 					{
 						Sld4MainWindow.Instance.Connect(true, false);
 					}), new object[0]);
@@ -589,11 +589,11 @@ namespace Sld4Configurator
 		{
 			// The bar is reset when the loader exits, because EnableRaisingEvents is set before
 			// the process starts.
-			base.Dispatcher.BeginInvoke(new ToolsPage.RunFunctionBool(this.SetProgressMode), new object[]
+			this.Dispatcher.BeginInvoke(new RunFunctionBool(this.SetProgressMode), new object[]
 			{
 				false
 			});
-			base.Dispatcher.BeginInvoke(new ToolsPage.SetMinMax(this.SetProgress), new object[]
+			this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), new object[]
 			{
 				1,
 				0
@@ -614,14 +614,14 @@ namespace Sld4Configurator
 					{
 						if (text.Contains("OK"))
 						{
-							base.Dispatcher.BeginInvoke(new ToolsPage.UpdateText(this.UpdateOperationText), new object[]
+							this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), new object[]
 							{
 								SharedInfo.GetStringResource("loc_Operation_Downloading")
 							});
 						}
 						else
 						{
-							this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.DeviceBootModeFail;
+							this.firmwareUpdateStatus = FirmwareUpdateStatus.DeviceBootModeFail;
 						}
 					}
 					else if (text.Contains("DOWNLOADING"))
@@ -643,12 +643,12 @@ namespace Sld4Configurator
 								{
 									num2 = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture);
 								}
-								base.Dispatcher.BeginInvoke(new ToolsPage.SetMinMax(this.SetProgress), new object[]
+								this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), new object[]
 								{
 									num2,
 									num
 								});
-								base.Dispatcher.BeginInvoke(new ToolsPage.UpdateText(this.UpdateOperationStatusText), new object[]
+								this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationStatusText), new object[]
 								{
 									string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Status_PageInformation"), new object[]
 									{
@@ -659,18 +659,18 @@ namespace Sld4Configurator
 							}
 							else
 							{
-								this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.DownloadFail;
+								this.firmwareUpdateStatus = FirmwareUpdateStatus.DownloadFail;
 							}
 						}
 						else
 						{
 							// A "DOWNLOADING" line without a page switches the bar from
 							// indeterminate to determinate before the page lines start arriving.
-							base.Dispatcher.BeginInvoke(new ToolsPage.RunFunctionBool(this.SetProgressMode), new object[]
+							this.Dispatcher.BeginInvoke(new RunFunctionBool(this.SetProgressMode), new object[]
 							{
 								false
 							});
-							base.Dispatcher.BeginInvoke(new ToolsPage.UpdateText(this.UpdateOperationText), new object[]
+							this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), new object[]
 							{
 								SharedInfo.GetStringResource("loc_Operation_Downloading")
 							});
@@ -680,12 +680,12 @@ namespace Sld4Configurator
 					{
 						// Success is set only by a line containing "YOUR CODE IS". A later failure
 						// line could still replace it.
-						this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.Success;
+						this.firmwareUpdateStatus = FirmwareUpdateStatus.Success;
 					}
 				}
 				else if (text.Contains("OK"))
 				{
-					base.Dispatcher.BeginInvoke(new ToolsPage.UpdateText(this.UpdateOperationText), new object[]
+					this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), new object[]
 					{
 						SharedInfo.GetStringResource("loc_Operation_EnteringBootMode")
 					});
@@ -694,7 +694,7 @@ namespace Sld4Configurator
 				{
 					// An "OPENING PORT" line without "OK" marks the port as failed. Later lines
 					// can still change the status.
-					this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.PortOpenFail;
+					this.firmwareUpdateStatus = FirmwareUpdateStatus.PortOpenFail;
 				}
 			}
 		}
