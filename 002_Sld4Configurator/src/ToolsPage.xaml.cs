@@ -80,10 +80,7 @@ namespace Sld4Configurator
 		{
 			OpenFileDialog openFileDialog = new OpenFileDialog
 			{
-				Filter = string.Format(CultureInfo.InvariantCulture, "Firmware Files (*{0})|*{0}", new object[]
-				{
-					".fwr"
-				}),
+				Filter = string.Format(CultureInfo.InvariantCulture, "Firmware Files (*{0})|*{0}", ".fwr"),
 				RestoreDirectory = true
 			};
 			this.txtFirmwareToLoad.ToolTip = null;
@@ -123,30 +120,13 @@ namespace Sld4Configurator
 								string innerText2 = xmlNode3.InnerText;
 								string innerText3 = xmlNode4.InnerText;
 								string innerText4 = xmlNode5.InnerText;
-								string[] array = this.firmwarePartNumber.Split(new char[]
-								{
-									'/'
-								});
-								this.firmwareFileVersion = string.Format("{0}.{1}.{2}.{3}.{4}", new object[]
-								{
-									array[2],
-									innerText,
-									innerText2,
-									innerText3,
-									innerText4
-								});
-								this.firmwareFullVersion = string.Format("{0}-{1}.{2}.{3}.{4}", new object[]
-								{
-									this.firmwarePartNumber,
-									innerText,
-									innerText2,
-									innerText3,
-									innerText4
-								});
+								string[] array = this.firmwarePartNumber.Split('/');
+								this.firmwareFileVersion = string.Format("{0}.{1}.{2}.{3}.{4}", array[2], innerText, innerText2, innerText3, innerText4);
+								this.firmwareFullVersion = string.Format("{0}-{1}.{2}.{3}.{4}", this.firmwarePartNumber, innerText, innerText2, innerText3, innerText4);
 								// Each child element of compatiblehardware contributes its text as
 								// one allowed hardware prefix.
 								this.compatibleHardwareParts = (from x in xmlNode6.ChildNodes.OfType<XmlElement>()
-								select x.InnerText).ToArray<string>();
+								select x.InnerText).ToArray();
 								PackagePart packagePart2 = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Firmware", UriKind.Relative)));
 								// The file name is fixed, so selecting another package overwrites
 								// the previously extracted image.
@@ -246,38 +226,24 @@ namespace Sld4Configurator
 				// A device is compatible when its hardware part number starts with any listed
 				// entry. An empty list rejects every device, and an empty entry accepts every
 				// device.
-				if (!this.compatibleHardwareParts.Any<string>((string p) => peripheralData.HardwarePartNumber.StartsWith(p, StringComparison.InvariantCulture)))
+				if (!this.compatibleHardwareParts.Any(p => peripheralData.HardwarePartNumber.StartsWith(p, StringComparison.InvariantCulture)))
 				{
-					MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Error_PartNumbersIncompatible"), new object[]
-					{
-						this.firmwareFullVersion,
-						peripheralData.HardwarePartNumber
-					}), SharedInfo.GetStringResource("loc_Error"), MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Error_PartNumbersIncompatible"), this.firmwareFullVersion, peripheralData.HardwarePartNumber), SharedInfo.GetStringResource("loc_Error"), MessageBoxButton.OK, MessageBoxImage.Hand);
 					return false;
 				}
 				// When the firmware part numbers differ, no version ordering is attempted and the
 				// user decides.
 				if (!peripheralData.FirmwarePartNumber.Equals(this.firmwarePartNumber))
 				{
-					if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_FirmwarePartNumbersDiffer"), new object[]
-					{
-						this.firmwarePartNumber,
-						peripheralData.FirmwarePartNumber
-					}), SharedInfo.GetStringResource("loc_FirmwareVersions"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.No)
+					if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_FirmwarePartNumbersDiffer"), this.firmwarePartNumber, peripheralData.FirmwarePartNumber), SharedInfo.GetStringResource("loc_FirmwareVersions"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.No)
 					{
 						return false;
 					}
 				}
 				else
 				{
-					string[] array = peripheralData.FirmwareVersion.Split(new char[]
-					{
-						'.'
-					});
-					string[] array2 = this.firmwareFileVersion.Split(new char[]
-					{
-						'.'
-					});
+					string[] array = peripheralData.FirmwareVersion.Split('.');
+					string[] array2 = this.firmwareFileVersion.Split('.');
 					string text = SharedInfo.GetStringResource("loc_FirmwareVersionsMatch");
 					if (array == null || array2 == null)
 					{
@@ -340,11 +306,7 @@ namespace Sld4Configurator
 							}
 						}
 					}
-					if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, text, new object[]
-					{
-						this.firmwareFullVersion,
-						peripheralData.FirmwareFullVersion
-					}), SharedInfo.GetStringResource("loc_FirmwareVersions"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.No)
+					if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, text, this.firmwareFullVersion, peripheralData.FirmwareFullVersion), SharedInfo.GetStringResource("loc_FirmwareVersions"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.No)
 					{
 						return false;
 					}
@@ -377,7 +339,7 @@ namespace Sld4Configurator
 				this.UpdateOperationStatusText(string.Empty);
 				this.SetProgressMode(false);
 				this.SetProgress(1, 0);
-			}), new object[0]);
+			}));
 			if (!isConnected && this.firmwareUpdateStatus != FirmwareUpdateStatus.Success)
 			{
 				SharedInfo.Gspi.Disconnect();
@@ -429,10 +391,7 @@ namespace Sld4Configurator
 			this.Dispatcher.Invoke(new Action(delegate
 			{
 				this.SetProgressMode(true);
-				this.txtOperation.Text = string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Operation_Connecting"), new object[]
-				{
-					Settings.Default.COMPort
-				});
+				this.txtOperation.Text = string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Operation_Connecting"), Settings.Default.COMPort);
 			}), new object[0]);
 			if (retryCount < 2)
 			{
@@ -465,10 +424,7 @@ namespace Sld4Configurator
 			// The -i map name must match the STM32_High-density_256K.STmap file that
 			// GetMissingFiles checks for.
 			string str = process.StartInfo.Arguments + " -i STM32_High-density_256K";
-			str += string.Format(CultureInfo.InvariantCulture, " -e --all -d --fn \"{0}\"", new object[]
-			{
-				hexFilePath
-			});
+			str += string.Format(CultureInfo.InvariantCulture, " -e --all -d --fn \"{0}\"", hexFilePath);
 			str += " -r --a 8000000";
 			process.OutputDataReceived += new DataReceivedEventHandler(this.STMFlashLoader_OutputDataReceived);
 			process.EnableRaisingEvents = true;
@@ -496,7 +452,7 @@ namespace Sld4Configurator
 						this.UpdateOperationStatusText(string.Empty);
 						SharedInfo.SharedBindings.IsCommunicating = false;
 						SharedInfo.SharedBindings.IsConnected = false;
-					}), new object[0]);
+					}));
 					if (retryCount >= 2)
 					{
 						MessageBox.Show(SharedInfo.GetStringResource(text), SharedInfo.GetStringResource("loc_DownloadFailure"), MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -525,7 +481,7 @@ namespace Sld4Configurator
 						this.UpdateOperationText(SharedInfo.GetStringResource("loc_DownloadSuccess"));
 						this.UpdateOperationStatusText(string.Empty);
 						Sld4MainWindow.Instance.Connect(true, true);
-					}), new object[0]);
+					}));
 					MessageBox.Show(SharedInfo.GetStringResource(text), SharedInfo.GetStringResource("loc_DownloadSuccess"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 				}
 			}
@@ -543,15 +499,7 @@ namespace Sld4Configurator
 			// COMPort is expected as "COM" followed by a number, so "COM12" gives 12. Any other
 			// form makes int.Parse throw.
 			int num = int.Parse(@default.COMPort.Substring(3), CultureInfo.InvariantCulture);
-			string arguments = string.Format(CultureInfo.InvariantCulture, "-c --pn {0} --br {1} --db {2} --pr {3} --sb {4} --to {5}", new object[]
-			{
-				num,
-				ConnectionInformation.BaudRate,
-				ConnectionInformation.DataBits,
-				ConnectionInformation.BootLoaderParity,
-				(int)ConnectionInformation.StopBits,
-				ConnectionInformation.Timeout
-			});
+			string arguments = string.Format(CultureInfo.InvariantCulture, "-c --pn {0} --br {1} --db {2} --pr {3} --sb {4} --to {5}", num, ConnectionInformation.BaudRate, ConnectionInformation.DataBits, ConnectionInformation.BootLoaderParity, (int)ConnectionInformation.StopBits, ConnectionInformation.Timeout);
 			Process process = new Process();
 			process.StartInfo.FileName = App.ExecutablePath + "\\STM32\\STMFlashLoader.exe";
 			// Shell execution has to be off for standard output to be redirected. The redirected
@@ -589,15 +537,8 @@ namespace Sld4Configurator
 		{
 			// The bar is reset when the loader exits, because EnableRaisingEvents is set before
 			// the process starts.
-			this.Dispatcher.BeginInvoke(new RunFunctionBool(this.SetProgressMode), new object[]
-			{
-				false
-			});
-			this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), new object[]
-			{
-				1,
-				0
-			});
+			this.Dispatcher.BeginInvoke(new RunFunctionBool(this.SetProgressMode), false);
+			this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), 1, 0);
 		}
 
 		private void STMFlashLoader_OutputDataReceived(object sender, DataReceivedEventArgs e)
@@ -614,10 +555,7 @@ namespace Sld4Configurator
 					{
 						if (text.Contains("OK"))
 						{
-							this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), new object[]
-							{
-								SharedInfo.GetStringResource("loc_Operation_Downloading")
-							});
+							this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), SharedInfo.GetStringResource("loc_Operation_Downloading"));
 						}
 						else
 						{
@@ -643,19 +581,8 @@ namespace Sld4Configurator
 								{
 									num2 = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture);
 								}
-								this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), new object[]
-								{
-									num2,
-									num
-								});
-								this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationStatusText), new object[]
-								{
-									string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Status_PageInformation"), new object[]
-									{
-										num,
-										num2
-									})
-								});
+								this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), num2, num);
+								this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationStatusText), string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Status_PageInformation"), num, num2));
 							}
 							else
 							{
@@ -666,14 +593,8 @@ namespace Sld4Configurator
 						{
 							// A "DOWNLOADING" line without a page switches the bar from
 							// indeterminate to determinate before the page lines start arriving.
-							this.Dispatcher.BeginInvoke(new RunFunctionBool(this.SetProgressMode), new object[]
-							{
-								false
-							});
-							this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), new object[]
-							{
-								SharedInfo.GetStringResource("loc_Operation_Downloading")
-							});
+							this.Dispatcher.BeginInvoke(new RunFunctionBool(this.SetProgressMode), false);
+							this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), SharedInfo.GetStringResource("loc_Operation_Downloading"));
 						}
 					}
 					else if (text.Contains("YOUR CODE IS"))
@@ -685,10 +606,7 @@ namespace Sld4Configurator
 				}
 				else if (text.Contains("OK"))
 				{
-					this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), new object[]
-					{
-						SharedInfo.GetStringResource("loc_Operation_EnteringBootMode")
-					});
+					this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), SharedInfo.GetStringResource("loc_Operation_EnteringBootMode"));
 				}
 				else
 				{
@@ -711,8 +629,8 @@ namespace Sld4Configurator
 
 		private void SetProgress(int max, int value)
 		{
-			this.progressFirmwareDownload.Maximum = (double)max;
-			this.progressFirmwareDownload.Value = (double)value;
+			this.progressFirmwareDownload.Maximum = max;
+			this.progressFirmwareDownload.Value = value;
 		}
 
 		private void SetProgressMode(bool inDeterminate)
@@ -724,10 +642,7 @@ namespace Sld4Configurator
 		{
 			// The confirmation names the card at SharedInfo.CardAddress, which is the same card
 			// the restore is sent to.
-			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RestoreConfirmation"), new object[]
-			{
-				CardAddressToCardName.Convert((int)SharedInfo.CardAddress)
-			}), SharedInfo.GetStringResource("loc_RestoreFactoryDefaults"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
+			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RestoreConfirmation"), CardAddressToCardName.Convert(SharedInfo.CardAddress)), SharedInfo.GetStringResource("loc_RestoreFactoryDefaults"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
 			{
 				GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 				try
@@ -754,10 +669,7 @@ namespace Sld4Configurator
 
 		private void Revert_Click(object sender, RoutedEventArgs e)
 		{
-			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RevertConfirmation"), new object[]
-			{
-				CardAddressToCardName.Convert((int)SharedInfo.CardAddress)
-			}), SharedInfo.GetStringResource("loc_RevertToSwitchSettings"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
+			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RevertConfirmation"), CardAddressToCardName.Convert(SharedInfo.CardAddress)), SharedInfo.GetStringResource("loc_RevertToSwitchSettings"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
 			{
 				GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 				try
@@ -784,10 +696,7 @@ namespace Sld4Configurator
 
 		private void Reboot_Click(object sender, RoutedEventArgs e)
 		{
-			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RebootConfirmation"), new object[]
-			{
-				CardAddressToCardName.Convert((int)SharedInfo.CardAddress)
-			}), SharedInfo.GetStringResource("loc_RebootDevice"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
+			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RebootConfirmation"), CardAddressToCardName.Convert(SharedInfo.CardAddress)), SharedInfo.GetStringResource("loc_RebootDevice"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
 			{
 				GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 				try
