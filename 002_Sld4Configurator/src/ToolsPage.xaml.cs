@@ -84,9 +84,8 @@ namespace Sld4Configurator
 				RestoreDirectory = true
 			};
 			this.txtFirmwareToLoad.ToolTip = null;
-			bool? flag = openFileDialog.ShowDialog();
 			// ShowDialog returns a nullable bool, and only an explicit true loads the package.
-			if (flag.GetValueOrDefault() && flag.HasValue)
+			if (openFileDialog.ShowDialog() == true)
 			{
 				try
 				{
@@ -94,19 +93,19 @@ namespace Sld4Configurator
 					{
 						try
 						{
-							PackagePart packagePart = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Version", UriKind.Relative)));
+							PackagePart versionPart = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Version", UriKind.Relative)));
 							XmlDocument xmlDocument = new XmlDocument();
-							xmlDocument.Load(packagePart.GetStream());
-							XmlNode xmlNode = xmlDocument.GetElementsByTagName("partnumber")[0];
-							XmlNode xmlNode2 = xmlDocument.GetElementsByTagName("majorversion")[0];
-							XmlNode xmlNode3 = xmlDocument.GetElementsByTagName("minorversion")[0];
-							XmlNode xmlNode4 = xmlDocument.GetElementsByTagName("featurenumber")[0];
-							XmlNode xmlNode5 = xmlDocument.GetElementsByTagName("releasecandidate")[0];
-							XmlNode xmlNode6 = xmlDocument.GetElementsByTagName("compatiblehardware")[0];
+							xmlDocument.Load(versionPart.GetStream());
+							XmlNode partNumberNode = xmlDocument.GetElementsByTagName("partnumber")[0];
+							XmlNode majorVersionNode = xmlDocument.GetElementsByTagName("majorversion")[0];
+							XmlNode minorVersionNode = xmlDocument.GetElementsByTagName("minorversion")[0];
+							XmlNode featureNumberNode = xmlDocument.GetElementsByTagName("featurenumber")[0];
+							XmlNode releaseCandidateNode = xmlDocument.GetElementsByTagName("releasecandidate")[0];
+							XmlNode compatibleHardwareNode = xmlDocument.GetElementsByTagName("compatiblehardware")[0];
 							// Indexing a missing tag yields null, so this catches absent elements.
 							// A missing part throws InvalidOperationException from GetPart
 							// instead.
-							if (xmlNode == null || xmlNode2 == null || xmlNode3 == null || xmlNode4 == null || xmlNode5 == null || xmlNode6 == null)
+							if (partNumberNode == null || majorVersionNode == null || minorVersionNode == null || featureNumberNode == null || releaseCandidateNode == null || compatibleHardwareNode == null)
 							{
 								this.btnStartUpdate.IsEnabled = false;
 								package.Close();
@@ -115,25 +114,25 @@ namespace Sld4Configurator
 							}
 							else
 							{
-								this.firmwarePartNumber = xmlNode.InnerText;
-								string innerText = xmlNode2.InnerText;
-								string innerText2 = xmlNode3.InnerText;
-								string innerText3 = xmlNode4.InnerText;
-								string innerText4 = xmlNode5.InnerText;
-								string[] array = this.firmwarePartNumber.Split('/');
-								this.firmwareFileVersion = string.Format("{0}.{1}.{2}.{3}.{4}", array[2], innerText, innerText2, innerText3, innerText4);
-								this.firmwareFullVersion = string.Format("{0}-{1}.{2}.{3}.{4}", this.firmwarePartNumber, innerText, innerText2, innerText3, innerText4);
+								this.firmwarePartNumber = partNumberNode.InnerText;
+								string majorVersion = majorVersionNode.InnerText;
+								string minorVersion = minorVersionNode.InnerText;
+								string featureNumber = featureNumberNode.InnerText;
+								string releaseCandidate = releaseCandidateNode.InnerText;
+								string[] partNumberFields = this.firmwarePartNumber.Split('/');
+								this.firmwareFileVersion = string.Format("{0}.{1}.{2}.{3}.{4}", partNumberFields[2], majorVersion, minorVersion, featureNumber, releaseCandidate);
+								this.firmwareFullVersion = string.Format("{0}-{1}.{2}.{3}.{4}", this.firmwarePartNumber, majorVersion, minorVersion, featureNumber, releaseCandidate);
 								// Each child element of compatiblehardware contributes its text as
 								// one allowed hardware prefix.
-								this.compatibleHardwareParts = (from x in xmlNode6.ChildNodes.OfType<XmlElement>()
+								this.compatibleHardwareParts = (from x in compatibleHardwareNode.ChildNodes.OfType<XmlElement>()
 								select x.InnerText).ToArray();
-								PackagePart packagePart2 = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Firmware", UriKind.Relative)));
+								PackagePart firmwarePart = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Firmware", UriKind.Relative)));
 								// The file name is fixed, so selecting another package overwrites
 								// the previously extracted image.
 								this.tempHexFilePath = Path.GetTempPath() + "SLD4Firmware.hex";
 								using (FileStream fileStream = new FileStream(this.tempHexFilePath, FileMode.Create, FileAccess.Write))
 								{
-									CopyStream(packagePart2.GetStream(), fileStream);
+									CopyStream(firmwarePart.GetStream(), fileStream);
 								}
 								this.PackageFileValid = true;
 								this.txtFirmwareToLoad.Text = openFileDialog.FileName;
@@ -242,18 +241,18 @@ namespace Sld4Configurator
 				}
 				else
 				{
-					string[] array = peripheralData.FirmwareVersion.Split('.');
-					string[] array2 = this.firmwareFileVersion.Split('.');
+					string[] deviceSegments = peripheralData.FirmwareVersion.Split('.');
+					string[] fileSegments = this.firmwareFileVersion.Split('.');
 					string text = SharedInfo.GetStringResource("loc_FirmwareVersionsMatch");
-					if (array == null || array2 == null)
+					if (deviceSegments == null || fileSegments == null)
 					{
 						return false;
 					}
 					// If the segment counts differ, the version with more segments is reported as
 					// newer.
-					if (array.Length != array2.Length)
+					if (deviceSegments.Length != fileSegments.Length)
 					{
-						if (array2.Length > array.Length)
+						if (fileSegments.Length > deviceSegments.Length)
 						{
 							text = SharedInfo.GetStringResource("loc_FirmwareVersionsUpgradeVersionNewer");
 						}
@@ -264,19 +263,19 @@ namespace Sld4Configurator
 					}
 					else
 					{
-						for (int i = 0; i < array.Length; i++)
+						for (int i = 0; i < deviceSegments.Length; i++)
 						{
-							string text2 = array[i];
-							string text3 = array2[i];
-							int num;
-							int num2;
+							string deviceSegment = deviceSegments[i];
+							string fileSegment = fileSegments[i];
+							int deviceNumber;
+							int fileNumber;
 							// Segments are compared as integers, so "3.1.10" is newer than
 							// "3.1.2", although an ordinal string comparison would rank it older.
-							if (int.TryParse(text2, out num) && int.TryParse(text3, out num2))
+							if (int.TryParse(deviceSegment, out deviceNumber) && int.TryParse(fileSegment, out fileNumber))
 							{
-								if (num != num2)
+								if (deviceNumber != fileNumber)
 								{
-									if (num2 > num)
+									if (fileNumber > deviceNumber)
 									{
 										text = SharedInfo.GetStringResource("loc_FirmwareVersionsUpgradeVersionNewer");
 										break;
@@ -290,12 +289,12 @@ namespace Sld4Configurator
 								// If either segment is not numeric, the whole version strings are
 								// compared ordinally. The loop then continues, so a later numeric
 								// difference overrides this result.
-								int num3 = string.Compare(peripheralData.FirmwareVersion, this.firmwareFileVersion, StringComparison.Ordinal);
-								if (num3 == 0)
+								int comparison = string.Compare(peripheralData.FirmwareVersion, this.firmwareFileVersion, StringComparison.Ordinal);
+								if (comparison == 0)
 								{
 									text = SharedInfo.GetStringResource("loc_FirmwareVersionsMatch");
 								}
-								else if (num3 > 0)
+								else if (comparison > 0)
 								{
 									text = SharedInfo.GetStringResource("loc_FirmwareVersionsUpgradeVersionOlder");
 								}
@@ -350,7 +349,7 @@ namespace Sld4Configurator
 		{
 			// Only the first attempt (retryCount 0) shows the reboot instructions. Attempts 1 and
 			// 2 show the recovery-mode instructions instead.
-			string stringResource = (retryCount + 1 < 2) ? SharedInfo.GetStringResource("loc_RebootInstructions") : SharedInfo.GetStringResource("loc_RecoveryModeInstructions");
+			string instructions = (retryCount + 1 < 2) ? SharedInfo.GetStringResource("loc_RebootInstructions") : SharedInfo.GetStringResource("loc_RecoveryModeInstructions");
 			// On attempts 0 and 1 the device is connected, its versions are checked and it is
 			// rebooted into programming mode over GSPI. At retryCount 2 all of that is skipped and
 			// the loader is started directly, relying on the prompt shown before this attempt.
@@ -365,7 +364,7 @@ namespace Sld4Configurator
 				}
 				if (!SharedInfo.SharedBindings.IsConnected)
 				{
-					if (MessageBox.Show(stringResource, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
+					if (MessageBox.Show(instructions, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
 					{
 						SharedInfo.SharedBindings.IsCommunicating = false;
 					}
@@ -398,14 +397,14 @@ namespace Sld4Configurator
 				SharedInfo.SharedBindings.IsCommunicating = true;
 				// The GSPI link is closed after the reboot request, whatever the result. The
 				// loader is then given the same COM port from Settings.
-				bool flag = this.RebootToProgrammingMode();
+				bool rebooted = this.RebootToProgrammingMode();
 				if (SharedInfo.SharedBindings.IsConnected)
 				{
 					SharedInfo.Gspi.Disconnect();
 				}
-				if (!flag)
+				if (!rebooted)
 				{
-					if (MessageBox.Show(stringResource, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
+					if (MessageBox.Show(instructions, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
 					{
 						SharedInfo.SharedBindings.IsCommunicating = false;
 					}
@@ -423,13 +422,13 @@ namespace Sld4Configurator
 			Process process = CreateFlashLoaderProcess();
 			// The -i map name must match the STM32_High-density_256K.STmap file that
 			// GetMissingFiles checks for.
-			string str = process.StartInfo.Arguments + " -i STM32_High-density_256K";
-			str += string.Format(CultureInfo.InvariantCulture, " -e --all -d --fn \"{0}\"", hexFilePath);
-			str += " -r --a 8000000";
+			string arguments = process.StartInfo.Arguments + " -i STM32_High-density_256K";
+			arguments += string.Format(CultureInfo.InvariantCulture, " -e --all -d --fn \"{0}\"", hexFilePath);
+			arguments += " -r --a 8000000";
 			process.OutputDataReceived += new DataReceivedEventHandler(this.STMFlashLoader_OutputDataReceived);
 			process.EnableRaisingEvents = true;
 			process.Exited += new EventHandler(this.STMFlashLoader_Exited);
-			process.StartInfo.Arguments = str;
+			process.StartInfo.Arguments = arguments;
 			// The status is reset before every run, and only output lines move it. If the loader
 			// prints nothing recognised, the run ends as NotRun and counts as a failure.
 			this.firmwareUpdateStatus = FirmwareUpdateStatus.NotRun;
@@ -442,8 +441,8 @@ namespace Sld4Configurator
 				process.Close();
 				// The resource key is built from the status's numeric value, so DownloadFail gives
 				// "loc_FirmwareUpdateStatus_3" and Success gives "loc_FirmwareUpdateStatus_0".
-				string text = "loc_FirmwareUpdateStatus_";
-				text += this.firmwareUpdateStatus.ToString("d");
+				string resource = "loc_FirmwareUpdateStatus_";
+				resource += this.firmwareUpdateStatus.ToString("d");
 				if (this.firmwareUpdateStatus != FirmwareUpdateStatus.Success)
 				{
 					this.Dispatcher.BeginInvoke(new Action(delegate
@@ -455,11 +454,11 @@ namespace Sld4Configurator
 					}));
 					if (retryCount >= 2)
 					{
-						MessageBox.Show(SharedInfo.GetStringResource(text), SharedInfo.GetStringResource("loc_DownloadFailure"), MessageBoxButton.OK, MessageBoxImage.Hand);
+						MessageBox.Show(SharedInfo.GetStringResource(resource), SharedInfo.GetStringResource("loc_DownloadFailure"), MessageBoxButton.OK, MessageBoxImage.Hand);
 					}
 					else
 					{
-						if (MessageBox.Show(stringResource, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
+						if (MessageBox.Show(instructions, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
 						{
 							SharedInfo.SharedBindings.IsCommunicating = false;
 						}
@@ -482,7 +481,7 @@ namespace Sld4Configurator
 						this.UpdateOperationStatusText(string.Empty);
 						Sld4MainWindow.Instance.Connect(true, true);
 					}));
-					MessageBox.Show(SharedInfo.GetStringResource(text), SharedInfo.GetStringResource("loc_DownloadSuccess"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+					MessageBox.Show(SharedInfo.GetStringResource(resource), SharedInfo.GetStringResource("loc_DownloadSuccess"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 				}
 			}
 			catch (Win32Exception)
@@ -495,11 +494,11 @@ namespace Sld4Configurator
 
 		private static Process CreateFlashLoaderProcess()
 		{
-			Settings @default = Settings.Default;
+			Settings settings = Settings.Default;
 			// COMPort is expected as "COM" followed by a number, so "COM12" gives 12. Any other
 			// form makes int.Parse throw.
-			int num = int.Parse(@default.COMPort.Substring(3), CultureInfo.InvariantCulture);
-			string arguments = string.Format(CultureInfo.InvariantCulture, "-c --pn {0} --br {1} --db {2} --pr {3} --sb {4} --to {5}", num, ConnectionInformation.BaudRate, ConnectionInformation.DataBits, ConnectionInformation.BootLoaderParity, (int)ConnectionInformation.StopBits, ConnectionInformation.Timeout);
+			int portNumber = int.Parse(settings.COMPort.Substring(3), CultureInfo.InvariantCulture);
+			string arguments = string.Format(CultureInfo.InvariantCulture, "-c --pn {0} --br {1} --db {2} --pr {3} --sb {4} --to {5}", portNumber, ConnectionInformation.BaudRate, ConnectionInformation.DataBits, ConnectionInformation.BootLoaderParity, (int)ConnectionInformation.StopBits, ConnectionInformation.Timeout);
 			Process process = new Process();
 			process.StartInfo.FileName = App.ExecutablePath + "\\STM32\\STMFlashLoader.exe";
 			// Shell execution has to be off for standard output to be redirected. The redirected
@@ -573,16 +572,16 @@ namespace Sld4Configurator
 								// The reported page number is shown one higher. For example, "PAGE
 								// 4 ... OF 64" sets the progress to 5 of 64. If there is no "OF
 								// n", the maximum is 0.
-								int num = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture) + 1;
+								int page = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture) + 1;
 								regex = new Regex("OF \\d+");
 								match = regex.Match(text);
-								int num2 = 0;
+								int pageCount = 0;
 								if (match.ToString().Length != 0)
 								{
-									num2 = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture);
+									pageCount = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture);
 								}
-								this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), num2, num);
-								this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationStatusText), string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Status_PageInformation"), num, num2));
+								this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), pageCount, page);
+								this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationStatusText), string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Status_PageInformation"), page, pageCount));
 							}
 							else
 							{
@@ -647,10 +646,10 @@ namespace Sld4Configurator
 				GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 				try
 				{
-					bool flag = genericModule.RestoreFactoryDefaults(SharedInfo.CardAddress);
+					bool restored = genericModule.RestoreFactoryDefaults(SharedInfo.CardAddress);
 					// A false result and a GSPI status error are both reported to the user as a
 					// failed restore.
-					if (flag)
+					if (restored)
 					{
 						MessageBox.Show(SharedInfo.GetStringResource("loc_RestoreSuccessful"), SharedInfo.GetStringResource("loc_RestoreFactoryDefaults"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 					}
@@ -676,8 +675,8 @@ namespace Sld4Configurator
 				{
 					// Reverting to switch settings erases the Config bulk area of the selected
 					// card.
-					bool flag = genericModule.EraseBulkData(SharedInfo.CardAddress, (AreaCode)LoopAreaCode.Config);
-					if (flag)
+					bool reverted = genericModule.EraseBulkData(SharedInfo.CardAddress, (AreaCode)LoopAreaCode.Config);
+					if (reverted)
 					{
 						MessageBox.Show(SharedInfo.GetStringResource("loc_RevertSuccessful"), SharedInfo.GetStringResource("loc_RevertToSwitchSettings"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 					}
@@ -701,8 +700,8 @@ namespace Sld4Configurator
 				GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 				try
 				{
-					bool flag = genericModule.ResetDevice(SharedInfo.CardAddress);
-					if (flag)
+					bool rebooted = genericModule.ResetDevice(SharedInfo.CardAddress);
+					if (rebooted)
 					{
 						MessageBox.Show(SharedInfo.GetStringResource("loc_RebootSuccessful"), SharedInfo.GetStringResource("loc_RebootDevice"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 					}
