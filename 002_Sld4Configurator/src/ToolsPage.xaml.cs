@@ -349,11 +349,11 @@ namespace Sld4Configurator
 		{
 			// Only the first attempt (retryCount 0) shows the reboot instructions. Attempts 1 and
 			// 2 show the recovery-mode instructions instead.
-			string instructions = (retryCount + 1 < 2) ? SharedInfo.GetStringResource("loc_RebootInstructions") : SharedInfo.GetStringResource("loc_RecoveryModeInstructions");
+			string instructions = (retryCount + 1 < MaxRetries) ? SharedInfo.GetStringResource("loc_RebootInstructions") : SharedInfo.GetStringResource("loc_RecoveryModeInstructions");
 			// On attempts 0 and 1 the device is connected, its versions are checked and it is
 			// rebooted into programming mode over GSPI. At retryCount 2 all of that is skipped and
 			// the loader is started directly, relying on the prompt shown before this attempt.
-			if (retryCount < 2)
+			if (retryCount < MaxRetries)
 			{
 				if (!SharedInfo.SharedBindings.IsConnected)
 				{
@@ -392,7 +392,7 @@ namespace Sld4Configurator
 				this.SetProgressMode(true);
 				this.txtOperation.Text = string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Operation_Connecting"), Settings.Default.COMPort);
 			}), new object[0]);
-			if (retryCount < 2)
+			if (retryCount < MaxRetries)
 			{
 				SharedInfo.SharedBindings.IsCommunicating = true;
 				// The GSPI link is closed after the reboot request, whatever the result. The
@@ -452,7 +452,7 @@ namespace Sld4Configurator
 						SharedInfo.SharedBindings.IsCommunicating = false;
 						SharedInfo.SharedBindings.IsConnected = false;
 					}));
-					if (retryCount >= 2)
+					if (retryCount >= MaxRetries)
 					{
 						MessageBox.Show(SharedInfo.GetStringResource(resource), SharedInfo.GetStringResource("loc_DownloadFailure"), MessageBoxButton.OK, MessageBoxImage.Hand);
 					}
