@@ -34,7 +34,7 @@ namespace Sld4Configurator
       SharedInfo.SharedBindings = new SharedBindings();
 
       // Default to the Master.
-      SharedInfo.CardAddress = 1;
+      SharedInfo.CardAddress = SharedInfo.CardMaster;
       SharedInfo.NumberOfCards = 1; // Default to a single card. This will be overwritten when a device is connected.
 
       // Use the actual executing directory of the application when the assembly was called from a shortcut

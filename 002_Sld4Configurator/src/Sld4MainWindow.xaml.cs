@@ -278,7 +278,7 @@ namespace Sld4Configurator
             SharedInfo.SharedBindings.SchemaKnown = false;
             this.cmbCardAddress.SelectedIndex = 0;
             // Card addresses are 1-based, matching index 0 of the list plus one.
-            SharedInfo.CardAddress = 1;
+            SharedInfo.CardAddress = SharedInfo.CardMaster;
             this.simulationPage.ViewModel.NotifyPropertyChanged("CardAddresses");
         }
 
@@ -433,7 +433,7 @@ namespace Sld4Configurator
 
             try
             {
-                PeripheralTypeDataItem deviceData = module.GetPeripheralData(1);
+                PeripheralTypeDataItem deviceData = module.GetPeripheralData(SharedInfo.CardMaster);
 
                 SchemaInfo connectedDeviceSchema = SchemaParser.GetSchemas().FirstOrDefault(s =>
                     s.FirmwareVersion == deviceData.FirmwareFullVersion
@@ -598,7 +598,7 @@ namespace Sld4Configurator
             // is read; its result is always null here, and the ReadComplete handler does the real
             // connect work.
             Thread schemaDownload = new Thread(reader.DownloadSchema) { IsBackground = false };
-            schemaDownload.Start(1);
+            schemaDownload.Start(SharedInfo.CardMaster);
 
             return connectedDeviceSchema;
         }
@@ -789,7 +789,7 @@ namespace Sld4Configurator
 
             try
             {
-                Item cardsItem = module.GetItem(1, item);
+                Item cardsItem = module.GetItem(SharedInfo.CardMaster, item);
                 if (cardsItem != null)
                 {
                     // Only the first byte of the value is used, so card counts above 255 cannot be
@@ -861,7 +861,7 @@ namespace Sld4Configurator
             {
                 // Selecting index 0, the entry for card address 1, re-enters this handler when the
                 // list has entries; an empty list leaves the selection unchanged.
-                SharedInfo.CardAddress = 1;
+                SharedInfo.CardAddress = SharedInfo.CardMaster;
                 this.cmbCardAddress.SelectedIndex = 0;
             }
         }

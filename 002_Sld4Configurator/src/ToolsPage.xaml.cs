@@ -221,7 +221,7 @@ namespace Sld4Configurator
 			GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 			try
 			{
-				PeripheralTypeDataItem peripheralData = genericModule.GetPeripheralData(1);
+				PeripheralTypeDataItem peripheralData = genericModule.GetPeripheralData(SharedInfo.CardMaster);
 				// A device is compatible when its hardware part number starts with any listed
 				// entry. An empty list rejects every device, and an empty entry accepts every
 				// device.
