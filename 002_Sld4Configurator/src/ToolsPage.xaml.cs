@@ -17,7 +17,7 @@ using System.Windows.Threading;
 using System.Xml;
 namespace Sld4Configurator
 {
-	public sealed partial class ToolsPage : Page, IComponentConnector
+	public sealed partial class ToolsPage : Page
 	{
 		private const int MaxRetries = 2;
 
@@ -29,7 +29,7 @@ namespace Sld4Configurator
 
 		private string firmwarePartNumber;
 
-		private ToolsPage.FirmwareUpdateStatus firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.NotRun;
+		private FirmwareUpdateStatus firmwareUpdateStatus = FirmwareUpdateStatus.NotRun;
 
 		private string tempHexFilePath;
 
@@ -39,11 +39,11 @@ namespace Sld4Configurator
 		{
 			get
 			{
-				return (bool)base.GetValue(ToolsPage.PackageFileValidProperty);
+				return (bool)this.GetValue(PackageFileValidProperty);
 			}
 			set
 			{
-				base.SetValue(ToolsPage.PackageFileValidProperty, value);
+				this.SetValue(PackageFileValidProperty, value);
 			}
 		}
 
@@ -80,16 +80,12 @@ namespace Sld4Configurator
 		{
 			OpenFileDialog openFileDialog = new OpenFileDialog
 			{
-				Filter = string.Format(CultureInfo.InvariantCulture, "Firmware Files (*{0})|*{0}", new object[]
-				{
-					".fwr"
-				}),
+				Filter = string.Format(CultureInfo.InvariantCulture, "Firmware Files (*{0})|*{0}", ".fwr"),
 				RestoreDirectory = true
 			};
 			this.txtFirmwareToLoad.ToolTip = null;
-			bool? flag = openFileDialog.ShowDialog();
 			// ShowDialog returns a nullable bool, and only an explicit true loads the package.
-			if (flag.GetValueOrDefault() && flag.HasValue)
+			if (openFileDialog.ShowDialog() == true)
 			{
 				try
 				{
@@ -97,19 +93,19 @@ namespace Sld4Configurator
 					{
 						try
 						{
-							PackagePart packagePart = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Version", UriKind.Relative)));
+							PackagePart versionPart = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Version", UriKind.Relative)));
 							XmlDocument xmlDocument = new XmlDocument();
-							xmlDocument.Load(packagePart.GetStream());
-							XmlNode xmlNode = xmlDocument.GetElementsByTagName("partnumber")[0];
-							XmlNode xmlNode2 = xmlDocument.GetElementsByTagName("majorversion")[0];
-							XmlNode xmlNode3 = xmlDocument.GetElementsByTagName("minorversion")[0];
-							XmlNode xmlNode4 = xmlDocument.GetElementsByTagName("featurenumber")[0];
-							XmlNode xmlNode5 = xmlDocument.GetElementsByTagName("releasecandidate")[0];
-							XmlNode xmlNode6 = xmlDocument.GetElementsByTagName("compatiblehardware")[0];
+							xmlDocument.Load(versionPart.GetStream());
+							XmlNode partNumberNode = xmlDocument.GetElementsByTagName("partnumber")[0];
+							XmlNode majorVersionNode = xmlDocument.GetElementsByTagName("majorversion")[0];
+							XmlNode minorVersionNode = xmlDocument.GetElementsByTagName("minorversion")[0];
+							XmlNode featureNumberNode = xmlDocument.GetElementsByTagName("featurenumber")[0];
+							XmlNode releaseCandidateNode = xmlDocument.GetElementsByTagName("releasecandidate")[0];
+							XmlNode compatibleHardwareNode = xmlDocument.GetElementsByTagName("compatiblehardware")[0];
 							// Indexing a missing tag yields null, so this catches absent elements.
 							// A missing part throws InvalidOperationException from GetPart
 							// instead.
-							if (xmlNode == null || xmlNode2 == null || xmlNode3 == null || xmlNode4 == null || xmlNode5 == null || xmlNode6 == null)
+							if (partNumberNode == null || majorVersionNode == null || minorVersionNode == null || featureNumberNode == null || releaseCandidateNode == null || compatibleHardwareNode == null)
 							{
 								this.btnStartUpdate.IsEnabled = false;
 								package.Close();
@@ -118,42 +114,25 @@ namespace Sld4Configurator
 							}
 							else
 							{
-								this.firmwarePartNumber = xmlNode.InnerText;
-								string innerText = xmlNode2.InnerText;
-								string innerText2 = xmlNode3.InnerText;
-								string innerText3 = xmlNode4.InnerText;
-								string innerText4 = xmlNode5.InnerText;
-								string[] array = this.firmwarePartNumber.Split(new char[]
-								{
-									'/'
-								});
-								this.firmwareFileVersion = string.Format("{0}.{1}.{2}.{3}.{4}", new object[]
-								{
-									array[2],
-									innerText,
-									innerText2,
-									innerText3,
-									innerText4
-								});
-								this.firmwareFullVersion = string.Format("{0}-{1}.{2}.{3}.{4}", new object[]
-								{
-									this.firmwarePartNumber,
-									innerText,
-									innerText2,
-									innerText3,
-									innerText4
-								});
+								this.firmwarePartNumber = partNumberNode.InnerText;
+								string majorVersion = majorVersionNode.InnerText;
+								string minorVersion = minorVersionNode.InnerText;
+								string featureNumber = featureNumberNode.InnerText;
+								string releaseCandidate = releaseCandidateNode.InnerText;
+								string[] partNumberFields = this.firmwarePartNumber.Split('/');
+								this.firmwareFileVersion = string.Format("{0}.{1}.{2}.{3}.{4}", partNumberFields[2], majorVersion, minorVersion, featureNumber, releaseCandidate);
+								this.firmwareFullVersion = string.Format("{0}-{1}.{2}.{3}.{4}", this.firmwarePartNumber, majorVersion, minorVersion, featureNumber, releaseCandidate);
 								// Each child element of compatiblehardware contributes its text as
 								// one allowed hardware prefix.
-								this.compatibleHardwareParts = (from x in xmlNode6.ChildNodes.OfType<XmlElement>()
-								select x.InnerText).ToArray<string>();
-								PackagePart packagePart2 = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Firmware", UriKind.Relative)));
+								this.compatibleHardwareParts = (from x in compatibleHardwareNode.ChildNodes.OfType<XmlElement>()
+								select x.InnerText).ToArray();
+								PackagePart firmwarePart = package.GetPart(PackUriHelper.CreatePartUri(new Uri("Firmware", UriKind.Relative)));
 								// The file name is fixed, so selecting another package overwrites
 								// the previously extracted image.
 								this.tempHexFilePath = Path.GetTempPath() + "SLD4Firmware.hex";
 								using (FileStream fileStream = new FileStream(this.tempHexFilePath, FileMode.Create, FileAccess.Write))
 								{
-									ToolsPage.CopyStream(packagePart2.GetStream(), fileStream);
+									CopyStream(firmwarePart.GetStream(), fileStream);
 								}
 								this.PackageFileValid = true;
 								this.txtFirmwareToLoad.Text = openFileDialog.FileName;
@@ -195,7 +174,7 @@ namespace Sld4Configurator
 			}
 			// The result is a newline-separated list of the missing loader paths, and it is empty
 			// when everything is present.
-			string missingFiles = ToolsPage.GetMissingFiles();
+			string missingFiles = GetMissingFiles();
 			if (missingFiles.Length == 0)
 			{
 				// The update runs on its own foreground thread so the UI stays responsive. Every
@@ -242,52 +221,38 @@ namespace Sld4Configurator
 			GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 			try
 			{
-				PeripheralTypeDataItem peripheralData = genericModule.GetPeripheralData(1);
+				PeripheralTypeDataItem peripheralData = genericModule.GetPeripheralData(SharedInfo.CardMaster);
 				// A device is compatible when its hardware part number starts with any listed
 				// entry. An empty list rejects every device, and an empty entry accepts every
 				// device.
-				if (!this.compatibleHardwareParts.Any<string>((string p) => peripheralData.HardwarePartNumber.StartsWith(p, StringComparison.InvariantCulture)))
+				if (!this.compatibleHardwareParts.Any(p => peripheralData.HardwarePartNumber.StartsWith(p, StringComparison.InvariantCulture)))
 				{
-					MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Error_PartNumbersIncompatible"), new object[]
-					{
-						this.firmwareFullVersion,
-						peripheralData.HardwarePartNumber
-					}), SharedInfo.GetStringResource("loc_Error"), MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Error_PartNumbersIncompatible"), this.firmwareFullVersion, peripheralData.HardwarePartNumber), SharedInfo.GetStringResource("loc_Error"), MessageBoxButton.OK, MessageBoxImage.Hand);
 					return false;
 				}
 				// When the firmware part numbers differ, no version ordering is attempted and the
 				// user decides.
 				if (!peripheralData.FirmwarePartNumber.Equals(this.firmwarePartNumber))
 				{
-					if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_FirmwarePartNumbersDiffer"), new object[]
-					{
-						this.firmwarePartNumber,
-						peripheralData.FirmwarePartNumber
-					}), SharedInfo.GetStringResource("loc_FirmwareVersions"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.No)
+					if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_FirmwarePartNumbersDiffer"), this.firmwarePartNumber, peripheralData.FirmwarePartNumber), SharedInfo.GetStringResource("loc_FirmwareVersions"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.No)
 					{
 						return false;
 					}
 				}
 				else
 				{
-					string[] array = peripheralData.FirmwareVersion.Split(new char[]
-					{
-						'.'
-					});
-					string[] array2 = this.firmwareFileVersion.Split(new char[]
-					{
-						'.'
-					});
+					string[] deviceSegments = peripheralData.FirmwareVersion.Split('.');
+					string[] fileSegments = this.firmwareFileVersion.Split('.');
 					string text = SharedInfo.GetStringResource("loc_FirmwareVersionsMatch");
-					if (array == null || array2 == null)
+					if (deviceSegments == null || fileSegments == null)
 					{
 						return false;
 					}
 					// If the segment counts differ, the version with more segments is reported as
 					// newer.
-					if (array.Length != array2.Length)
+					if (deviceSegments.Length != fileSegments.Length)
 					{
-						if (array2.Length > array.Length)
+						if (fileSegments.Length > deviceSegments.Length)
 						{
 							text = SharedInfo.GetStringResource("loc_FirmwareVersionsUpgradeVersionNewer");
 						}
@@ -298,19 +263,19 @@ namespace Sld4Configurator
 					}
 					else
 					{
-						for (int i = 0; i < array.Length; i++)
+						for (int i = 0; i < deviceSegments.Length; i++)
 						{
-							string text2 = array[i];
-							string text3 = array2[i];
-							int num;
-							int num2;
+							string deviceSegment = deviceSegments[i];
+							string fileSegment = fileSegments[i];
+							int deviceNumber;
+							int fileNumber;
 							// Segments are compared as integers, so "3.1.10" is newer than
 							// "3.1.2", although an ordinal string comparison would rank it older.
-							if (int.TryParse(text2, out num) && int.TryParse(text3, out num2))
+							if (int.TryParse(deviceSegment, out deviceNumber) && int.TryParse(fileSegment, out fileNumber))
 							{
-								if (num != num2)
+								if (deviceNumber != fileNumber)
 								{
-									if (num2 > num)
+									if (fileNumber > deviceNumber)
 									{
 										text = SharedInfo.GetStringResource("loc_FirmwareVersionsUpgradeVersionNewer");
 										break;
@@ -324,12 +289,12 @@ namespace Sld4Configurator
 								// If either segment is not numeric, the whole version strings are
 								// compared ordinally. The loop then continues, so a later numeric
 								// difference overrides this result.
-								int num3 = string.Compare(peripheralData.FirmwareVersion, this.firmwareFileVersion, StringComparison.Ordinal);
-								if (num3 == 0)
+								int comparison = string.Compare(peripheralData.FirmwareVersion, this.firmwareFileVersion, StringComparison.Ordinal);
+								if (comparison == 0)
 								{
 									text = SharedInfo.GetStringResource("loc_FirmwareVersionsMatch");
 								}
-								else if (num3 > 0)
+								else if (comparison > 0)
 								{
 									text = SharedInfo.GetStringResource("loc_FirmwareVersionsUpgradeVersionOlder");
 								}
@@ -340,11 +305,7 @@ namespace Sld4Configurator
 							}
 						}
 					}
-					if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, text, new object[]
-					{
-						this.firmwareFullVersion,
-						peripheralData.FirmwareFullVersion
-					}), SharedInfo.GetStringResource("loc_FirmwareVersions"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.No)
+					if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, text, this.firmwareFullVersion, peripheralData.FirmwareFullVersion), SharedInfo.GetStringResource("loc_FirmwareVersions"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.No)
 					{
 						return false;
 					}
@@ -371,14 +332,14 @@ namespace Sld4Configurator
 			bool isConnected = SharedInfo.SharedBindings.IsConnected;
 			this.RunSTMFlashLoader(hexFilePath, 0, false);
 			// This resets the progress display on the UI thread after all attempts have finished.
-			base.Dispatcher.BeginInvoke(new Action(delegate
+			this.Dispatcher.BeginInvoke(new Action(delegate
 			{
 				this.UpdateOperationText(string.Empty);
 				this.UpdateOperationStatusText(string.Empty);
 				this.SetProgressMode(false);
 				this.SetProgress(1, 0);
-			}), new object[0]);
-			if (!isConnected && this.firmwareUpdateStatus != ToolsPage.FirmwareUpdateStatus.Success)
+			}));
+			if (!isConnected && this.firmwareUpdateStatus != FirmwareUpdateStatus.Success)
 			{
 				SharedInfo.Gspi.Disconnect();
 			}
@@ -388,22 +349,22 @@ namespace Sld4Configurator
 		{
 			// Only the first attempt (retryCount 0) shows the reboot instructions. Attempts 1 and
 			// 2 show the recovery-mode instructions instead.
-			string stringResource = (retryCount + 1 < 2) ? SharedInfo.GetStringResource("loc_RebootInstructions") : SharedInfo.GetStringResource("loc_RecoveryModeInstructions");
+			string instructions = (retryCount + 1 < MaxRetries) ? SharedInfo.GetStringResource("loc_RebootInstructions") : SharedInfo.GetStringResource("loc_RecoveryModeInstructions");
 			// On attempts 0 and 1 the device is connected, its versions are checked and it is
 			// rebooted into programming mode over GSPI. At retryCount 2 all of that is skipped and
 			// the loader is started directly, relying on the prompt shown before this attempt.
-			if (retryCount < 2)
+			if (retryCount < MaxRetries)
 			{
 				if (!SharedInfo.SharedBindings.IsConnected)
 				{
-					base.Dispatcher.Invoke(new Action(delegate
+					this.Dispatcher.Invoke(new Action(delegate
 					{
 						Sld4MainWindow.Instance.Connect(true, false);
 					}), new object[0]);
 				}
 				if (!SharedInfo.SharedBindings.IsConnected)
 				{
-					if (MessageBox.Show(stringResource, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
+					if (MessageBox.Show(instructions, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
 					{
 						SharedInfo.SharedBindings.IsCommunicating = false;
 					}
@@ -426,27 +387,24 @@ namespace Sld4Configurator
 					versionConfirmed = true;
 				}
 			}
-			base.Dispatcher.Invoke(new Action(delegate
+			this.Dispatcher.Invoke(new Action(delegate
 			{
 				this.SetProgressMode(true);
-				this.txtOperation.Text = string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Operation_Connecting"), new object[]
-				{
-					Settings.Default.COMPort
-				});
+				this.txtOperation.Text = string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Operation_Connecting"), Settings.Default.COMPort);
 			}), new object[0]);
-			if (retryCount < 2)
+			if (retryCount < MaxRetries)
 			{
 				SharedInfo.SharedBindings.IsCommunicating = true;
 				// The GSPI link is closed after the reboot request, whatever the result. The
 				// loader is then given the same COM port from Settings.
-				bool flag = this.RebootToProgrammingMode();
+				bool rebooted = this.RebootToProgrammingMode();
 				if (SharedInfo.SharedBindings.IsConnected)
 				{
 					SharedInfo.Gspi.Disconnect();
 				}
-				if (!flag)
+				if (!rebooted)
 				{
-					if (MessageBox.Show(stringResource, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
+					if (MessageBox.Show(instructions, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
 					{
 						SharedInfo.SharedBindings.IsCommunicating = false;
 					}
@@ -461,22 +419,19 @@ namespace Sld4Configurator
 			// and the failure paths.
 			SharedInfo.SharedBindings.IsCommunicating = true;
 			SharedInfo.SharedBindings.IsConnected = true;
-			Process process = ToolsPage.CreateFlashLoaderProcess();
+			Process process = CreateFlashLoaderProcess();
 			// The -i map name must match the STM32_High-density_256K.STmap file that
 			// GetMissingFiles checks for.
-			string str = process.StartInfo.Arguments + " -i STM32_High-density_256K";
-			str += string.Format(CultureInfo.InvariantCulture, " -e --all -d --fn \"{0}\"", new object[]
-			{
-				hexFilePath
-			});
-			str += " -r --a 8000000";
+			string arguments = process.StartInfo.Arguments + " -i STM32_High-density_256K";
+			arguments += string.Format(CultureInfo.InvariantCulture, " -e --all -d --fn \"{0}\"", hexFilePath);
+			arguments += " -r --a 8000000";
 			process.OutputDataReceived += new DataReceivedEventHandler(this.STMFlashLoader_OutputDataReceived);
 			process.EnableRaisingEvents = true;
 			process.Exited += new EventHandler(this.STMFlashLoader_Exited);
-			process.StartInfo.Arguments = str;
+			process.StartInfo.Arguments = arguments;
 			// The status is reset before every run, and only output lines move it. If the loader
 			// prints nothing recognised, the run ends as NotRun and counts as a failure.
-			this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.NotRun;
+			this.firmwareUpdateStatus = FirmwareUpdateStatus.NotRun;
 			try
 			{
 				process.Start();
@@ -486,9 +441,9 @@ namespace Sld4Configurator
 				process.Close();
 				// The resource key is built from the status's numeric value, so DownloadFail gives
 				// "loc_FirmwareUpdateStatus_3" and Success gives "loc_FirmwareUpdateStatus_0".
-				string text = "loc_FirmwareUpdateStatus_";
-				text += this.firmwareUpdateStatus.ToString("d");
-				if (this.firmwareUpdateStatus != ToolsPage.FirmwareUpdateStatus.Success)
+				string resource = "loc_FirmwareUpdateStatus_";
+				resource += this.firmwareUpdateStatus.ToString("d");
+				if (this.firmwareUpdateStatus != FirmwareUpdateStatus.Success)
 				{
 					this.Dispatcher.BeginInvoke(new Action(delegate
 					{
@@ -496,14 +451,14 @@ namespace Sld4Configurator
 						this.UpdateOperationStatusText(string.Empty);
 						SharedInfo.SharedBindings.IsCommunicating = false;
 						SharedInfo.SharedBindings.IsConnected = false;
-					}), new object[0]);
-					if (retryCount >= 2)
+					}));
+					if (retryCount >= MaxRetries)
 					{
-						MessageBox.Show(SharedInfo.GetStringResource(text), SharedInfo.GetStringResource("loc_DownloadFailure"), MessageBoxButton.OK, MessageBoxImage.Hand);
+						MessageBox.Show(SharedInfo.GetStringResource(resource), SharedInfo.GetStringResource("loc_DownloadFailure"), MessageBoxButton.OK, MessageBoxImage.Hand);
 					}
 					else
 					{
-						if (MessageBox.Show(stringResource, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
+						if (MessageBox.Show(instructions, SharedInfo.GetStringResource("loc_CaptionFirmwareUpdate"), MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
 						{
 							SharedInfo.SharedBindings.IsCommunicating = false;
 						}
@@ -525,8 +480,8 @@ namespace Sld4Configurator
 						this.UpdateOperationText(SharedInfo.GetStringResource("loc_DownloadSuccess"));
 						this.UpdateOperationStatusText(string.Empty);
 						Sld4MainWindow.Instance.Connect(true, true);
-					}), new object[0]);
-					MessageBox.Show(SharedInfo.GetStringResource(text), SharedInfo.GetStringResource("loc_DownloadSuccess"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+					}));
+					MessageBox.Show(SharedInfo.GetStringResource(resource), SharedInfo.GetStringResource("loc_DownloadSuccess"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 				}
 			}
 			catch (Win32Exception)
@@ -539,19 +494,11 @@ namespace Sld4Configurator
 
 		private static Process CreateFlashLoaderProcess()
 		{
-			Settings @default = Settings.Default;
+			Settings settings = Settings.Default;
 			// COMPort is expected as "COM" followed by a number, so "COM12" gives 12. Any other
 			// form makes int.Parse throw.
-			int num = int.Parse(@default.COMPort.Substring(3), CultureInfo.InvariantCulture);
-			string arguments = string.Format(CultureInfo.InvariantCulture, "-c --pn {0} --br {1} --db {2} --pr {3} --sb {4} --to {5}", new object[]
-			{
-				num,
-				ConnectionInformation.BaudRate,
-				ConnectionInformation.DataBits,
-				ConnectionInformation.BootLoaderParity,
-				(int)ConnectionInformation.StopBits,
-				ConnectionInformation.Timeout
-			});
+			int portNumber = int.Parse(settings.COMPort.Substring(3), CultureInfo.InvariantCulture);
+			string arguments = string.Format(CultureInfo.InvariantCulture, "-c --pn {0} --br {1} --db {2} --pr {3} --sb {4} --to {5}", portNumber, ConnectionInformation.BaudRate, ConnectionInformation.DataBits, ConnectionInformation.BootLoaderParity, (int)ConnectionInformation.StopBits, ConnectionInformation.Timeout);
 			Process process = new Process();
 			process.StartInfo.FileName = App.ExecutablePath + "\\STM32\\STMFlashLoader.exe";
 			// Shell execution has to be off for standard output to be redirected. The redirected
@@ -570,7 +517,7 @@ namespace Sld4Configurator
 			{
 				if (!SharedInfo.SharedBindings.IsConnected)
 				{
-					base.Dispatcher.Invoke(new Action(delegate
+					this.Dispatcher.Invoke(new Action(delegate
 					{
 						Sld4MainWindow.Instance.Connect(true, false);
 					}), new object[0]);
@@ -589,15 +536,8 @@ namespace Sld4Configurator
 		{
 			// The bar is reset when the loader exits, because EnableRaisingEvents is set before
 			// the process starts.
-			base.Dispatcher.BeginInvoke(new ToolsPage.RunFunctionBool(this.SetProgressMode), new object[]
-			{
-				false
-			});
-			base.Dispatcher.BeginInvoke(new ToolsPage.SetMinMax(this.SetProgress), new object[]
-			{
-				1,
-				0
-			});
+			this.Dispatcher.BeginInvoke(new RunFunctionBool(this.SetProgressMode), false);
+			this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), 1, 0);
 		}
 
 		private void STMFlashLoader_OutputDataReceived(object sender, DataReceivedEventArgs e)
@@ -614,14 +554,11 @@ namespace Sld4Configurator
 					{
 						if (text.Contains("OK"))
 						{
-							base.Dispatcher.BeginInvoke(new ToolsPage.UpdateText(this.UpdateOperationText), new object[]
-							{
-								SharedInfo.GetStringResource("loc_Operation_Downloading")
-							});
+							this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), SharedInfo.GetStringResource("loc_Operation_Downloading"));
 						}
 						else
 						{
-							this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.DeviceBootModeFail;
+							this.firmwareUpdateStatus = FirmwareUpdateStatus.DeviceBootModeFail;
 						}
 					}
 					else if (text.Contains("DOWNLOADING"))
@@ -635,66 +572,46 @@ namespace Sld4Configurator
 								// The reported page number is shown one higher. For example, "PAGE
 								// 4 ... OF 64" sets the progress to 5 of 64. If there is no "OF
 								// n", the maximum is 0.
-								int num = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture) + 1;
+								int page = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture) + 1;
 								regex = new Regex("OF \\d+");
 								match = regex.Match(text);
-								int num2 = 0;
+								int pageCount = 0;
 								if (match.ToString().Length != 0)
 								{
-									num2 = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture);
+									pageCount = int.Parse(match.ToString().Substring(match.ToString().IndexOf(' ')).Trim(), CultureInfo.InvariantCulture);
 								}
-								base.Dispatcher.BeginInvoke(new ToolsPage.SetMinMax(this.SetProgress), new object[]
-								{
-									num2,
-									num
-								});
-								base.Dispatcher.BeginInvoke(new ToolsPage.UpdateText(this.UpdateOperationStatusText), new object[]
-								{
-									string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Status_PageInformation"), new object[]
-									{
-										num,
-										num2
-									})
-								});
+								this.Dispatcher.BeginInvoke(new SetMinMax(this.SetProgress), pageCount, page);
+								this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationStatusText), string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_Status_PageInformation"), page, pageCount));
 							}
 							else
 							{
-								this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.DownloadFail;
+								this.firmwareUpdateStatus = FirmwareUpdateStatus.DownloadFail;
 							}
 						}
 						else
 						{
 							// A "DOWNLOADING" line without a page switches the bar from
 							// indeterminate to determinate before the page lines start arriving.
-							base.Dispatcher.BeginInvoke(new ToolsPage.RunFunctionBool(this.SetProgressMode), new object[]
-							{
-								false
-							});
-							base.Dispatcher.BeginInvoke(new ToolsPage.UpdateText(this.UpdateOperationText), new object[]
-							{
-								SharedInfo.GetStringResource("loc_Operation_Downloading")
-							});
+							this.Dispatcher.BeginInvoke(new RunFunctionBool(this.SetProgressMode), false);
+							this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), SharedInfo.GetStringResource("loc_Operation_Downloading"));
 						}
 					}
 					else if (text.Contains("YOUR CODE IS"))
 					{
 						// Success is set only by a line containing "YOUR CODE IS". A later failure
 						// line could still replace it.
-						this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.Success;
+						this.firmwareUpdateStatus = FirmwareUpdateStatus.Success;
 					}
 				}
 				else if (text.Contains("OK"))
 				{
-					base.Dispatcher.BeginInvoke(new ToolsPage.UpdateText(this.UpdateOperationText), new object[]
-					{
-						SharedInfo.GetStringResource("loc_Operation_EnteringBootMode")
-					});
+					this.Dispatcher.BeginInvoke(new UpdateText(this.UpdateOperationText), SharedInfo.GetStringResource("loc_Operation_EnteringBootMode"));
 				}
 				else
 				{
 					// An "OPENING PORT" line without "OK" marks the port as failed. Later lines
 					// can still change the status.
-					this.firmwareUpdateStatus = ToolsPage.FirmwareUpdateStatus.PortOpenFail;
+					this.firmwareUpdateStatus = FirmwareUpdateStatus.PortOpenFail;
 				}
 			}
 		}
@@ -711,8 +628,8 @@ namespace Sld4Configurator
 
 		private void SetProgress(int max, int value)
 		{
-			this.progressFirmwareDownload.Maximum = (double)max;
-			this.progressFirmwareDownload.Value = (double)value;
+			this.progressFirmwareDownload.Maximum = max;
+			this.progressFirmwareDownload.Value = value;
 		}
 
 		private void SetProgressMode(bool inDeterminate)
@@ -724,18 +641,15 @@ namespace Sld4Configurator
 		{
 			// The confirmation names the card at SharedInfo.CardAddress, which is the same card
 			// the restore is sent to.
-			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RestoreConfirmation"), new object[]
-			{
-				CardAddressToCardName.Convert((int)SharedInfo.CardAddress)
-			}), SharedInfo.GetStringResource("loc_RestoreFactoryDefaults"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
+			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RestoreConfirmation"), CardAddressToCardName.Convert(SharedInfo.CardAddress)), SharedInfo.GetStringResource("loc_RestoreFactoryDefaults"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
 			{
 				GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 				try
 				{
-					bool flag = genericModule.RestoreFactoryDefaults(SharedInfo.CardAddress);
+					bool restored = genericModule.RestoreFactoryDefaults(SharedInfo.CardAddress);
 					// A false result and a GSPI status error are both reported to the user as a
 					// failed restore.
-					if (flag)
+					if (restored)
 					{
 						MessageBox.Show(SharedInfo.GetStringResource("loc_RestoreSuccessful"), SharedInfo.GetStringResource("loc_RestoreFactoryDefaults"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 					}
@@ -754,18 +668,15 @@ namespace Sld4Configurator
 
 		private void Revert_Click(object sender, RoutedEventArgs e)
 		{
-			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RevertConfirmation"), new object[]
-			{
-				CardAddressToCardName.Convert((int)SharedInfo.CardAddress)
-			}), SharedInfo.GetStringResource("loc_RevertToSwitchSettings"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
+			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RevertConfirmation"), CardAddressToCardName.Convert(SharedInfo.CardAddress)), SharedInfo.GetStringResource("loc_RevertToSwitchSettings"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
 			{
 				GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 				try
 				{
 					// Reverting to switch settings erases the Config bulk area of the selected
 					// card.
-					bool flag = genericModule.EraseBulkData(SharedInfo.CardAddress, (AreaCode)LoopAreaCode.Config);
-					if (flag)
+					bool reverted = genericModule.EraseBulkData(SharedInfo.CardAddress, (AreaCode)LoopAreaCode.Config);
+					if (reverted)
 					{
 						MessageBox.Show(SharedInfo.GetStringResource("loc_RevertSuccessful"), SharedInfo.GetStringResource("loc_RevertToSwitchSettings"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 					}
@@ -784,16 +695,13 @@ namespace Sld4Configurator
 
 		private void Reboot_Click(object sender, RoutedEventArgs e)
 		{
-			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RebootConfirmation"), new object[]
-			{
-				CardAddressToCardName.Convert((int)SharedInfo.CardAddress)
-			}), SharedInfo.GetStringResource("loc_RebootDevice"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
+			if (MessageBox.Show(string.Format(CultureInfo.CurrentCulture, SharedInfo.GetStringResource("loc_RebootConfirmation"), CardAddressToCardName.Convert(SharedInfo.CardAddress)), SharedInfo.GetStringResource("loc_RebootDevice"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
 			{
 				GenericModule genericModule = new GenericModule(SharedInfo.Gspi);
 				try
 				{
-					bool flag = genericModule.ResetDevice(SharedInfo.CardAddress);
-					if (flag)
+					bool rebooted = genericModule.ResetDevice(SharedInfo.CardAddress);
+					if (rebooted)
 					{
 						MessageBox.Show(SharedInfo.GetStringResource("loc_RebootSuccessful"), SharedInfo.GetStringResource("loc_RebootDevice"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
 					}
