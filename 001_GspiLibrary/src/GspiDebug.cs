@@ -26,7 +26,7 @@ namespace GspiLibrary
                 {
                     var folderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
-                    logDirectory = Path.Combine(folderPath.ToString(), "Siemens SLD4 Configurator\\Logs");
+                    logDirectory = Path.Combine(folderPath, "Siemens SLD4 Configurator\\Logs");
                 }
 
                 return logDirectory;

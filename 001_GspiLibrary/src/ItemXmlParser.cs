@@ -32,8 +32,7 @@ namespace GspiLibrary
 
             // Deferred LINQ query: parsing errors surface when the caller enumerates, not here,
             // and each enumeration re-runs the parse.
-            IEnumerable<Item> items =
-                from item in itemsElement.Elements("item")
+            return from item in itemsElement.Elements("item")
                 select new Item {
                         // The id is read as hex text after a two-character prefix: characters 2-3
                         // give ExtId and the rest gives ItemId, so "0x0A0012" yields ExtId 0x0A
@@ -45,7 +44,6 @@ namespace GspiLibrary
                         Title = item.Element("title").Value,
                         IsBoolOrEnum = item.Attribute("type").Value.Equals("ENUM", StringComparison.InvariantCultureIgnoreCase),
                     };
-            return items;
         }
 
         /// <summary>

@@ -28,8 +28,7 @@ namespace GspiLibrary
         {
             get
             {
-                var mv = base.Value;
-                return (TValue)mv;
+                return (TValue)base.Value;
             }
             set { base.Value = value; }
         }

@@ -84,19 +84,19 @@ namespace GspiLibrary
                     // stops reporting IsOpen.
                     portBaseStream = port.BaseStream;
                 }
-                catch (InvalidOperationException iox)
+                catch (InvalidOperationException)
                 {
                     // SerialPort.Open throws InvalidOperationException when this port object is
                     // already open.
                     return ConnectionStatus.PortAlreadyOpen;
                 }
-                catch (UnauthorizedAccessException uox)
+                catch (UnauthorizedAccessException)
                 {
                     // UnauthorizedAccessException means access was denied, such as another handle
                     // holding the port.
                     return ConnectionStatus.PortInUse;
                 }
-                catch (IOException iox)
+                catch (IOException)
                 {
                     // IOException means the named port could not be opened, for example because it
                     // is absent.
@@ -185,14 +185,14 @@ namespace GspiLibrary
                     WriteData(sendMessageBytes);
                     GspiDebug.WriteDebugMessageSent(message);
                 }
-                catch (IOException iox)
+                catch (IOException)
                 {
                     // Disconnect takes syncObject again on this thread. Monitor locks are
                     // reentrant, so this does not deadlock.
                     Disconnect();
                     return new GspiResponse { GspiMessage = null, ResponseStatus = GspiMessageStatus.WriteIOError };
                 }
-                catch (TimeoutException tox)
+                catch (TimeoutException)
                 {
                     // A timeout keeps the port open, so the caller may retry. Only IO errors
                     // disconnect.
@@ -203,11 +203,11 @@ namespace GspiLibrary
                 {
                     return GspiBase.ReadResponse(port.BaseStream);
                 }
-                catch (TimeoutException tox)
+                catch (TimeoutException)
                 {
                     return new GspiResponse { GspiMessage = null, ResponseStatus = GspiMessageStatus.Timeout };
                 }
-                catch (IOException iox)
+                catch (IOException)
                 {
                     Disconnect();
                     return new GspiResponse { GspiMessage = null, ResponseStatus = GspiMessageStatus.ReadIOError };
@@ -245,7 +245,7 @@ namespace GspiLibrary
                     }
 
                 }
-                catch(TimeoutException timeoutException){
+                catch(TimeoutException){
                     // No data exists in the buffer
                 }
 

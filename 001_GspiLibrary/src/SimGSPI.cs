@@ -127,9 +127,7 @@ namespace GspiLibrary
 
 				try
 				{
-					var read = ReadResponse(this.stream);
-
-					return read;
+					return ReadResponse(this.stream);
 				}
 				catch (IOException e)
 				{
