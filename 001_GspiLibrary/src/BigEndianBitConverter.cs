@@ -151,7 +151,7 @@ namespace GspiLibrary
             val |= ((uint)exp << 24);
 
             val |= (uint)mantissa;
-            return BigEndianBitConverter.GetBytes(val);
+            return GetBytes(val);
         }
 
         /// <summary>

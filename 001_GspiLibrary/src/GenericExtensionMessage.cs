@@ -77,7 +77,7 @@ namespace GspiLibrary
             var payloadIndex = offset;
 
             var parsedMessage = new PeripheralTypeDataItem();
-            if (message.Extension == GenericExtensionMessage.ExtensionTypeId
+            if (message.Extension == ExtensionTypeId
                 && message.MessageType == GenericMessageTypes.PeripheralTypeData)
             {
                 // The smallest valid payload is 1 compatibility byte, 5 ASCII firmware characters,
@@ -132,7 +132,7 @@ namespace GspiLibrary
         {
             var statusList = new List<StatusItem>();
             var index = 0;
-            if (message.Extension == GenericExtensionMessage.ExtensionTypeId
+            if (message.Extension == ExtensionTypeId
                 && message.MessageType == GenericMessageTypes.StatusReply)
             {
                 if (message.Payload.Count == 0)
@@ -191,7 +191,7 @@ namespace GspiLibrary
         public static UploadStatusReplyItem ParseUploadStatusReply(GspiMessage message)
         {
             var result = new UploadStatusReplyItem();
-            if (message.Extension == GenericExtensionMessage.ExtensionTypeId
+            if (message.Extension == ExtensionTypeId
                 && message.MessageType == GenericMessageTypes.UploadStatusReply)
             {
                 // The payload must hold a status byte followed by a 2-byte big-endian block count.
@@ -211,7 +211,7 @@ namespace GspiLibrary
         public static UploadReplyBlockItem ParseUploadReplyBlock(GspiMessage message)
         {
             var uploadMessage = new UploadReplyBlockItem();
-            if (message.Extension == GenericExtensionMessage.ExtensionTypeId
+            if (message.Extension == ExtensionTypeId
                         && message.MessageType == GenericMessageTypes.UploadReplyBlock)
             {
                 var uploadMessagePayload = message.Payload.ToBytes();
@@ -300,7 +300,7 @@ namespace GspiLibrary
         {
             var itemList = new List<Item>();
 
-            if (itemsMessage.Extension == GenericExtensionMessage.ExtensionTypeId
+            if (itemsMessage.Extension == ExtensionTypeId
                         && itemsMessage.MessageType == GenericMessageTypes.Items)
             {
                 var index = 0;

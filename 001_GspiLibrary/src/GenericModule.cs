@@ -410,7 +410,7 @@ namespace GspiLibrary
                 GSPIConnection.WriteData(bytes);
                 var data = GSPIConnection.ReadData();
                 //reset acknowledged with 1
-                return (Encoding.ASCII.GetString(data ?? new byte[0]).Trim(new[] {'\r', '\n'}).StartsWith("1", StringComparison.Ordinal));
+                return (Encoding.ASCII.GetString(data ?? new byte[0]).Trim('\r', '\n').StartsWith("1", StringComparison.Ordinal));
             }
             catch (TimeoutException ex)
             {

@@ -97,7 +97,7 @@ namespace TypeExtensions
                 // Leading zeros after the point add decimals: 0.00456 to 2 figures has two zeros,
                 // so 4 places give 0.0046.
                 var digits = significantFigures + test.Length
-                    - test.TrimStart(new[] { '0' }).Length;
+                    - test.TrimStart('0').Length;
                 result = decimal.Round(number, digits);
             }
             else if (number >= 1000000 || number <= -1000000)
@@ -106,7 +106,7 @@ namespace TypeExtensions
                 var intpart = decimal.Truncate(number);
                 // The sign is left out, so it is not counted as a digit.
                 var intstr = Math.Abs(intpart).ToString(CultureInfo.InvariantCulture);
-                var len = intstr.Trim(new[] { '0' }).Length;
+                var len = intstr.Trim('0').Length;
                 if (len <= significantFigures)
                 {
                     result = intpart;
@@ -114,8 +114,8 @@ namespace TypeExtensions
                 else
                 {
                     var numofzero = (intstr.Length -
-                        intstr.Trim(new[] { '0' }).Length);
-                    var decipad = (intstr.Trim(new[] { '0' }).Length -
+                        intstr.Trim('0').Length);
+                    var decipad = (intstr.Trim('0').Length -
                         significantFigures);
 
                     // Dividing by 10 raised to zeros plus excess digits keeps only the wanted
