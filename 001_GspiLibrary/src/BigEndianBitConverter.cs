@@ -196,8 +196,8 @@ namespace GspiLibrary
             // Only five exponent bits are read, which is enough for exponents up to 31.
             uint exponent = (val >> 24) & 0x0000001F;
 
-            // Despite the name, this is the sign bit of the whole value, bit 31.
-            uint exponentSign = ((val >> 31) == 0) ? (uint)0 : (uint)1;
+            // This is the sign bit of the whole value, bit 31.
+            uint sign = ((val >> 31) == 0) ? (uint)0 : (uint)1;
 
             decimal mantissa = (decimal)(val & 0x00FFFFFF);
 
@@ -205,7 +205,7 @@ namespace GspiLibrary
             mantissa = mantissa / (1 << (int)exponent);
 
             //Readjust for sign
-            if (exponentSign > 0)
+            if (sign > 0)
             {
                 mantissa = -mantissa;
             }

@@ -81,7 +81,7 @@ namespace GspiLibrary
                         byte[] payloadBuffer = null;
                         var frameBuffer = new byte[FrameBufferSize];
                         var idx = 0;
-                        var mid = 0;
+                        var bodyLength = 0;
                         stream.ReadTimeout = ReadTimeout;
 
 
@@ -107,16 +107,16 @@ namespace GspiLibrary
                         {
                             throw new EndOfStreamException();
                         }
-                        mid = frameBuffer[idx++] = tempBuffer[0];
+                        bodyLength = frameBuffer[idx++] = tempBuffer[0];
 
-                        payloadBuffer = new byte[mid];
+                        payloadBuffer = new byte[bodyLength];
                         int totalRead = 0;
                         int currentRead = 0;
-                        int remaining = mid;
+                        int remaining = bodyLength;
 
                         // Stream.Read can return fewer bytes than asked for, so the loop keeps
                         // reading until the whole body has arrived.
-                        while (totalRead < mid)
+                        while (totalRead < bodyLength)
                         {
                             currentRead = stream.Read(payloadBuffer, totalRead, remaining);
                             if (currentRead == 0)
@@ -124,14 +124,14 @@ namespace GspiLibrary
                                 throw new EndOfStreamException();
                             }
                             totalRead += currentRead;
-                            if (totalRead < mid)
+                            if (totalRead < bodyLength)
                             {
                                 remaining -= currentRead;
                             }
                         }
 
-                        Array.Copy(payloadBuffer, 0, frameBuffer, idx, mid);
-                        idx += mid;
+                        Array.Copy(payloadBuffer, 0, frameBuffer, idx, bodyLength);
+                        idx += bodyLength;
 
                         totalRead = 0; currentRead = 0; remaining = BufferSize;
                         while (totalRead < BufferSize)
@@ -159,17 +159,17 @@ namespace GspiLibrary
         private static GspiResponse ProcessFrame(byte[] frameBuffer)
         {
             var frameIndex = 1;
-            var mid = frameBuffer[frameIndex++];
+            var bodyLength = frameBuffer[frameIndex++];
 
             // The body must hold at least address, extension and message type; anything shorter is
             // reported as bad format.
-            if (mid < 3)
+            if (bodyLength < 3)
             {
                 return new GspiResponse { GspiMessage = null, ResponseStatus = GspiMessageStatus.BadFormat };
             }
             else
             {
-                var payloadLenght = mid - 3;
+                var payloadLength = bodyLength - 3;
                 var epm = new GspiMessage
                 {
                     Address = frameBuffer[frameIndex++],
@@ -180,7 +180,7 @@ namespace GspiLibrary
 
 
                 //extract the message content from message buffer
-                for (var i = frameIndex; frameIndex < i + payloadLenght; frameIndex++)
+                for (var i = frameIndex; frameIndex < i + payloadLength; frameIndex++)
                 {
                     epm.Payload.Add(frameBuffer[frameIndex]);
                 }
