@@ -623,7 +623,7 @@ namespace GspiLibrary
                 totalBytesCopied += 4; // Lenght of Ext ID(1) + Item ID(2) + Payload Lenght(1)
                 totalBytesCopied += item.Size;
                 // An item that is by itself 252 bytes or more still gets a batch of its own.
-                if (totalBytesCopied < 0xFC || tempSubList.Count == 0) // 252 Max
+                if (totalBytesCopied < GenericModule.MaxItemsPayload || tempSubList.Count == 0) // 252 Max
                 {
                     tempSubList.Add(item);
                 }

@@ -89,8 +89,8 @@ namespace GspiLibrary
                 //get the part number information
                 var items = new[]
                 {
-                    new Item { ExtId = 96, ItemId = 1 },
-                    new Item { ExtId = 96, ItemId = 8 }
+                    new Item { ExtId = GenericExtensionMessage.ExtensionTypeId, ItemId = GenericExtensionMessage.GenericManagedItems.HardwarePartNumber },
+                    new Item { ExtId = GenericExtensionMessage.ExtensionTypeId, ItemId = 8 }
                 };
 
                 var parts = GetItems(cardAddress, items);
@@ -455,7 +455,7 @@ namespace GspiLibrary
             {
                 var blocks = upload.NumberOfBlocks;
                 // each block holds 128 bytes of data
-                var data = new byte[128*blocks];
+                var data = new byte[UploadReplyBlockItem.UploadBlockSize*blocks];
                 for (ushort i = 0; i < blocks; i++)
                 {
                     var uploaded = GetUploadData(cardAddress, i);
@@ -465,7 +465,7 @@ namespace GspiLibrary
                     {
                         // move all the data into the final data collection
                         var block = uploaded.UploadData;
-                        block.CopyTo(data, i * 128);
+                        block.CopyTo(data, i * UploadReplyBlockItem.UploadBlockSize);
                     }
                     else
                     {

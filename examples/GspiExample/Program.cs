@@ -55,7 +55,7 @@ namespace GspiExample
         /// </summary>
         private static Item TimeItem(ushort itemId)
         {
-            return new Item { ExtId = 0x66, ItemId = itemId, ItemType = typeof(uint), Size = 4 };
+            return new Item { ExtId = SLD4ExtensionMessage.ExtensionTypeId, ItemId = itemId, ItemType = typeof(uint), Size = 4 };
         }
     }
 }
