@@ -90,12 +90,12 @@ namespace Sld4Configurator
                 ItemId = SharedInfo.ConnectedDeviceDetails.LinkCardsItemId
             };
 
-            var old4 = new GenericModule(SharedInfo.Gspi);
+            var module = new GenericModule(SharedInfo.Gspi);
             try
             {
                 // The linked card count is read from address 1, and the first value byte is taken
                 // as that count.
-                var linkCards = old4.GetItem((byte)1, linkCardItem);
+                var linkCards = module.GetItem((byte)1, linkCardItem);
                 // A count of zero or less still reads one card.
                 count = linkCards.Value[0] <= 0 ? 1 : linkCards.Value[0];
 
@@ -126,17 +126,17 @@ namespace Sld4Configurator
             if (log == Log.System)
             {
                 var loopAreaCode = LoopAreaCode.SystemLog;
-                var old4 = new GenericModule(SharedInfo.Gspi);
+                var module = new GenericModule(SharedInfo.Gspi);
                 try
                 {
-                    var uploadOpenReply = old4.StartUpload(cardAddress, (AreaCode)loopAreaCode); // Loop system log.
+                    var uploadOpenReply = module.StartUpload(cardAddress, (AreaCode)loopAreaCode); // Loop system log.
 
                     // If the upload is locked externally, it is closed and then reopened once. The
                     // result of the second open decides whether to continue.
                     if (uploadOpenReply.Status == UploadStatus.UploadSessionAlreadyOpen)
                     {
-                        uploadOpenReply = old4.CloseUpload(cardAddress, CloseUploadReason.UploadComplete);
-                        uploadOpenReply = old4.StartUpload(cardAddress, (AreaCode)loopAreaCode);
+                        uploadOpenReply = module.CloseUpload(cardAddress, CloseUploadReason.UploadComplete);
+                        uploadOpenReply = module.StartUpload(cardAddress, (AreaCode)loopAreaCode);
                     }
 
                     if (uploadOpenReply.Status == UploadStatus.UploadOpened)
@@ -181,12 +181,12 @@ namespace Sld4Configurator
             // so the values stay within range.
             this.maxProgressCumulative += numberOfBlocks;
 
-            var old4 = new GenericModule(SharedInfo.Gspi);
+            var module = new GenericModule(SharedInfo.Gspi);
             try
             {
                 for (ushort uploadDataBlockNumber = 0; uploadDataBlockNumber < numberOfBlocks; uploadDataBlockNumber++)
                 {
-                    var uploadData = old4.GetUploadData(cardAddress, uploadDataBlockNumber);
+                    var uploadData = module.GetUploadData(cardAddress, uploadDataBlockNumber);
 
                     // A block whose number doesn't match the request is reported and skipped, and
                     // its slot in the buffer stays zero.
@@ -253,7 +253,7 @@ namespace Sld4Configurator
                 {
                     // Lifetime and uptime are read after the data, and only when every block
                     // transfer raised no exception. Both are passed to the parser with the data.
-                    var returnItems = old4.GetItems(cardAddress, timeItems);
+                    var returnItems = module.GetItems(cardAddress, timeItems);
                     // The code relies on the reply order matching the request order: lifetime
                     // first, then uptime.
                     if (returnItems.Count() == 2)
@@ -285,7 +285,7 @@ namespace Sld4Configurator
                     // Aborts the upload session only on this path. A failed data transfer or time
                     // read leaves the session open, and the next StartUpload may then report
                     // UploadSessionAlreadyOpen.
-                    old4.CloseUpload(cardAddress, CloseUploadReason.UploadAborted);
+                    module.CloseUpload(cardAddress, CloseUploadReason.UploadAborted);
                 }
                 catch (GspiMessageStatusException gspiException)
                 {
@@ -333,13 +333,13 @@ namespace Sld4Configurator
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                var old4 = new GenericModule(SharedInfo.Gspi);
+                var module = new GenericModule(SharedInfo.Gspi);
 
                 try
                 {
                     // Erases only the currently selected card's system log, never the linked
                     // cards.
-                    var eraseBulkDataSucceeded = old4.EraseBulkData(SharedInfo.CardAddress, (AreaCode)LoopAreaCode.SystemLog);
+                    var eraseBulkDataSucceeded = module.EraseBulkData(SharedInfo.CardAddress, (AreaCode)LoopAreaCode.SystemLog);
 
                     if (eraseBulkDataSucceeded)
                     {
