@@ -314,7 +314,7 @@ namespace Sld4Configurator
         {
             // Loop id 255 is refused before anything is sent. Every vehicle is checked, and one
             // match blocks the whole simulation.
-            if (this.ViewModel.Vehicles.Any(v => (int)v.LoopId == 255))
+            if (this.ViewModel.Vehicles.Any(v => v.LoopId == LoopId.Overflow))
             {
                 MessageBox.Show(
                     SharedInfo.GetStringResource("loc_SimulationItemsUseOverflowLoopID"),
@@ -390,7 +390,7 @@ namespace Sld4Configurator
             {
                 // The same loop id 255 check as Simulate runs only when starting. Stopping skips
                 // it.
-                if (this.ViewModel.Vehicles.Any(v => (int)v.LoopId == 255))
+                if (this.ViewModel.Vehicles.Any(v => v.LoopId == LoopId.Overflow))
                 {
                     MessageBox.Show(
                         SharedInfo.GetStringResource("loc_SimulationItemsUseOverflowLoopID"),
