@@ -655,7 +655,7 @@ namespace Sld4Configurator
                             // success, so after a failure the same request is repeated.
                             monitoredVehicles = module.GetCapturedVehicles(
                                 i,
-                                5,
+                                SimulationViewModel.NumberOfVehiclesToRetreive,
                                 false,
                                 toggleCommands[i],
                                 waitStart,
