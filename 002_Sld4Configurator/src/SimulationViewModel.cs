@@ -92,11 +92,10 @@ namespace Sld4Configurator
                // Rules for a valid run: every item is valid, at most 25 vehicles per card,
                // per-card gaps total no more than 30000, every card exists on the device, and
                // every loop is set. The gaps are summed as long so a large total cannot overflow.
-               bool retVal = (Vehicles.All(v => v.Valid)) &&
+               return (Vehicles.All(v => v.Valid)) &&
                       (itemsByCard.Max(g => g.Count()) <= MaxSimulatedVehiclesPerCard) &&
                       !itemsByCard.Any(g => g.Sum(v => (long)v.Vehicle.PrecedingGap) > 30000) &&
                       !Vehicles.Any(v => v.CardAddress > SharedInfo.NumberOfCards || v.LoopId == LoopId.NotSet);
-               return retVal;
             }
 
             // An empty list is never valid, so the simulation code can assume at least one
@@ -452,8 +451,7 @@ namespace Sld4Configurator
             var itemsByLoop = itemsByCard.GroupBy(g => g.LoopId);
             foreach (var itemsOnLoopId in itemsByLoop)
             {
-               SLD4VehicleItem[] items;
-               items = itemsOnLoopId.ToArray();
+               SLD4VehicleItem[] items = itemsOnLoopId.ToArray();
 
                for (int i = 0; i < items.Length; i++)
                {
@@ -474,11 +472,9 @@ namespace Sld4Configurator
             }
          }
 
-               var orderedItemsByAddress = itemsByAddress.ToDictionary(
+               return itemsByAddress.ToDictionary(
                   g => g.Key,
                   g => g.Select(v => v));
-
-               return orderedItemsByAddress;
    }
 
       void UpdateIOStates(object sender, ProgressChangedEventArgs args)
