@@ -247,7 +247,7 @@ namespace Sld4Configurator
 
          if (dialog.ShowDialog() == true)
          {
-            var items = new List<SLD4VehicleItem>(Vehicles.Cast<VehicleItemViewModel>().Select(i => i.Vehicle));
+            var items = new List<SLD4VehicleItem>(Vehicles.Select(i => i.Vehicle));
             using (Stream stream = dialog.OpenFile())
             {
                serializer.Serialize(stream, items);
