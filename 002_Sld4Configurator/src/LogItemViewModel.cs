@@ -45,11 +45,10 @@ namespace Sld4Configurator
             {
                 if (this.message == null)
                 {
-                    string s = StatusCodeToResourceStringConverter.ConvertToResourceString(this.GspiExtension,
+                    this.message = StatusCodeToResourceStringConverter.ConvertToResourceString(this.GspiExtension,
                                                                                 this.GspiStatusCode,
                                                                                 this.AdditionalData,
                                                                                 this.EventActive);
-                    this.message = s;
                 }
                 return this.message;
             }

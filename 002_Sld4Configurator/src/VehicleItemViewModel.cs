@@ -365,8 +365,7 @@ namespace Sld4Configurator
         public object Clone()
         {
             var itemClone = (SLD4VehicleItem)Vehicle.Clone();
-            var viewModel = new VehicleItemViewModel(itemClone);
-            return viewModel;
+            return new VehicleItemViewModel(itemClone);
         }
         /// <summary>
         /// Vehicle.Valid is checked first. After that only the presence of parsed text is checked;
