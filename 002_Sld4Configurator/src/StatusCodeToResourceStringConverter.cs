@@ -18,9 +18,9 @@ namespace Sld4Configurator
             return ConvertToResourceString(values);
         }
 
-        public static string ConvertToResourceString(byte extId, byte itemId, Collection<byte> additionalData, int? eventActive)
+        public static string ConvertToResourceString(byte extId, byte statusCode, Collection<byte> additionalData, int? eventActive)
         {
-            object[] values = new object[] { extId, itemId, additionalData, eventActive };
+            object[] values = new object[] { extId, statusCode, additionalData, eventActive };
             return ConvertToResourceString(values);
         }
 
