@@ -79,8 +79,8 @@ namespace Sld4Configurator
                             // is shown as unknown.
                             if (additionalData.Count >= 1 && ((additionalData[0] & 0x80) == 0)) // check valid sensor bit
                             {
-                                byte area = (byte)additionalData[0]; // assume byte 0 is sensor number
-                                string sensorAreaString = SharedInfo.GetStringResource(string.Format(CultureInfo.CurrentCulture, "loc_Sensor_{0}", area));
+                                byte sensorNumber = additionalData[0]; // assume byte 0 is sensor number
+                                string sensorAreaString = SharedInfo.GetStringResource(string.Format(CultureInfo.CurrentCulture, "loc_Sensor_{0}", sensorNumber));
                                 result = string.Format(CultureInfo.CurrentCulture, result, sensorAreaString);
                             }
                             else
