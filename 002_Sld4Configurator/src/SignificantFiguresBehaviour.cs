@@ -127,11 +127,11 @@ namespace Sld4Configurator
                 {
                     // The rounding keeps the input only when it loses nothing. With a limit of 3,
                     // 123 is accepted but 123.2 rounds to 123 and is rejected.
-                    var count = decimal.Round(d.ToSignificantFigures(maxSignificantFigures), maxSignificantFigures);
+                    var rounded = decimal.Round(d.ToSignificantFigures(maxSignificantFigures), maxSignificantFigures);
 
                     // equal means number of significant digits in whole number is equal or less than maxSignificantFigures
                     // for example 123.25 clamps to 123
-                    if (count == d)
+                    if (rounded == d)
                     {
                         e.Handled = false;
                         return;
