@@ -18,9 +18,9 @@ namespace Sld4Configurator
             return ConvertToResourceString(values);
         }
 
-        public static string ConvertToResourceString(byte extId, byte itemId, Collection<byte> additionalData, int? eventActive)
+        public static string ConvertToResourceString(byte extId, byte statusCode, Collection<byte> additionalData, int? eventActive)
         {
-            object[] values = new object[] { extId, itemId, additionalData, eventActive };
+            object[] values = new object[] { extId, statusCode, additionalData, eventActive };
             return ConvertToResourceString(values);
         }
 
@@ -79,8 +79,8 @@ namespace Sld4Configurator
                             // is shown as unknown.
                             if (additionalData.Count >= 1 && ((additionalData[0] & 0x80) == 0)) // check valid sensor bit
                             {
-                                byte area = (byte)additionalData[0]; // assume byte 0 is sensor number
-                                string sensorAreaString = SharedInfo.GetStringResource(string.Format(CultureInfo.CurrentCulture, "loc_Sensor_{0}", area));
+                                byte sensorNumber = additionalData[0]; // assume byte 0 is sensor number
+                                string sensorAreaString = SharedInfo.GetStringResource(string.Format(CultureInfo.CurrentCulture, "loc_Sensor_{0}", sensorNumber));
                                 result = string.Format(CultureInfo.CurrentCulture, result, sensorAreaString);
                             }
                             else
