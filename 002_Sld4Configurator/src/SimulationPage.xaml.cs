@@ -560,7 +560,7 @@ namespace Sld4Configurator
             try
             {
                 // Reads the linked-card count from card address 1.
-                Item response = module.GetItem(1, extensionItem);
+                Item response = module.GetItem(SharedInfo.CardMaster, extensionItem);
                 if (response != null)
                 {
                     numberOfCards = response.Value[0] <= 0 ? 1 : response.Value[0];

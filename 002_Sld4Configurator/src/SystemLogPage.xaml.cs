@@ -95,7 +95,7 @@ namespace Sld4Configurator
             {
                 // The linked card count is read from address 1, and the first value byte is taken
                 // as that count.
-                var linkCards = module.GetItem((byte)1, linkCardItem);
+                var linkCards = module.GetItem(SharedInfo.CardMaster, linkCardItem);
                 // A count of zero or less still reads one card.
                 count = linkCards.Value[0] <= 0 ? 1 : linkCards.Value[0];
 
